@@ -1,0 +1,39 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+
+namespace GarreRo
+{
+    /// <summary>
+    /// Aggregated frame-time statistics from a capture,
+    /// plus optional system metrics captured alongside.
+    /// </summary>
+    public class FrameStats
+    {
+        public string Name { get; set; }
+        public string Source { get; set; }
+        public DateTime Time { get; set; }
+        public int Frames { get; set; }
+        public double Duration { get; set; }      // seconds
+        public double AvgFps { get; set; }
+        /// <summary>
+        /// Low values are frame rates, not frame times, so a lower number means worse stutter.
+        /// </summary>
+        public double Low1 { get; set; }          // 1% low FPS
+        public double Low01 { get; set; }         // 0.1% low FPS
+        public double AvgFrameTime { get; set; }  // ms
+        public double StdDev { get; set; }        // frame time std dev, ms
+        public double Cpu { get; set; }           // avg CPU %, -1 if unknown
+        public double Gpu { get; set; }           // avg GPU %, -1 if unknown
+        public double Ram { get; set; }
+        public double Vram { get; set; }
+        public List<double> Graph { get; set; }    // FPS samples for a sparkline
+
+        /// <summary>
+        /// Ram and Vram share the -1 default with Cpu and Gpu, so a negative value means no metric
+        /// was captured. Graph starts empty rather than null, so callers can append to it or
+        /// enumerate it without a check.
+        /// </summary>
+        public FrameStats() { Graph = new List<double>(); Cpu = Gpu = Ram = Vram = -1; }
+    }
+}
