@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.Globalization;
+using System.IO;
 using System.Linq;
 using System.Management;
 using System.Media;
@@ -11,6 +13,8 @@ using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Media;
 using System.Windows.Threading;
+using System.Web.Script.Serialization;
+using Microsoft.Win32;
 
 namespace GarreRo {
     public class AutoGrid : Panel {
@@ -194,5 +198,157 @@ namespace GarreRo {
         public double MinPing { get; set; } = -1;
         public double Jitter { get; set; } = -1;
         public double Loss { get; set; }
+    }
+
+    // The app's shared state: the data folder, the settings, the stores and the live services.
+    // No WPF type sits in a static field here, so the engine can run without a UI (tests, self-tests).
+    public static class Core {
+        public static Settings Settings { get; set; } = new Settings();
+        public static ProfileStore Profiles { get; private set; }
+        public static BackupStore Backups { get; set; }
+        public static HardwareInfo Hw { get; set; }
+        public static SystemMonitor Mon { get; private set; }
+        public static GameWatcher Watcher { get; private set; }
+        public static ScanResult LastScan { get; set; }
+        public static SessionSummary LastSession { get; set; }
+        public static bool SnapMode { get; set; }
+        // Raised after anything the pages show has changed; MainWindow refreshes the current page.
+        public static event Action Changed;
+        static bool started;
+
+        public static string DataDir {
+            get {
+                var d = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "GarreRo");
+                Directory.CreateDirectory(d);
+                return d;
+            }
+        }
+        public static string LogDir { get { var d = Path.Combine(DataDir, "logs"); Directory.CreateDirectory(d); return d; } }
+        public static string P(string fileName) { return Path.Combine(DataDir, fileName); }
+
+        public static void SaveSettings() { Json.Save(P("settings.json"), Settings); }
+
+        // Loads what the app needs once; a second call does nothing.
+        public static void Init() {
+            if (started) return;
+            started = true;
+            Settings = Json.Load<Settings>(P("settings.json"));
+            Profiles = ProfileStore.Load();
+            if (Backups == null) Backups = BackupStore.Load();
+        }
+
+        public static void RaiseChanged() { var h = Changed; if (h != null) Post(h); }
+
+        // Runs a on the UI thread; with no UI (self-tests), it runs right here.
+        public static void Post(Action a) {
+            if (a == null) return;
+            bool posted = false;
+            try { posted = PostToUi(a); } catch { }     // no WPF at all (Mono): run here
+            if (!posted) a();
+        }
+        static bool PostToUi(Action a) {
+            var app = Application.Current;
+            if (app == null) return false;
+            app.Dispatcher.BeginInvoke(a);
+            return true;
+        }
+    }
+
+    // Small JSON files in the data folder. A missing or unreadable file gives a new, empty T.
+    public static class Json {
+        static JavaScriptSerializer Ser() { return new JavaScriptSerializer { MaxJsonLength = int.MaxValue }; }
+        public static T Load<T>(string path) where T : new() {
+            try {
+                if (File.Exists(path)) {
+                    var v = Ser().Deserialize<T>(File.ReadAllText(path));
+                    if (v != null) return v;
+                }
+            } catch (Exception e) { Log.Error("json load " + Path.GetFileName(path), e); }
+            return new T();
+        }
+        // Written to a temp file first, so a crash mid-write never leaves half a file.
+        public static void Save(string path, object value) {
+            string tmp = path + ".tmp";
+            File.WriteAllText(tmp, Ser().Serialize(value));
+            if (File.Exists(path)) File.Delete(path);
+            File.Move(tmp, path);
+        }
+    }
+
+    public static class Log {
+        static readonly object gate = new object();
+        public static void Write(string line) {
+            try {
+                lock (gate) File.AppendAllText(Path.Combine(Core.LogDir, "garrero.log"),
+                    DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture) + "  " + line + Environment.NewLine);
+            } catch { }
+        }
+        public static void Error(string where, Exception e) { Write("ERROR " + where + ": " + e); }
+    }
+
+    // Small flags that outlive the data folder's files: HKCU\Software\GarreRo.
+    public static class Storage {
+        const string Key = @"Software\GarreRo";
+        public static string Read(string name) {
+            try { using (var k = Registry.CurrentUser.OpenSubKey(Key)) return k == null ? null : k.GetValue(name) as string; }
+            catch { return null; }
+        }
+        public static void Write(string name, string value) {
+            try { using (var k = Registry.CurrentUser.CreateSubKey(Key)) k.SetValue(name, value ?? ""); }
+            catch (Exception e) { Log.Error("storage " + name, e); }
+        }
+    }
+
+    public static class Shell {
+        public static void Open(string urlOrPath) {
+            try { Process.Start(new ProcessStartInfo(urlOrPath) { UseShellExecute = true }); }
+            catch (Exception e) { Log.Error("open " + urlOrPath, e); }
+        }
+        public static string Run(string file, string args, int timeoutMs = 30000) {
+            int code;
+            return Run(file, args, timeoutMs, out code);
+        }
+        // Never throws: a program that can't start gives exit code -1 and the reason as output.
+        public static string Run(string file, string args, int timeoutMs, out int exitCode) {
+            exitCode = -1;
+            try {
+                var psi = new ProcessStartInfo(file, args ?? "") {
+                    UseShellExecute = false, CreateNoWindow = true,
+                    RedirectStandardOutput = true, RedirectStandardError = true };
+                using (var p = Process.Start(psi)) {
+                    var err = p.StandardError.ReadToEndAsync();
+                    var outp = p.StandardOutput.ReadToEndAsync();
+                    if (!p.WaitForExit(timeoutMs)) {
+                        try { p.Kill(); } catch { }
+                        return file + " did not finish in " + timeoutMs / 1000 + " s.";
+                    }
+                    p.WaitForExit();
+                    exitCode = p.ExitCode;
+                    return outp.Result + err.Result;
+                }
+            } catch (Exception e) { return file + ": " + e.Message; }
+        }
+    }
+
+    // Numbers and times for people, always in the invariant culture.
+    public static class Fmt {
+        public static string Num(double v, int decimals) {
+            return v.ToString("F" + Math.Max(0, decimals), CultureInfo.InvariantCulture);
+        }
+        // A moment in the past: "just now", "5 min ago", "3 h ago", then the date.
+        public static string Ago(DateTime t) {
+            var d = DateTime.Now - t;
+            if (d.TotalMinutes < 1) return "just now";
+            if (d.TotalHours < 1) return (int)d.TotalMinutes + " min ago";
+            if (d.TotalDays < 1) return (int)d.TotalHours + " h ago";
+            return When(t);
+        }
+        // A date and time: "today 14:05", "yesterday 09:30", "Mon 12 Oct 18:00".
+        public static string When(DateTime t) {
+            var c = CultureInfo.InvariantCulture;
+            if (t.Date == DateTime.Today) return "today " + t.ToString("HH:mm", c);
+            if (t.Date == DateTime.Today.AddDays(-1)) return "yesterday " + t.ToString("HH:mm", c);
+            return t.ToString(t.Year == DateTime.Today.Year ? "ddd d MMM HH:mm" : "d MMM yyyy", c);
+        }
     }
 }

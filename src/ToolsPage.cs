@@ -78,7 +78,7 @@ namespace GarreRo
 
         private void Remove(ExtTools.Tool t)
         {
-            if (!Dlg.Confirm("Remove " + t.Name + "?", "Deletes GarreRo's downloaded copy from " + Path.Combine(ExtTools.Dir, t.Folder) + ". Run downloads it again.", ok: "Remove"))
+            if (!Dlg.Confirm("Remove " + t.Name + "?", "Deletes GarreRo's downloaded copy from " + Path.Combine(ExtTools.Dir, t.Folder) + ". Run downloads it again.", okText: "Remove"))
                 return;
             try { ExtTools.Remove(t); }
             catch (Exception ex) { Dlg.Info("Couldn't remove " + t.Name, ex.Message + (ex is IOException ? " Close " + t.Name + " first." : "")); }
@@ -95,7 +95,7 @@ namespace GarreRo
             catch (Exception ex)
             {
                 Log.Error("tool " + t.Id, ex);
-                if (Dlg.Confirm("Couldn't get " + t.Name, ex.Message + "\n\nYou can download it yourself from its official page.", ok: "Open download page"))
+                if (Dlg.Confirm("Couldn't get " + t.Name, ex.Message + "\n\nYou can download it yourself from its official page.", okText: "Open download page"))
                     Shell.Open(t.Page);
             }
         }

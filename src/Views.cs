@@ -70,7 +70,7 @@ namespace GarreRo
             return r == null ? "No GarreRo change yet" : "Backed up " + Fmt.When(r.Time);
         }
 
-        public static Border TweakCard(Tweak t, bool showOps, CheckBox select = null)
+        public static Border TweakCard(Tweak t, bool showOps = false, CheckBox select = null)
         {
             string issue = t.SupportIssue();
             // An unsupported tweak never shows as active, even if its setting already matches, so
