@@ -35,5 +35,31 @@ namespace GarreRo
         /// enumerate it without a check.
         /// </summary>
         public FrameStats() { Graph = new List<double>(); Cpu = Gpu = Ram = Vram = -1; }
+
+        /// <summary>
+        /// The stats of one capture from the frame times (ms) a process presented, in order. Graph
+        /// keeps those frame times, since FrameGraph draws milliseconds. Null when no frame came.
+        /// </summary>
+        public static FrameStats From(string name, string source, DateTime time, List<double> frameTimes)
+        {
+            if (frameTimes == null || frameTimes.Count == 0) return null;
+            double total = frameTimes.Sum(), avg = total / frameTimes.Count;
+            var slowest = frameTimes.OrderByDescending(ms => ms).ToList();
+            return new FrameStats
+            {
+                Name = name, Source = source, Time = time, Frames = frameTimes.Count,
+                Duration = total / 1000, AvgFps = 1000 / avg, AvgFrameTime = avg,
+                Low1 = LowFps(slowest, 100), Low01 = LowFps(slowest, 1000),
+                StdDev = Math.Sqrt(frameTimes.Sum(ms => (ms - avg) * (ms - avg)) / frameTimes.Count),
+                Graph = new List<double>(frameTimes)
+            };
+        }
+
+        // The rate of the slowest 1/per of the frames, at least one frame: with 250 frames the 1%
+        // low is the average of the 2 longest. Integer division keeps 300 * 1% at exactly 3.
+        static double LowFps(List<double> slowestFirst, int per)
+        {
+            return 1000 / slowestFirst.Take(Math.Max(1, slowestFirst.Count / per)).Average();
+        }
     }
 }
