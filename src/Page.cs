@@ -1,4 +1,3 @@
-using System;
 using System.Windows;
 
 namespace GarreRo
@@ -11,7 +10,10 @@ namespace GarreRo
         public abstract UIElement Build();
         public MainWindow Host { get; set; }
         public virtual bool RefreshOnChange { get { return true; } }
-        public void Refresh() { throw new NotImplementedException(); }
+        // Only the page on screen is rebuilt; another one gets a fresh Build when it is shown again.
+        public void Refresh() { if (Host != null && Host.IsCurrent(this)) Host.Go(Title); }
+        // One event under two names (DashboardPage uses the first, NetworkPage the second): the
+        // main window calls both when the page stops being shown.
         public virtual void OnHide() { }
         public virtual void OnLeave() { }
     }
