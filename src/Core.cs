@@ -228,13 +228,22 @@ namespace GarreRo {
 
         public static void SaveSettings() { Json.Save(P("settings.json"), Settings); }
 
-        // Loads what the app needs once; a second call does nothing.
+        // Loads what the app needs and starts the live services, once; a second call does nothing.
         public static void Init() {
             if (started) return;
             started = true;
             Settings = Json.Load<Settings>(P("settings.json"));
             Profiles = ProfileStore.Load();
             if (Backups == null) Backups = BackupStore.Load();
+            Mon = new SystemMonitor();
+            Watcher = new GameWatcher();
+            // WMI can take seconds, and ETW needs its own session: both stay off the UI thread.
+            System.Threading.Tasks.Task.Run(() => {
+                try { Hw = HardwareInfo.Detect(); } catch (Exception e) { Log.Error("hardware", e); }
+                RaiseChanged();
+            });
+            System.Threading.Tasks.Task.Run(() => FrameMonitor.Start());
+            Overlay.Update();
         }
 
         public static void RaiseChanged() { var h = Changed; if (h != null) Post(h); }
