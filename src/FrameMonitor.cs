@@ -37,6 +37,9 @@ namespace GarreRo
         static readonly Dictionary<int, Source> procs = new Dictionary<int, Source>();
         static readonly int self = Process.GetCurrentProcess().Id;
         static IDisposable session;   // a TraceEventSession, typed loosely so this class loads without ETW
+        // FPS Lab's capture: every present of one process from Keep on, past the two-second window.
+        static int keepPid;
+        static List<double> kept;
 
         public static bool Start()
         {
@@ -120,7 +123,9 @@ namespace GarreRo
                     if (p.Api != "Other") return;
                     p.Api = api;
                     p.Times.Clear();
+                    if (e.ProcessID == keepPid && kept != null) kept.Clear();
                 }
+                if (e.ProcessID == keepPid && kept != null) kept.Add(t);
                 // Real-time ETW hands over each CPU's buffer in turn, so events can come out of order.
                 int at = p.Times.Count;
                 while (at > 0 && p.Times[at - 1] > t) at--;
@@ -158,6 +163,18 @@ namespace GarreRo
                 }
             list.Sort((a, b) => b.Fps.CompareTo(a.Fps));
             return list;
+        }
+
+        /// <summary>Starts keeping every present of pid for a capture; Kept ends it.</summary>
+        public static void Keep(int pid) { lock (procs) { keepPid = pid; kept = new List<double>(); } }
+
+        /// <summary>The present times (ms) kept since Keep, oldest first; keeping stops.</summary>
+        public static List<double> Kept()
+        {
+            List<double> k;
+            lock (procs) { k = kept ?? new List<double>(); kept = null; }
+            k.Sort();
+            return k;
         }
 
         public static ProcFps Get(int pid)

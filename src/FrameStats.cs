@@ -37,29 +37,27 @@ namespace GarreRo
         public FrameStats() { Graph = new List<double>(); Cpu = Gpu = Ram = Vram = -1; }
 
         /// <summary>
-        /// The stats of one capture from the frame times (ms) a process presented, in order. Graph
-        /// keeps those frame times, since FrameGraph draws milliseconds. Null when no frame came.
+        /// The stats of one capture from the times (ms) a process presented, oldest first. The
+        /// average, frame time and 1% low are FrameMonitor's live arithmetic over the whole capture.
+        /// Graph keeps each frame's time in ms, which FrameGraph draws. Null under two frames.
         /// </summary>
-        public static FrameStats From(string name, string source, DateTime time, List<double> frameTimes)
+        public static FrameStats From(string name, string source, DateTime time, IList<double> presents)
         {
-            if (frameTimes == null || frameTimes.Count == 0) return null;
-            double total = frameTimes.Sum(), avg = total / frameTimes.Count;
-            var slowest = frameTimes.OrderByDescending(ms => ms).ToList();
+            var m = FrameMonitor.Measure(presents);
+            if (m.Fps <= 0) return null;
+            var gaps = new List<double>();
+            for (int i = 1; i < presents.Count; i++) gaps.Add(presents[i] - presents[i - 1]);
+            double avg = m.FrameTime;
             return new FrameStats
             {
-                Name = name, Source = source, Time = time, Frames = frameTimes.Count,
-                Duration = total / 1000, AvgFps = 1000 / avg, AvgFrameTime = avg,
-                Low1 = LowFps(slowest, 100), Low01 = LowFps(slowest, 1000),
-                StdDev = Math.Sqrt(frameTimes.Sum(ms => (ms - avg) * (ms - avg)) / frameTimes.Count),
-                Graph = new List<double>(frameTimes)
+                Name = name, Source = source, Time = time, Frames = gaps.Count,
+                Duration = (presents[presents.Count - 1] - presents[0]) / 1000,
+                AvgFps = m.Fps, AvgFrameTime = avg, Low1 = m.Low1,
+                // As Measure's 1% low: the rate of the slowest 1 in 1000 frames, at least one.
+                Low01 = 1000 / gaps.OrderByDescending(ms => ms).Take(Math.Max(1, gaps.Count / 1000)).Average(),
+                StdDev = Math.Sqrt(gaps.Sum(ms => (ms - avg) * (ms - avg)) / gaps.Count),
+                Graph = gaps
             };
-        }
-
-        // The rate of the slowest 1/per of the frames, at least one frame: with 250 frames the 1%
-        // low is the average of the 2 longest. Integer division keeps 300 * 1% at exactly 3.
-        static double LowFps(List<double> slowestFirst, int per)
-        {
-            return 1000 / slowestFirst.Take(Math.Max(1, slowestFirst.Count / per)).Average();
         }
     }
 }

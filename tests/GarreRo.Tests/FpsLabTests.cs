@@ -10,12 +10,20 @@ namespace GarreRo.Tests
     {
         public FpsLabTests() { Sandbox.Dir("fpslab"); }
 
+        // Present times (ms) from the frame times between them, as FrameMonitor keeps them.
+        static List<double> Presents(IEnumerable<double> frameTimes)
+        {
+            var t = new List<double> { 5000 };
+            foreach (double ms in frameTimes) t.Add(t[t.Count - 1] + ms);
+            return t;
+        }
+
         [Fact]
         public void ACaptureBecomesFrameStats()
         {
             // 99 smooth frames and one 50 ms hitch.
             var ms = Enumerable.Repeat(10.0, 99).Concat(new[] { 50.0 }).ToList();
-            var s = FrameStats.From("game.exe", "DXGI", DateTime.Today, ms);
+            var s = FrameStats.From("game.exe", "DXGI", DateTime.Today, Presents(ms));
             Assert.Equal(100, s.Frames);
             Assert.Equal(1.04, s.Duration, 6);
             Assert.Equal(100 / 1.04, s.AvgFps, 6);
@@ -24,9 +32,12 @@ namespace GarreRo.Tests
             // Lows are rates: the one hitch is 20 FPS.
             Assert.Equal(20, s.Low1, 6);
             Assert.Equal(20, s.Low01, 6);
-            Assert.Equal(ms, s.Graph);
+            Assert.Equal(ms, s.Graph.Select(x => Math.Round(x, 6)));
             Assert.Equal("game.exe", s.Name);
-            Assert.Null(FrameStats.From("game.exe", "DXGI", DateTime.Today, new List<double>()));
+            // A game that drew nothing during the capture gives no stats.
+            FrameMonitor.Keep(4242);
+            Assert.Null(FrameStats.From("game.exe", "DXGI", DateTime.Today, FrameMonitor.Kept()));
+            Assert.Null(FrameStats.From("game.exe", "DXGI", DateTime.Today, new List<double> { 5000 }));
         }
 
         [Fact]
@@ -34,7 +45,7 @@ namespace GarreRo.Tests
         {
             // 1000 frames: 1% is the 10 longest (one 100 ms and nine 20 ms), 0.1% the longest one.
             var ms = Enumerable.Repeat(20.0, 10).Concat(Enumerable.Repeat(10.0, 989)).Concat(new[] { 100.0 }).ToList();
-            var s = FrameStats.From("game.exe", "DXGI", DateTime.Today, ms);
+            var s = FrameStats.From("game.exe", "DXGI", DateTime.Today, Presents(ms));
             Assert.Equal(1000 / 28.0, s.Low1, 6);
             Assert.Equal(10, s.Low01, 6);
         }
