@@ -28,9 +28,9 @@ namespace GarreRo
         public bool IsMatch(Process p)
         {
             string n = p.ProcessName;
+            if (!(Processes ?? new[] { Exe }).Any(x => Like(n, x))) return false;
             // javaw runs every Java program; only Minecraft's window counts.
-            if (Id == "minecraft" && !p.MainWindowTitle.StartsWith("Minecraft")) return false;
-            return (Processes ?? new[] { Exe }).Any(x => Like(n, x));
+            return Id != "minecraft" || p.MainWindowTitle.StartsWith("Minecraft");
         }
 
         // A '*' in a process name stands for any run of characters (FiveM_b3095_GTAProcess).
