@@ -16,7 +16,17 @@ namespace GarreRo
 
         public static List<SessionSummary> All
         {
-            get { lock (gate) return all ?? (all = Json.Load<List<SessionSummary>>(Core.P("sessions.json"))); }
+            get
+            {
+                lock (gate)
+                {
+                    if (all != null) return all;
+                    all = Json.Load<List<SessionSummary>>(Core.P("sessions.json"));
+                    // JSON keeps times in UTC; the cards show them local.
+                    foreach (var s in all) s.Start = s.Start.ToLocalTime();
+                    return all;
+                }
+            }
         }
 
         // Called by Gaming Mode when a game quits.
