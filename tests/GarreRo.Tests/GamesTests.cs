@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using Microsoft.Win32;
 using Xunit;
 
 namespace GarreRo.Tests
@@ -135,6 +136,58 @@ namespace GarreRo.Tests
             }
             Assert.False(Games.Get("cs2").IsInstalled());
             Assert.Null(Games.Get("baldursgate3"));
+        }
+
+        [Fact]
+        public void GamingModeAppliesTheProfilesTemporaryChangeWhileTheGameRuns()
+        {
+            if (Core.Backups == null) Core.Backups = BackupStore.Load();
+            var before = Core.Settings;
+            var plan = Catalog.Get("fps.powerplan");
+            var build = plan.Build;
+            string key = @"Software\GarreRoTests\" + Guid.NewGuid().ToString("N");
+            Func<object> value = () => { using (var k = Registry.CurrentUser.OpenSubKey(key)) return k == null ? null : k.GetValue("Plan"); };
+            var profile = new Profile { Id = "test-" + Guid.NewGuid().ToString("N"), Name = "Test", PerfPlanDuringGame = true, Tweaks = new List<string>() };
+            Core.Profiles.Custom.Add(profile);
+            // powercfg is Windows-only: here the power plan's change is a registry value.
+            plan.Build = () => new List<TweakOp> { new RegOp(RegistryHive.CurrentUser, key, "Plan", RegistryValueKind.DWord, 1) };
+            plan.Invalidate();
+            Process game = null;
+            try
+            {
+                Core.Settings = new Settings();
+                Core.Settings.GameProfiles["rust"] = profile.Id;
+                var w = new GameWatcher();
+                game = Run("RustClient");
+                w.Check();
+                Assert.Equal("rust", w.ActiveGame.Id);
+                Assert.Same(profile, w.ActiveProfile);
+                Assert.Equal(game.Id, w.GamePid);
+                Assert.Equal(1, value());
+                var rec = Core.Backups.Records.Single(r => r.BatchId == w.SessionBatch);
+                Assert.True(rec.Temporary);
+                Assert.Equal(new[] { plan.Name }, w.SessionLines);
+
+                Stop(game);
+                w.Check();
+                Assert.Null(w.ActiveGame);
+                Assert.Null(w.SessionBatch);
+                Assert.Null(value());
+                Assert.True(rec.Restored);
+                Assert.Equal("rust", Core.LastSession.GameId);
+                Assert.Same(Core.LastSession, History.All.Last());
+            }
+            finally
+            {
+                if (game != null) Stop(game);
+                plan.Build = build;
+                plan.Invalidate();
+                Core.Profiles.Custom.Remove(profile);
+                Registry.CurrentUser.DeleteSubKeyTree(key, false);
+                // The watcher's timer lives on: it mustn't start sessions for the processes other tests run.
+                Core.Settings = before;
+                Core.Settings.AutoGamingMode = false;
+            }
         }
 
         [Fact]
