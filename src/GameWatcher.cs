@@ -94,9 +94,10 @@ namespace GarreRo
             if (tweaks.Count > 0)
             {
                 var r = SafetyEngine.Apply(tweaks, g.Name + " · Gaming Mode", Progress, true);
-                SessionBatch = r.BatchId;
                 lines.AddRange(Core.Backups.Records.Where(x => x.BatchId == r.BatchId).Select(x => x.TweakName).Distinct());
-                if (r.Failed > 0) lines.Add(r.Summary);
+                // With nothing changed there is nothing to restore.
+                SessionBatch = lines.Count > 0 ? r.BatchId : null;
+                if (lines.Count == 0 || r.Failed > 0) lines.Add(r.Summary);
             }
             if (lines.Count == 0) lines.Add((profile != null ? profile.Name : "This profile") + " has no temporary changes to make.");
             SessionLines = lines;
