@@ -235,8 +235,10 @@ namespace GarreRo {
             Settings = Json.Load<Settings>(P("settings.json"));
             Profiles = ProfileStore.Load();
             if (Backups == null) Backups = BackupStore.Load();
+            LastSession = History.All.LastOrDefault();
             Mon = new SystemMonitor();
             Watcher = new GameWatcher();
+            GameLibrary.Start();
             // WMI can take seconds, and ETW needs its own session: both stay off the UI thread.
             System.Threading.Tasks.Task.Run(() => {
                 try { Hw = HardwareInfo.Detect(); } catch (Exception e) { Log.Error("hardware", e); }
