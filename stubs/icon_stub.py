@@ -5,8 +5,8 @@
 It answers GET /<site>/favicon.ico with a small PNG whose colour comes from the site's
 name, so each game gets its own tile; anything else is a 404.
 
-    python3 stubs/icon_stub.py 8791
-then start GarreRo with GARRERO_ICON_URL=http://127.0.0.1:8791
+    python3 stubs/icon_stub.py 8793
+then start GarreRo with GARRERO_ICON_URL=http://127.0.0.1:8793
 (for example `GarreRo.exe --iconprefetch out.txt`).
 """
 import struct
