@@ -41,12 +41,8 @@ namespace GarreRo
         async void Set(StartupItem it, bool on)
         {
             var tw = StartupApps.AsTweak(it, on);
-            try
-            {
-                if (Dlg.Confirm(tw.Name + "?", tw.Description, U.ChangeList(tw), on ? "Turn on" : "Turn off"))
-                    await Flows.Apply(new List<Tweak> { tw }, tw.Name);
-            }
-            catch (Exception ex) { Log.Error("startup " + it.Name, ex); Dlg.Info("Couldn't change " + it.Name, ex.Message); }
+            if (Dlg.Confirm(tw.Name + "?", tw.Description, U.ChangeList(tw), on ? "Turn on" : "Turn off"))
+                await Flows.Apply(new List<Tweak> { tw }, tw.Name);
             // Also after a cancel, so the switch shows the real state again.
             Refresh();
         }

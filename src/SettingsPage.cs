@@ -89,7 +89,7 @@ namespace GarreRo
             }, U.T(it.Value, 12.5)));
 
             var rows2 = U.V(0,
-                U.OptionRow("Show the overlay", "Turn it on here or from the tray.", U.Switch(null, s.OverlayEnabled, on => Overlay.Toggle())),
+                U.OptionRow("Show the overlay", "Stats in the corner you pick below, on top of your game.", U.Switch(null, s.OverlayEnabled, on => Overlay.Toggle())),
                 U.OptionRow("Only while a game runs", "Shows up when Gaming Mode sees your game, or while recording.", U.Switch(null, s.OverlayOnlyInGame, on =>
                 {
                     s.OverlayOnlyInGame = on;
