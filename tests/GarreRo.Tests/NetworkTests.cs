@@ -30,22 +30,22 @@ namespace GarreRo.Tests
             var http = new HttpListener();
             http.Prefixes.Add(baseUrl);
             http.Start();
-            new Thread(() =>
+            AsyncCallback next = null;
+            next = ar =>
             {
-                while (http.IsListening)
+                try
                 {
-                    try
-                    {
-                        var ctx = http.GetContext();
-                        var a = answer(ctx.Request.Url.AbsolutePath);
-                        var body = Encoding.UTF8.GetBytes(a.Item2);
-                        ctx.Response.StatusCode = a.Item1;
-                        ctx.Response.OutputStream.Write(body, 0, body.Length);
-                        ctx.Response.Close();
-                    }
-                    catch { }
+                    var ctx = http.EndGetContext(ar);
+                    http.BeginGetContext(next, null);
+                    var a = answer(ctx.Request.Url.AbsolutePath);
+                    var body = Encoding.UTF8.GetBytes(a.Item2);
+                    ctx.Response.StatusCode = a.Item1;
+                    ctx.Response.OutputStream.Write(body, 0, body.Length);
+                    ctx.Response.Close();
                 }
-            }) { IsBackground = true }.Start();
+                catch { }
+            };
+            http.BeginGetContext(next, null);
             return http;
         }
 
