@@ -19,7 +19,7 @@ SERVERS = [
     ("k9x2mz", "Vinewood Racing", "^3VWR ^7| drift & street races", 3, 32),
 ]
 
-BASE = int(sys.argv[1]) if len(sys.argv) > 1 else 8790
+BASE = int(sys.argv[1]) if len(sys.argv) > 1 else 8794
 
 
 class Handler(BaseHTTPRequestHandler):

@@ -42,6 +42,6 @@ class Handler(BaseHTTPRequestHandler):
         self.wfile.write(data)
 
 
-port = int(sys.argv[1]) if len(sys.argv) > 1 else 8795
+port = int(sys.argv[1]) if len(sys.argv) > 1 else 8797
 print("geolocation stand-in on 127.0.0.1:%d" % port, flush=True)
 ThreadingHTTPServer(("127.0.0.1", port), Handler).serve_forever()
