@@ -23,7 +23,10 @@ namespace GarreRo.Tests
         {
             var exe = Path.Combine(Sandbox.Dir("bin"), name);
             File.Copy("/bin/sleep", exe);
-            return Process.Start(new ProcessStartInfo(exe, "60") { UseShellExecute = false });
+            var p = Process.Start(new ProcessStartInfo(exe, "60") { UseShellExecute = false });
+            // Start returns before the child has taken its own name: wait until a lookup by name sees it.
+            for (int i = 0; i < 100 && Process.GetProcessesByName(name).Length == 0; i++) System.Threading.Thread.Sleep(20);
+            return p;
         }
 
         static void Stop(Process p) { try { p.Kill(); p.WaitForExit(); } catch { } p.Dispose(); }
