@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 
@@ -29,23 +30,29 @@ namespace GarreRo
             left.VerticalAlignment = VerticalAlignment.Center;
             page.Children.Add(U.Card(U.Cols(24, new[] { "Auto", "*" }, Shared.ScoreRing(scan != null ? scan.Score : (int?)null, 120), left), 22));
 
-            U.Add(page, U.Section("Profiles", "Pick what matters most. Gaming Mode and Optimize Now follow the profile you choose."), 28);
+            U.Add(page, U.Section("Profiles", "Pick what matters most. Gaming Mode uses it for every game that has no profile of its own."), 28);
             U.Add(page, U.Flow(280, Core.Profiles.All.Select(ProfileCard), 4, 14), 14);
 
+            // As in Optimize Now, a free user can pick the starter tweaks; the rest are Pro.
+            var open = scan != null ? scan.Recommended.Where(t => !Pro.Locked(t)).ToList() : new List<Tweak>();
+            int locked = scan != null ? scan.Recommended.Count - open.Count : 0;
             var apply = U.Btn("Apply selected", ApplySelected, "PrimaryButton", "\uE73E");
-            apply.IsEnabled = scan != null && scan.Recommended.Count > 0;
+            apply.IsEnabled = open.Count > 0;
             U.Add(page, U.Section("Recommended tweaks", "From your last scan. Each one is backed up first and can be undone in Backups.", apply), 28);
-            if (scan == null || scan.Recommended.Count == 0)
-                U.Add(page, U.Card(U.Sub(scan == null ? "Scan your PC to see which tweaks fit it." : "Nothing left to recommend. Your PC is tuned.", 12.5), 18), 14);
-            else
-                U.Add(page, U.RowPanel(scan.Recommended.Select(t => (UIElement)Shared.TweakCard(t, false,
+            if (open.Count > 0)
+                U.Add(page, U.RowPanel(open.Select(t => (UIElement)Shared.TweakCard(t, false,
                     U.Check(!skipped.Contains(t.Id), on => { if (on) skipped.Remove(t.Id); else skipped.Add(t.Id); }, null))).ToArray()), 14);
+            else if (locked == 0)
+                U.Add(page, U.Card(U.Sub(scan == null ? "Scan your PC to see which tweaks fit it." : "Nothing left to recommend. Your PC is tuned.", 12.5), 18), 14);
+            if (locked > 0)
+                U.Add(page, Pro.LockedCard(locked + " more recommended " + (locked == 1 ? "tweak" : "tweaks"), "Part of GarreRo Pro. The Tweaks page shows exactly what each one changes."), 12);
             return page;
         }
 
         UIElement ProfileCard(Profile p)
         {
             bool active = p.Id == Core.Settings.ActiveProfile;
+            string name = p.Name.Split('·')[0].Trim();
             UIElement action;
             if (!active) action = U.Ghost("Use this profile", () =>
             {
@@ -56,11 +63,14 @@ namespace GarreRo
             else
             {
                 var todo = ToApply(p);
+                int open = todo.Count(t => !Pro.Locked(t));
                 action = todo.Count == 0 ? (UIElement)U.T("All its tweaks are in place", 12.5, Theme.Safe)
-                    : U.Btn("Apply profile · " + todo.Count + (todo.Count == 1 ? " tweak" : " tweaks"), async () => await Flows.Apply(ToApply(p), p.Name.Split('·')[0].Trim() + " profile"), "PrimaryButton");
+                    : open == 0 ? U.Ghost("Its remaining tweaks are Pro", () => Pro.Upsell(name + " profile"))
+                    : U.Btn("Apply profile · " + open + (open == 1 ? " tweak" : " tweaks"),
+                        async () => await ApplyAndScan(ToApply(p).Where(t => !Pro.Locked(t)).ToList(), name + " profile"), "PrimaryButton");
             }
             var card = U.Card(U.V(8,
-                U.Hs(8, U.H(p.Name.Split('·')[0].Trim(), 15), active ? U.Badge("ACTIVE", Theme.Safe) : null),
+                U.Hs(8, U.H(name, 15), active ? U.Badge("ACTIVE", Theme.Safe) : null),
                 U.Sub(p.Description, 12.5),
                 action), 18);
             if (active) U.MarkSelected(card);
@@ -76,9 +86,17 @@ namespace GarreRo
 
         async void ApplySelected()
         {
-            var pick = Core.LastScan.Recommended.Where(t => !skipped.Contains(t.Id)).ToList();
+            var pick = Core.LastScan.Recommended.Where(t => !Pro.Locked(t) && !skipped.Contains(t.Id)).ToList();
             if (pick.Count == 0) { Dlg.Info("Nothing selected", "Tick the tweaks you want, then apply them."); return; }
-            await Flows.Apply(pick, "Selected optimizations");
+            await ApplyAndScan(pick, "Selected optimizations");
+        }
+
+        // As Optimize Now does: one batch, then a fresh scan, so the score and the list follow.
+        static async Task ApplyAndScan(List<Tweak> tweaks, string label)
+        {
+            await Flows.Apply(tweaks, label);
+            Core.LastScan = await Task.Run(() => ScanResult.Of(Catalog.All));
+            Core.RaiseChanged();
         }
     }
 }

@@ -81,8 +81,7 @@ namespace GarreRo.Tests
             string error;
             Assert.Empty(PowerPlans.List(out error));
             Assert.Contains("powercfg", error);
-            Assert.Null(PowerPlans.Build("Mine", "381b4222-f694-41f0-9685-ff5bb260df2e", 5, true, true, 0, out error));
-            Assert.NotNull(error);
+            Assert.ThrowsAny<Exception>(() => PowerPlans.Build("Mine", "381b4222-f694-41f0-9685-ff5bb260df2e", 5, true, true, 0));
         }
     }
 }
