@@ -56,6 +56,14 @@ namespace GarreRo
             return U.Card(U.V(10, U.H(title, 15), U.Sub(text, 12.5), U.Ghost(button, run, "\uE74D")), 18);
         }
 
+        // U.Dropdown's (key, label) options from key, label, key, label…
+        static List<KeyValuePair<string, string>> Pairs(params string[] a)
+        {
+            var list = new List<KeyValuePair<string, string>>();
+            for (int i = 0; i + 1 < a.Length; i += 2) list.Add(new KeyValuePair<string, string>(a[i], a[i + 1]));
+            return list;
+        }
+
         async void SwitchTo(PowerPlan p)
         {
             // A one-change batch of the engine's active-plan op, so Backups lists it and can put
@@ -67,7 +75,6 @@ namespace GarreRo
                 Build = () => new List<TweakOp> { new PowerPlanOp(p.Guid, p.Name) }
             };
             await Flows.Apply(new List<Tweak> { tw }, tw.Name);
-            Refresh();
         }
 
         void RemoveDuplicates(List<PowerPlan> extra)
@@ -92,17 +99,16 @@ namespace GarreRo
             var name = U.Input("GarreRo Gaming", 240);
             string from = (plans.FirstOrDefault(p => p.Active) ?? plans[0]).Guid, cpu = "100", sleep = "0";
             bool usbOff = true, pcieOff = true;
-            Func<string[], List<KeyValuePair<string, string>>> pairs = a => Enumerable.Range(0, a.Length / 2).Select(i => new KeyValuePair<string, string>(a[2 * i], a[2 * i + 1])).ToList();
             var body = U.V(2,
                 U.OptionRow("Name", "How it shows in Windows' power options.", U.WithPlaceholder(name, "Plan name")),
                 U.OptionRow("Start from", "Every setting not below is copied from this plan.",
                     U.Dropdown(plans.Select(p => new KeyValuePair<string, string>(p.Guid, p.Name)), from, v => from = v, 240)),
                 U.OptionRow("Minimum processor state", "100% keeps the CPU at full clock between frames. Lower saves power.",
-                    U.Dropdown(pairs(new[] { "5", "5%", "50", "50%", "100", "100%" }), cpu, v => cpu = v, 240)),
+                    U.Dropdown(Pairs("5", "5%", "50", "50%", "100", "100%"), cpu, v => cpu = v, 240)),
                 U.OptionRow("USB selective suspend off", "Mice, headsets and controllers are never put to sleep.", U.Switch(null, usbOff, v => usbOff = v)),
                 U.OptionRow("PCI Express power saving off", "The GPU and NVMe links stay at full speed.", U.Switch(null, pcieOff, v => pcieOff = v)),
                 U.OptionRow("Sleep after", "While the PC is plugged in.",
-                    U.Dropdown(pairs(new[] { "0", "Never", "15", "15 minutes", "30", "30 minutes", "60", "1 hour" }), sleep, v => sleep = v, 240)));
+                    U.Dropdown(Pairs("0", "Never", "15", "15 minutes", "30", "30 minutes", "60", "1 hour"), sleep, v => sleep = v, 240)));
             if (!Dlg.Form("Build a power plan", "A copy of the plan you start from, with these settings for when the PC is plugged in.", body, "Build and switch",
                 () => name.Text.Trim().Length > 0, 620)) return;
 
