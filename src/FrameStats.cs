@@ -27,7 +27,7 @@ namespace GarreRo
         public double Gpu { get; set; }           // avg GPU %, -1 if unknown
         public double Ram { get; set; }
         public double Vram { get; set; }
-        public List<double> Graph { get; set; }    // FPS samples for a sparkline
+        public List<double> Graph { get; set; }    // frame times (ms), which FrameGraph draws
 
         /// <summary>
         /// Ram and Vram share the -1 default with Cpu and Gpu, so a negative value means no metric
