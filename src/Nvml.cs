@@ -72,8 +72,8 @@ namespace GarreRo
         public static void Read(Snapshot s)
         {
             s.Gpu = Load();
-            // D3DKMT_NODE_PERFDATA of node 0 (the 3D engine): its frequency in Hz sits at byte 8.
-            s.GpuMHz = Query(63, 56, p => Marshal.ReadInt64(p, 8) / 1e6);
+            // KMTQAITYPE_NODEPERFDATA (61), D3DKMT_NODE_PERFDATA of node 0 (the 3D engine): its frequency in Hz sits at byte 8.
+            s.GpuMHz = Query(61, 56, p => Marshal.ReadInt64(p, 8) / 1e6);
             s.GpuTemp = Temperature();
             s.VramUsed = -1;
             try
