@@ -94,7 +94,9 @@ namespace GarreRo
             if (tweaks.Count > 0)
             {
                 var r = SafetyEngine.Apply(tweaks, g.Name + " · Gaming Mode", Progress, true);
-                lines.AddRange(Core.Backups.Records.Where(x => x.BatchId == r.BatchId).Select(x => x.TweakName).Distinct());
+                // Other batches add records meanwhile; a throw here would leave SessionBatch unset
+                // and the change never put back.
+                lock (Core.Backups) lines.AddRange(Core.Backups.Records.Where(x => x.BatchId == r.BatchId).Select(x => x.TweakName).Distinct());
                 // With nothing changed there is nothing to restore.
                 SessionBatch = lines.Count > 0 ? r.BatchId : null;
                 if (lines.Count == 0 || r.Failed > 0) lines.Add(r.Summary);
@@ -165,7 +167,9 @@ namespace GarreRo
         string Restore()
         {
             var batch = SessionBatch;
-            var r = SafetyEngine.Restore(Core.Backups.Records.Where(x => x.BatchId == batch && !x.Restored).ToList(), Progress);
+            List<ChangeRecord> records;
+            lock (Core.Backups) records = Core.Backups.Records.Where(x => x.BatchId == batch && !x.Restored).ToList();
+            var r = SafetyEngine.Restore(records, Progress);
             SessionBatch = null;
             return r.Failed > 0 ? r.Summary : "Temporary changes put back.";
         }
