@@ -43,7 +43,9 @@ namespace GarreRo
         // touches a WPF type, so All still loads where WPF doesn't (tests).
         public static UIElement Card(string gameId)
         {
-            var list = All.Where(s => s.GameId == gameId).OrderBy(s => s.Start).ToList();
+            List<SessionSummary> list;
+            // Gaming Mode adds sessions from its timer thread while the Games page builds this.
+            lock (gate) list = All.Where(s => s.GameId == gameId).OrderBy(s => s.Start).ToList();
             if (list.Count == 0) return null;
             var recent = list.Skip(Math.Max(0, list.Count - 12)).ToList();
             var measured = recent.Where(s => s.AvgFps > 0).ToList();
