@@ -1,3 +1,4 @@
+using System;
 using System.Linq;
 using System.Threading;
 using System.Text.RegularExpressions;
@@ -167,7 +168,17 @@ namespace GarreRo.Tests
         {
             string id = Hwid.Get();
             Assert.Matches(new Regex("^[0-9A-HJKMNP-TV-Z]{4}(-[0-9A-HJKMNP-TV-Z]{4}){3}$"), id);
-            Assert.Equal(id, Hwid.Get());
+            // Get keeps its first answer, so a second call proves nothing: a fresh domain is a fresh
+            // start of the program, and the licence needs the same ID there.
+            var d = AppDomain.CreateDomain("hwid", null, AppDomain.CurrentDomain.SetupInformation);
+            try
+            {
+                d.DoCallBack(ReadHwid);
+                Assert.Equal(id, d.GetData("hwid"));
+            }
+            finally { AppDomain.Unload(d); }
         }
+
+        static void ReadHwid() { AppDomain.CurrentDomain.SetData("hwid", Hwid.Get()); }
     }
 }
