@@ -12,8 +12,9 @@ namespace GarreRo
         public virtual bool RefreshOnChange { get { return true; } }
         // Only the page on screen is rebuilt; another one gets a fresh Build when it is shown again.
         public void Refresh() { if (Host != null && Host.IsCurrent(this)) Host.Go(Title); }
-        // One event under two names (DashboardPage uses the first, NetworkPage the second): the
-        // main window calls both when the page stops being shown.
+        // OnHide: the page's content is about to go, before each rebuild as well as on leaving
+        // (DashboardPage unhooks its tiles). OnLeave: another page is shown (NetworkPage stops its
+        // monitor, which must keep running through its own refreshes).
         public virtual void OnHide() { }
         public virtual void OnLeave() { }
     }
