@@ -83,12 +83,15 @@ namespace GarreRo
             if (!Dlg.Confirm("Remove duplicate plans?", "These plans have the same name as another plan. The active plan, or else the first of each name, stays. Windows can't bring a removed plan back.", list, "Remove", true))
                 return;
             var failed = new List<string>();
+            var removed = new List<string>();
             foreach (var p in extra)
             {
                 string err = PowerPlans.Delete(p);
                 if (err != null) failed.Add(p.Name + ": " + err);
+                else removed.Add(p.Name + " " + p.Guid);
             }
-            Core.Backups.AddAction("Duplicate power plans removed", string.Join(", ", extra.Select(p => p.Name + " " + p.Guid)));
+            // The log lists only the plans that are really gone.
+            if (removed.Count > 0) Core.Backups.AddAction("Duplicate power plans removed", string.Join(", ", removed));
             if (failed.Count > 0) Dlg.Info("Some plans weren't removed", string.Join("\n", failed));
             Refresh();
         }
