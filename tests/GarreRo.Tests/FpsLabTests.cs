@@ -52,8 +52,8 @@ namespace GarreRo.Tests
 
         const string List = "Existing Power Schemes (* Active)\r\n-----------------------------------\r\n" +
             "Power Scheme GUID: 381b4222-f694-41f0-9685-ff5bb260df2e  (Balanced)\r\n" +
-            "GUID du mode de gestion de l'alimentation : E9A42B02-D5DF-448D-AA00-03F14749EB61  (Ultimate Performance) *\r\n" +
             "Power Scheme GUID: 11111111-2222-3333-4444-555555555555  (Ultimate Performance)\r\n" +
+            "GUID du mode de gestion de l'alimentation : E9A42B02-D5DF-448D-AA00-03F14749EB61  (Ultimate Performance) *\r\n" +
             "Power Scheme GUID: 66666666-2222-3333-4444-555555555555  (balanced)\r\n" +
             "Power Scheme GUID: 77777777-2222-3333-4444-555555555555  (My plan (quiet))\r\n";
 
