@@ -132,8 +132,13 @@ namespace GarreRo
                 row("Start with Windows", "Starts in the tray when you sign in, so Gaming Mode is ready for your first game.", s.StartWithWindows, v =>
                 {
                     s.StartWithWindows = v;
-                    try { Installer.Register(); }
-                    catch (Exception e) { Log.Error("register", e); }
+                    // As at start: only the installed copy registers itself (with the Apps list
+                    // entry too); a copy run from Downloads gets it once installed.
+                    if (Installer.RunningInstalled)
+                    {
+                        try { Installer.Register(); }
+                        catch (Exception e) { Log.Error("register", e); }
+                    }
                 }),
                 row("Restore point before changes", "Makes a Windows restore point before each batch of tweaks, a second safety net next to Backups.", s.RestorePointBeforeBatch, v => s.RestorePointBeforeBatch = v),
                 U.OptionRow("Ping target", "The live ping, jitter and loss are measured to this address. Your game server's address gives numbers closest to your game.",
