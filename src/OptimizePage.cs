@@ -66,8 +66,13 @@ namespace GarreRo
                 int open = todo.Count(t => !Pro.Locked(t));
                 action = todo.Count == 0 ? (UIElement)U.T("All its tweaks are in place", 12.5, Theme.Safe)
                     : open == 0 ? U.Ghost("Its remaining tweaks are Pro", () => Pro.Upsell(name + " profile"))
-                    : U.Btn("Apply profile · " + open + (open == 1 ? " tweak" : " tweaks"),
-                        async () => await ApplyAndScan(ToApply(p).Where(t => !Pro.Locked(t)).ToList(), name + " profile"), "PrimaryButton");
+                    : U.Btn("Apply profile · " + open + (open == 1 ? " tweak" : " tweaks"), async () =>
+                    {
+                        // As everywhere else, the exact changes are shown before anything is applied.
+                        var pick = ToApply(p).Where(t => !Pro.Locked(t)).ToList();
+                        if (Dlg.Confirm(name + " profile", "These changes are made, each one backed up first.", U.ChangeList(pick), "Apply"))
+                            await ApplyAndScan(pick, name + " profile");
+                    }, "PrimaryButton");
             }
             var card = U.Card(U.V(8,
                 U.Hs(8, U.H(name, 15), active ? U.Badge("ACTIVE", Theme.Safe) : null),
