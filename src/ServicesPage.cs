@@ -19,7 +19,7 @@ namespace GarreRo
             U.Add(root, U.Section("Startup apps", apps.Count(a => a.Enabled) + " of " + apps.Count + " start when you sign in. Switching one off keeps it installed, and every switch can be undone in Backups"));
             U.Add(root, apps.Count == 0 ? U.Card(U.Sub("No apps start with Windows on this PC.", 12.5), 18)
                                         : U.RowPanel(apps.Select(AppRow).ToArray()), 14);
-            U.Add(root, U.Section("Services & tasks", "Services that only start after a restart, and scheduled tasks. Only the ones on this PC are listed, and Windows Update, Defender and core services are never touched"), 28);
+            U.Add(root, U.Section("Services & tasks", "Background services and scheduled tasks. One that doesn't fit this PC says so, and Windows Update, Defender and core services are never touched"), 28);
             U.Add(root, U.RowPanel(Catalog.All.Where(t => t.Category == "Services").Select(t => (UIElement)Shared.TweakCard(t)).ToArray()), 14);
             return root;
         }
