@@ -70,7 +70,7 @@ namespace GarreRo
                     {
                         // As everywhere else, the exact changes are shown before anything is applied.
                         var pick = ToApply(p).Where(t => !Pro.Locked(t)).ToList();
-                        if (Dlg.Confirm(name + " profile", "These changes are made, each one backed up first.", U.ChangeList(pick), "Apply"))
+                        if (Dlg.Confirm(name + " profile", "Every value is backed up first, so you can undo it in Backups.", U.ChangeList(pick), "Apply"))
                             await ApplyAndScan(pick, name + " profile");
                     }, "PrimaryButton");
             }
