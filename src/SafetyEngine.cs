@@ -146,9 +146,9 @@ namespace GarreRo
 
         static string Summary(ApplyResult r, List<string> errors, string done, string nothing)
         {
+            // No restart note here: Dlg.Result and Activation add their own from NeedsReboot.
             string s = r.Applied == 0 && r.Failed == 0 ? nothing : r.Applied + " " + done + ".";
             if (r.Failed > 0) s += " " + r.Failed + " failed:\n" + string.Join("\n", errors);
-            else if (r.NeedsReboot) s += " Restart Windows to finish.";
             return s;
         }
 
