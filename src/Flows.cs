@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Windows;
+using System.Windows.Controls;
 
 namespace GarreRo
 {
@@ -130,7 +131,9 @@ namespace GarreRo
                 U.Check(true, on => { if (on) picked.Add(t); else picked.Remove(t); }, null))).ToArray();
             string text = "Score " + scan.Score + "/100. " + open.Count + " recommended changes. Open any of them to see exactly what it changes, and untick the ones you want to skip. Every value is backed up first."
                 + (locked > 0 ? " " + locked + " more are part of GarreRo Pro." : "");
-            if (!Dlg.Confirm("Optimize Now", text, U.RowPanel(cards), "Apply selected")) return;
+            // A long list scrolls inside the dialog instead of pushing its buttons off screen.
+            var list = new ScrollViewer { MaxHeight = 420, VerticalScrollBarVisibility = ScrollBarVisibility.Auto, Content = U.RowPanel(cards) };
+            if (!Dlg.Confirm("Optimize Now", text, list, "Apply selected")) return;
             var todo = open.Where(picked.Contains).ToList();
             if (todo.Count == 0) return;
             await Apply(todo, "Optimize Now");
