@@ -30,8 +30,7 @@ namespace GarreRo
             "Schedule", "AudioSrv", "AudioEndpointBuilder", "Dhcp", "Dnscache", "nsi", "NlaSvc", "netprofm", "Wcmsvc",
             "CryptSvc", "TrustedInstaller", "wuauserv", "UsoSvc", "WaaSMedicSvc", "msiserver", "Appinfo", "EventSystem",
             "TimeBrokerSvc", "W32Time", "LanmanWorkstation", "WinHttpAutoProxySvc", "Themes", "FontCache" };
-        static readonly HashSet<string> AntiCheat = new HashSet<string>(StringComparer.OrdinalIgnoreCase) {
-            "vgc", "vgk", "FACEIT", "FACEITService", "EasyAntiCheat", "EasyAntiCheat_EOS", "BEService" };
+        static readonly HashSet<string> AntiCheat = new HashSet<string>(Troubleshoot.Kernel.SelectMany(k => k.Value), StringComparer.OrdinalIgnoreCase);
 
         /// <summary>A short tag for a service; it contains "protected" for the ones nobody should
         /// switch off (core Windows, security and anti-cheat).</summary>

@@ -69,7 +69,7 @@ namespace GarreRo
         }
 
         // The kernel anti-cheats, found by the services they install.
-        static readonly KeyValuePair<string, string[]>[] Kernel =
+        internal static readonly KeyValuePair<string, string[]>[] Kernel =
         {
             new KeyValuePair<string, string[]>("Vanguard", new[] { "vgc", "vgk" }),
             new KeyValuePair<string, string[]>("FACEIT", new[] { "FACEIT", "FACEITService" }),
