@@ -76,9 +76,11 @@ namespace GarreRo
                 Dlg.Info(t.Name, "GarreRo didn't make this change, so it has no backup to put back, and this tweak has no single Windows default to return to. Nothing was changed.");
                 return;
             }
+            // Recorded under its own id: the next Turn off puts back only this tweak's own records,
+            // and undoing this batch with them would set the tweak again.
             var back = new Tweak
             {
-                Id = t.Id, Name = t.Name + " · Windows default", Category = t.Category, Risk = t.Risk, Reboot = t.Reboot,
+                Id = t.Id + ".default", Name = t.Name + " · Windows default", Category = t.Category, Risk = t.Risk, Reboot = t.Reboot,
                 Description = "GarreRo has no backup for this tweak, so it goes back to the Windows defaults.",
                 Build = () => ops
             };
