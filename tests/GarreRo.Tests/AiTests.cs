@@ -4,7 +4,6 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
-using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
@@ -73,17 +72,9 @@ namespace GarreRo.Tests
             return Ai.Chat.Last();
         }
 
-        // The chat's context lists the catalog, which issue 4 writes; until it lands there is nothing to test here.
-        static bool CatalogReady()
-        {
-            try { Catalog.Get("fps.gamedvr"); return true; }
-            catch (NotImplementedException) { return false; }
-        }
-
         [Fact]
         public void ChatTurnSuggestsOnlyCatalogIdsAndShowsErrors()
         {
-            if (!CatalogReady()) return;
             using (var server = new Endpoint())
             {
                 Core.Settings.AiProvider = "custom";
@@ -183,10 +174,9 @@ namespace GarreRo.Tests
             var gemini = P("gemini");
             Core.Settings.AiProvider = "gemini";
             Assert.False(Ai.Configured);
-            try { Ai.SetKey(gemini, "  AIzaSyTestKey0123456789  "); }
-            catch (Exception e) when (e is CryptographicException || e is PlatformNotSupportedException) { return; }   // no ProtectedData here
             try
             {
+                Ai.SetKey(gemini, "  AIzaSyTestKey0123456789  ");
                 Assert.Equal("AIzaSyTestKey0123456789", Ai.GetKey(gemini));
                 Assert.Equal("AIza…6789", Ai.Masked(Ai.GetKey(gemini)));
                 Assert.True(Ai.Configured);
