@@ -102,7 +102,7 @@ namespace GarreRo
             }
             catch (Exception e) { Log.Error("uninstall", e); }
             // HKCU\Software\GarreRo stays on purpose: its flags (the trial among them) outlive the app.
-            if (!quiet) Dlg.Info("GarreRo is uninstalled", "Every change was put back and GarreRo is gone. Thanks for trying it!", null, true);
+            if (!quiet) Dlg.Info("GarreRo is uninstalled", "Every change was put back and GarreRo is gone. Thanks for trying it!");
             // A running exe and its log can't delete themselves, so cmd removes both folders
             // once this copy has exited (ping is a 3 s wait).
             try
