@@ -37,11 +37,11 @@ namespace GarreRo
             return Theme.AsKeycap(U.Card(U.V(14, head, U.Divider(), stats, U.Divider(), ai), 16));
         }
 
-        /// <summary>Renders the panel off-screen to a PNG, in the given layout or the saved one.</summary>
+        /// <summary>Renders the panel off-screen to a PNG, in the given layout.</summary>
         public static void RenderTo(string outFile, string layout)
         {
             var panel = new Border { Width = 340, Padding = new Thickness(12), Background = Theme.BgDeep,
-                Child = Build(layout ?? Core.Settings.PanelStyle ?? "grid") };
+                Child = Build(layout) };
             panel.Measure(new Size(340, double.PositiveInfinity));
             panel.Arrange(new Rect(panel.DesiredSize));
             panel.UpdateLayout();
