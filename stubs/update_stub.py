@@ -15,6 +15,7 @@ offers no update and carries a sample notice.
 """
 import hashlib, json, os, sys
 from functools import partial
+from urllib.parse import urlparse
 from http.server import SimpleHTTPRequestHandler, ThreadingHTTPServer
 
 
@@ -29,7 +30,7 @@ class Handler(SimpleHTTPRequestHandler):
         else:
             m = {"version": "0.0.0", "paused": {},
                  "notice": {"id": "stub", "level": "info", "text": "Hello from the update stand-in."}}
-        target = os.path.join(self.directory, os.path.basename(m.get("url") or ""))
+        target = os.path.join(self.directory, urlparse(m.get("url") or "").path.lstrip("/"))
         if "sha256" not in m and os.path.isfile(target):
             with open(target, 'rb') as f:
                 m["sha256"] = hashlib.sha256(f.read()).hexdigest()
