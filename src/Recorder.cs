@@ -198,6 +198,8 @@ namespace GarreRo
             {
                 if (Running) return null;
                 if (!Installed) return LastError = "ffmpeg isn't installed yet. Install it first, then start the recorder again.";
+                // after an ffmpeg that quit on its own, its sound pipes and trim timer are still open
+                Quit();
                 LastError = null;
                 var s = Core.Settings;
                 if (string.IsNullOrEmpty(s.RecEncoder)) s.RecEncoder = DetectEncoder();
