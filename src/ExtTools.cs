@@ -91,7 +91,7 @@ namespace GarreRo
             return exe;
         }
 
-        static void Download(string url, string file, Action<string> progress, string name)
+        internal static void Download(string url, string file, Action<string> progress, string name)
         {
             var req = (HttpWebRequest)WebRequest.Create(url);
             req.UserAgent = "GarreRo";

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using System.Management;
-using System.Net;
 using System.Net.NetworkInformation;
 using Microsoft.Win32;
 
@@ -87,12 +86,7 @@ namespace GarreRo
 
             try
             {
-                // The primary connection is the one with a default gateway.
-                var nic = NetworkInterface.GetAllNetworkInterfaces().FirstOrDefault(n =>
-                    n.OperationalStatus == OperationalStatus.Up
-                    && n.NetworkInterfaceType != NetworkInterfaceType.Loopback
-                    && n.NetworkInterfaceType != NetworkInterfaceType.Tunnel
-                    && n.GetIPProperties().GatewayAddresses.Any(g => !g.Address.Equals(IPAddress.Any)));
+                var nic = NetTools.PrimaryAdapter();
                 if (nic != null)
                 {
                     hw.NetDesc = nic.Description;

@@ -61,24 +61,7 @@ namespace GarreRo
             try
             {
                 progress("Downloading ffmpeg…");
-                var req = (HttpWebRequest)WebRequest.Create(DownloadUrl);
-                req.Timeout = 15000;
-                req.ReadWriteTimeout = 30000;   // a stalled download ends instead of hanging
-                using (var resp = req.GetResponse())
-                using (var body = resp.GetResponseStream())
-                using (var file = File.Create(zip))
-                {
-                    long total = resp.ContentLength, done = 0;
-                    var buf = new byte[81920];
-                    int n, shown = -1;
-                    while ((n = body.Read(buf, 0, buf.Length)) > 0)
-                    {
-                        file.Write(buf, 0, n);
-                        done += n;
-                        int pct = total > 0 ? (int)(done * 100 / total) : -1;
-                        if (pct > shown) { shown = pct; progress("Downloading ffmpeg… " + pct + "%"); }
-                    }
-                }
+                ExtTools.Download(DownloadUrl, zip, progress, "ffmpeg");
                 progress("Unpacking ffmpeg…");
                 using (var archive = ZipFile.OpenRead(zip))
                 {
