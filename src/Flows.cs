@@ -138,7 +138,13 @@ namespace GarreRo
             if (!Dlg.Confirm("Optimize Now", text, list, "Apply selected")) return;
             var todo = open.Where(picked.Contains).ToList();
             if (todo.Count == 0) return;
-            await Apply(todo, "Optimize Now");
+            await ApplyAndScan(todo, "Optimize Now");
+        }
+
+        // One batch, then a fresh scan, so the score and the recommended list follow.
+        internal static async Task ApplyAndScan(List<Tweak> tweaks, string label)
+        {
+            await Apply(tweaks, label);
             Core.LastScan = await Task.Run(() => ScanResult.Of(Catalog.All));
             Core.RaiseChanged();
         }

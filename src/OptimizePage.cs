@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 
@@ -71,7 +70,7 @@ namespace GarreRo
                         // As everywhere else, the exact changes are shown before anything is applied.
                         var pick = ToApply(p).Where(t => !Pro.Locked(t)).ToList();
                         if (Dlg.Confirm(name + " profile", "Every value is backed up first, so you can undo it in Backups.", U.ChangeList(pick), "Apply"))
-                            await ApplyAndScan(pick, name + " profile");
+                            await Flows.ApplyAndScan(pick, name + " profile");
                     }, "PrimaryButton");
             }
             var card = U.Card(U.V(8,
@@ -93,15 +92,7 @@ namespace GarreRo
         {
             var pick = Core.LastScan.Recommended.Where(t => !Pro.Locked(t) && !skipped.Contains(t.Id)).ToList();
             if (pick.Count == 0) { Dlg.Info("Nothing selected", "Tick the tweaks you want, then apply them."); return; }
-            await ApplyAndScan(pick, "Selected optimizations");
-        }
-
-        // As Optimize Now does: one batch, then a fresh scan, so the score and the list follow.
-        static async Task ApplyAndScan(List<Tweak> tweaks, string label)
-        {
-            await Flows.Apply(tweaks, label);
-            Core.LastScan = await Task.Run(() => ScanResult.Of(Catalog.All));
-            Core.RaiseChanged();
+            await Flows.ApplyAndScan(pick, "Selected optimizations");
         }
     }
 }
