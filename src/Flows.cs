@@ -38,10 +38,15 @@ namespace GarreRo
         /// <summary>Applies the tweaks as one batch under a progress dialog, then shows what happened.</summary>
         public static async Task Apply(IEnumerable<Tweak> tweaks, string label)
         {
-            var list = tweaks.ToList();
+            // Free users get the starter tweaks here, as in Optimize Now; the rest is Pro.
+            var all = tweaks.ToList();
+            var list = all.Where(t => !Pro.Locked(t)).ToList();
+            int locked = all.Count - list.Count;
+            if (list.Count == 0 && locked > 0) { Pro.Upsell(label); return; }
             ApplyResult r;
             try { r = await Dlg.Progress(label, p => SafetyEngine.Apply(list, label, p)); }
             catch (Exception e) { Log.Error("apply " + label, e); Dlg.Info("Couldn't apply " + label, e.Message); return; }
+            if (locked > 0) r.Summary = (r.Summary + " " + locked + " more are part of GarreRo Pro and were left out.").Trim();
             Dlg.Result(label, r);
             Core.RaiseChanged();
         }

@@ -48,7 +48,8 @@ namespace GarreRo
                         foreach (var p in procs)
                         {
                             var g = games.FirstOrDefault(x => Is(x, p));
-                            if (g != null) { Begin(g, p.Id); break; }
+                            // Free covers the detailed games; Pro (or a running trial) every enabled one.
+                            if (g != null && (g.Detailed || Pro.HasPro)) { Begin(g, p.Id); break; }
                         }
                     }
                 }

@@ -142,7 +142,7 @@ namespace GarreRo.Tests
         }
 
         [Fact]
-        public void GamingModeAppliesTheProfilesTemporaryChangeWhileTheGameRuns()
+        public void GamingModeOnFreeAppliesADetailedGamesTemporaryChangeWhileItRuns()
         {
             if (Core.Backups == null) Core.Backups = BackupStore.Load();
             var before = Core.Settings;
@@ -155,15 +155,23 @@ namespace GarreRo.Tests
             // powercfg is Windows-only: here the power plan's change is a registry value.
             plan.Build = () => new List<TweakOp> { new RegOp(RegistryHive.CurrentUser, key, "Plan", RegistryValueKind.DWord, 1) };
             plan.Invalidate();
-            Process game = null;
+            Process game = null, other = null;
             try
             {
                 Core.Settings = new Settings();
-                Core.Settings.GameProfiles["rust"] = profile.Id;
+                Core.Settings.GameProfiles["gtav"] = profile.Id;
+                Core.Settings.GameProfiles["cs2"] = profile.Id;
                 var w = new GameWatcher();
-                game = Run("RustClient");
+                // Gaming Mode for every game is Pro: on Free, Counter-Strike 2 gets no session. Under
+                // Mono, Pro can't load (its lambdas name WPF types), so there Check's catch stops it.
+                other = Run("cs2");
                 w.Check();
-                Assert.Equal("rust", w.ActiveGame.Id);
+                Assert.Null(w.ActiveGame);
+                Assert.Null(value());
+                Stop(other);
+                game = Run("GTA5");
+                w.Check();
+                Assert.Equal("gtav", w.ActiveGame.Id);
                 Assert.Same(profile, w.ActiveProfile);
                 Assert.Equal(game.Id, w.GamePid);
                 Assert.Equal(1, value());
@@ -177,12 +185,13 @@ namespace GarreRo.Tests
                 Assert.Null(w.SessionBatch);
                 Assert.Null(value());
                 Assert.True(rec.Restored);
-                Assert.Equal("rust", Core.LastSession.GameId);
+                Assert.Equal("gtav", Core.LastSession.GameId);
                 Assert.Same(Core.LastSession, History.All.Last());
             }
             finally
             {
                 if (game != null) Stop(game);
+                if (other != null) Stop(other);
                 plan.Build = build;
                 plan.Invalidate();
                 Core.Profiles.Custom.Remove(profile);
