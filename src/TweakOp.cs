@@ -30,8 +30,8 @@ namespace GarreRo
     /// <summary>One registry value set to a value, or deleted.</summary>
     public class RegOp : TweakOp
     {
-        readonly RegistryHive hive;
-        readonly string key, name;
+        protected readonly RegistryHive hive;
+        protected readonly string key, name;
         readonly RegistryValueKind kind;
         readonly object data;
 
@@ -109,7 +109,7 @@ namespace GarreRo
                 return k == null ? null : k.GetValue(name, null, RegistryValueOptions.DoNotExpandEnvironmentNames);
         }
 
-        static void Write(RegistryHive h, string key, string name, RegistryValueKind kind, object value)
+        internal static void Write(RegistryHive h, string key, string name, RegistryValueKind kind, object value)
         {
             using (var k = RegistryKey.OpenBaseKey(h, RegistryView.Registry64).CreateSubKey(key))
                 k.SetValue(name, value, kind);
@@ -145,6 +145,33 @@ namespace GarreRo
         static string Show(object v)
         {
             return v is int ? unchecked((uint)(int)v).ToString(CultureInfo.InvariantCulture) : Text(v);
+        }
+    }
+
+    /// <summary>
+    /// One `Name=value;` entry of a registry string that holds several (DirectXUserGlobalSettings
+    /// holds every switch of Settings → Display → Graphics): only that entry is set, the others
+    /// stay. The backup is the whole string, so a restore puts every entry back.
+    /// </summary>
+    public class RegEntryOp : RegOp
+    {
+        readonly string entry;
+
+        public RegEntryOp(RegistryHive hive, string key, string name, string entry)
+            : base(hive, key, name, RegistryValueKind.String, entry + ";") { this.entry = entry; }
+
+        List<string> Entries() { return ((Read(hive, key, name) as string) ?? "").Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries).ToList(); }
+
+        public override bool IsAtTarget() { return Entries().Contains(entry, StringComparer.OrdinalIgnoreCase); }
+
+        // An entry of the same name changes in place; without one, the entry goes at the end.
+        public override void Apply()
+        {
+            var list = Entries();
+            string prefix = entry.Substring(0, entry.IndexOf('=') + 1);
+            int i = list.FindIndex(e => e.StartsWith(prefix, StringComparison.OrdinalIgnoreCase));
+            if (i >= 0) list[i] = entry; else list.Add(entry);
+            Write(hive, key, name, RegistryValueKind.String, string.Join(";", list) + ";");
         }
     }
 

@@ -183,6 +183,33 @@ namespace GarreRo.Tests
         }
 
         [Fact]
+        public void WindowedOptimizationsChangeOnlyTheirEntryAndTurnOffPutsTheStringBack()
+        {
+            const string gpu = @"Software\Microsoft\DirectX\UserGpuPreferences", old = "AutoHDREnable=1;SwapEffectUpgradeEnable=0;VRROptimizeEnable=0;";
+            bool made;
+            using (var k = Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\DirectX")) made = k == null;
+            Func<object> value = () => { using (var k = Registry.CurrentUser.OpenSubKey(gpu)) return k?.GetValue("DirectXUserGlobalSettings"); };
+            try
+            {
+                using (var k = Registry.CurrentUser.CreateSubKey(gpu)) k.SetValue("DirectXUserGlobalSettings", old);
+                var t = Catalog.Get("gpu.windowedopt");
+                t.Invalidate();
+                Assert.False(t.IsApplied());
+                Assert.Equal(1, SafetyEngine.Apply(new[] { t }, t.Name, null).Applied);
+                Assert.Equal("AutoHDREnable=1;SwapEffectUpgradeEnable=1;VRROptimizeEnable=0;", value());
+                Assert.True(t.IsApplied());
+
+                Assert.Equal(1, SafetyEngine.Restore(Core.Backups.Active().Where(r => r.TweakId == t.Id).ToList(), null).Applied);
+                Assert.Equal(old, value());
+            }
+            finally
+            {
+                if (made) Registry.CurrentUser.DeleteSubKeyTree(@"Software\Microsoft\DirectX", false);
+                else using (var k = Registry.CurrentUser.OpenSubKey(gpu, true)) k?.DeleteValue("DirectXUserGlobalSettings", false);
+            }
+        }
+
+        [Fact]
         public void FrameCapValueIsBackedUpAndPutBack()
         {
             string file = Path.Combine(Sandbox.Dir("gta"), "gta5_settings.xml");
