@@ -88,7 +88,8 @@ namespace GarreRo
 
             var tweaks = new List<Tweak>();
             var plan = Catalog.Get("fps.powerplan");
-            if (profile != null && profile.PerfPlanDuringGame && plan != null) tweaks.Add(plan);
+            // A plan the update manifest paused, or this PC can't use, stays out.
+            if (profile != null && profile.PerfPlanDuringGame && plan != null && plan.SupportIssue() == null) tweaks.Add(plan);
             if (profile != null && profile.StopServices)
                 foreach (var s in Core.Settings.TempStopServices) tweaks.Add(PauseService(s));
             var lines = new List<string>();

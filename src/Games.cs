@@ -27,11 +27,13 @@ namespace GarreRo
 
         public bool IsMatch(Process p)
         {
-            string n = p.ProcessName;
-            if (!(Processes ?? new[] { Exe }).Any(x => Like(n, x))) return false;
+            if (!MatchesName(p.ProcessName)) return false;
             // javaw runs every Java program; only Minecraft's window counts.
             return Id != "minecraft" || p.MainWindowTitle.StartsWith("Minecraft");
         }
+
+        /// <summary>Whether n (no ".exe") is one of the game's process names.</summary>
+        public bool MatchesName(string n) { return (Processes ?? new[] { Exe }).Any(x => Like(n, x)); }
 
         // A '*' in a process name stands for any run of characters (FiveM_b3095_GTAProcess).
         static bool Like(string name, string pattern)

@@ -16,10 +16,10 @@ namespace GarreRo
         static string Clean(string n)
         {
             if (n == null) return n;
-            // The ".exe" is stripped before matching, so a game only matches if its Exe is stored
-            // without the extension. Unknown names are returned as they are.
+            // The ".exe" is stripped before matching against the game's process names (FiveM's
+            // frames come from FiveM_b3095_GTAProcess). Unknown names are returned as they are.
             if (n.EndsWith(".exe", StringComparison.OrdinalIgnoreCase)) n = n.Substring(0, n.Length - 4);
-            foreach (var g in Games.All) if (string.Equals(g.Exe, n, StringComparison.OrdinalIgnoreCase)) return g.Name;
+            foreach (var g in Games.All) if (g.MatchesName(n)) return g.Name;
             return n;
         }
 

@@ -76,7 +76,7 @@ namespace GarreRo
                                Text = "Every change is backed up before it's made and checked after. Restore one change, a whole profile, or everything, in one click.",
                                Target = () => host.TourTarget("nav:Backups"), Page = "Backups" },
                 new TourStep { Title = "Choose your goal",
-                               Text = "Pick what matters most. You can change it any time on the Profiles page.",
+                               Text = "Pick what matters most. You can change it any time on the Optimize page.",
                                Extra = () => (UIElement)GoalPicker() }
             };
             return s;

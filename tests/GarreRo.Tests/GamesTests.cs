@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using Microsoft.Win32;
 using Xunit;
 
@@ -187,11 +188,23 @@ namespace GarreRo.Tests
                 Assert.True(rec.Restored);
                 Assert.Equal("gtav", Core.LastSession.GameId);
                 Assert.Same(Core.LastSession, History.All.Last());
+
+                // A power plan that the update manifest paused stays out of the next session.
+                Updater.PausedTweaks["fps.powerplan"] = "Testing";
+                game = Run("GTA5");
+                w.Check();
+                Assert.Equal("gtav", w.ActiveGame.Id);
+                Assert.Null(w.SessionBatch);
+                Assert.Null(value());
+                Stop(game);
+                w.Check();
+                Assert.Null(w.ActiveGame);
             }
             finally
             {
                 if (game != null) Stop(game);
                 if (other != null) Stop(other);
+                Updater.PausedTweaks.Remove("fps.powerplan");
                 plan.Build = build;
                 plan.Invalidate();
                 Core.Profiles.Custom.Remove(profile);
@@ -200,6 +213,15 @@ namespace GarreRo.Tests
                 Core.Settings = before;
                 Core.Settings.AutoGamingMode = false;
             }
+        }
+
+        [Fact]
+        public void ShareCardNamesTheGameByItsProcessNames()
+        {
+            var clean = typeof(ShareCard).GetMethod("Clean", BindingFlags.NonPublic | BindingFlags.Static);
+            Assert.Equal("FiveM", clean.Invoke(null, new object[] { "FiveM_b3095_GTAProcess.exe" }));
+            Assert.Equal("Counter-Strike 2", clean.Invoke(null, new object[] { "cs2.exe" }));
+            Assert.Equal("FiveM_ChromeBrowser", clean.Invoke(null, new object[] { "FiveM_ChromeBrowser" }));
         }
 
         [Fact]
