@@ -37,6 +37,10 @@ namespace GarreRo
         static string CrashFile { get { return Core.P("crash.txt"); } }
         static bool askedThisSession;
 
+        /// <summary>The report server; reports go to BaseUrl/report. GARRERO_REPORT_URL points
+        /// GarreRo at another one (a stand-in on this PC).</summary>
+        static string BaseUrl { get { return Environment.GetEnvironmentVariable("GARRERO_REPORT_URL") ?? "https://api.reports.example"; } }
+
         /// <summary>Writes unhandled crashes to disk. Cheap, no network.</summary>
         public static void Init()
         {
@@ -136,7 +140,7 @@ namespace GarreRo
                 // Adds TLS 1.2 to the process-wide protocol set without removing the others. .NET
                 // 4.5 does not enable it by default.
                 ServicePointManager.SecurityProtocol |= SecurityProtocolType.Tls12;
-                var req = (HttpWebRequest)WebRequest.Create("https://api.reports.example/report");
+                var req = (HttpWebRequest)WebRequest.Create(BaseUrl + "/report");
                 req.Method = "POST";
                 req.ContentType = "application/json";
                 req.UserAgent = "GarreRo/" + Updater.CurrentText;
@@ -145,8 +149,7 @@ namespace GarreRo
                 // MaxJsonLength is raised because the serializer's default limit could reject a
                 // body carrying the log of up to 60000 characters.
                 var data = Encoding.UTF8.GetBytes(new JavaScriptSerializer { MaxJsonLength = int.MaxValue }.Serialize(body));
-                using (var rs = req.GetRequestStream()) rs.Write(data, 0, data.Length);
-                try { using (req.GetResponse()) { } }
+                try { using (var rs = req.GetRequestStream()) rs.Write(data, 0, data.Length); using (req.GetResponse()) { } }
                 catch (WebException we)
                 {
                     // A WebException without a response means no HTTP reply arrived, such as a
