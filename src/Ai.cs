@@ -235,7 +235,6 @@ namespace GarreRo
             Uri uri;
             if (!Uri.TryCreate((baseUrl ?? "").TrimEnd('/') + "/chat/completions", UriKind.Absolute, out uri) || !uri.Scheme.StartsWith("http"))
                 throw new Exception("Enter the server address, for example http://localhost:1234/v1.");
-            ServicePointManager.SecurityProtocol |= SecurityProtocolType.Tls12;
             var req = (HttpWebRequest)WebRequest.Create(uri);
             req.Method = "POST";
             req.ContentType = "application/json";

@@ -124,7 +124,7 @@ namespace GarreRo
             {
                 CornerRadius = new CornerRadius(14),
                 Background = new LinearGradientBrush(Theme.C("#FF111216"), Theme.C("#FF0F1013"), 90),
-                BorderBrush = Theme.B("#24262C"), BorderThickness = new Thickness(1),
+                BorderBrush = Theme.StrokeStrong, BorderThickness = new Thickness(1),
                 Padding = new Thickness(28), Margin = new Thickness(24),
                 Effect = new DropShadowEffect { BlurRadius = 40, ShadowDepth = 0, Opacity = .6, Color = Colors.Black },
                 Child = U.V(14, U.H(title, 20), string.IsNullOrEmpty(text) ? null : U.Sub(text, 13), content, buttons)

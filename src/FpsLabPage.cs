@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.Linq;
 using System.Threading;
 using System.Windows;
@@ -75,15 +74,6 @@ namespace GarreRo
                     row("0.1% low", before.Low01, after.Low01, true, 0), row("Frame time", before.AvgFrameTime, after.AvgFrameTime, false, 2) }, 4, 14)), 20);
         }
 
-        // The running game if it draws frames, else the first process that does.
-        static ProcFps Target()
-        {
-            var all = FrameMonitor.Presenting(false);
-            var g = Core.Watcher.ActiveGame;
-            if (g != null) foreach (var p in all) try { if (g.IsMatch(Process.GetProcessById(p.Pid))) return p; } catch { }
-            return all.FirstOrDefault();
-        }
-
         async void Capture(bool isAfter)
         {
             if (!FrameMonitor.Running && !FrameMonitor.Start())
@@ -91,7 +81,7 @@ namespace GarreRo
                 Dlg.Info("The FPS engine couldn't start", FrameMonitor.Error ?? "Windows didn't let GarreRo read present events.");
                 return;
             }
-            var target = Target();
+            var target = Overlay.GameFps();
             if (target == null)
             {
                 Dlg.Info("No game is drawing frames", "Start your game and get into a match or world, then capture again.");

@@ -133,8 +133,7 @@ namespace GarreRo
         // FiveM and Minecraft keep their own folders.
         static IEnumerable<GameDef> Own()
         {
-            string fivem = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "FiveM");
-            if (File.Exists(Path.Combine(fivem, "FiveM.exe"))) yield return Entry("FiveM", fivem, Path.Combine(fivem, "FiveM.exe"));
+            if (File.Exists(FiveMLaunch.Exe)) yield return Entry("FiveM", FiveMLaunch.Dir, FiveMLaunch.Exe);
             string mc = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), ".minecraft");
             if (Directory.Exists(mc)) yield return Entry("Minecraft", mc, null);
         }

@@ -39,7 +39,7 @@ namespace GarreRo
         static readonly Dictionary<string, int> selected = new Dictionary<string, int>();
 
         static string PathOf(string gameId) { return gameId == "fivem" ? GtaSettings.FiveMPath : GtaSettings.GtaPath; }
-        static string GameName(string gameId) { return gameId == "fivem" ? "FiveM" : "GTA V"; }
+        static string GameName(string gameId) { return Games.Get(gameId).Name; }
 
         static string Show(string kind, string v)
         {

@@ -84,17 +84,13 @@ namespace GarreRo
                 break;
             }
 
-            try
+            var nic = NetTools.PrimaryAdapter();
+            if (nic != null)
             {
-                var nic = NetTools.PrimaryAdapter();
-                if (nic != null)
-                {
-                    hw.NetDesc = nic.Description;
-                    hw.NetType = nic.NetworkInterfaceType == NetworkInterfaceType.Wireless80211 ? "Wi-Fi"
-                        : nic.NetworkInterfaceType == NetworkInterfaceType.Ethernet ? "Ethernet" : "";
-                }
+                hw.NetDesc = nic.Description;
+                hw.NetType = nic.NetworkInterfaceType == NetworkInterfaceType.Wireless80211 ? "Wi-Fi"
+                    : nic.NetworkInterfaceType == NetworkInterfaceType.Ethernet ? "Ethernet" : "";
             }
-            catch (Exception e) { Log.Error("network detect", e); }
             return hw;
         }
 
@@ -125,11 +121,7 @@ namespace GarreRo
 
         static string Reg(string key, string name)
         {
-            try
-            {
-                using (var k = Registry.LocalMachine.OpenSubKey(key))
-                    return k == null ? null : (k.GetValue(name) as string)?.Trim();
-            }
+            try { return (RegOp.Read(RegistryHive.LocalMachine, key, name) as string)?.Trim(); }
             catch { return null; }
         }
 

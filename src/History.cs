@@ -73,7 +73,7 @@ namespace GarreRo
                 Grid.SetColumn(col, i);
                 chart.Children.Add(col);
             }
-            var legend = U.Hs(16, U.Hs(6, Dot(avg), U.Sub("Average FPS", 11.5)), U.Hs(6, Dot(low), U.Sub("1% low", 11.5)));
+            var legend = U.Hs(16, U.Hs(6, U.Dot(avg, 10), U.Sub("Average FPS", 11.5)), U.Hs(6, U.Dot(low, 10), U.Sub("1% low", 11.5)));
             return U.Card(U.V(14, U.Section("Session history", sub), chart, legend), 20);
         }
 
@@ -81,11 +81,6 @@ namespace GarreRo
         {
             return new Border { Width = 14, Height = Math.Max(2, 120 * Math.Max(0, v) / max), Background = b,
                 CornerRadius = new CornerRadius(3, 3, 0, 0), Margin = new Thickness(1, 0, 1, 0), VerticalAlignment = VerticalAlignment.Bottom };
-        }
-
-        static Border Dot(Brush b)
-        {
-            return new Border { Width = 10, Height = 10, CornerRadius = new CornerRadius(5), Background = b, VerticalAlignment = VerticalAlignment.Center };
         }
     }
 }

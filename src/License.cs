@@ -81,7 +81,7 @@ namespace GarreRo
             // trial, only the server can say.
             if (reason == null ? until <= DateTimeOffset.UtcNow.ToUnixTimeSeconds() : reason != TrialEnded)
                 reason = NeedsOnline;
-            info = reason == null ? l : new LicenseInfo { Code = code, Online = true };
+            info = reason == null ? l : new LicenseInfo { Code = code };
             info.Online = true;
             return reason == null;
         }

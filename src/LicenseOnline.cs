@@ -73,7 +73,6 @@ namespace GarreRo
             var ser = new JavaScriptSerializer();
             try
             {
-                ServicePointManager.SecurityProtocol |= SecurityProtocolType.Tls12;
                 var req = (HttpWebRequest)WebRequest.Create(BaseUrl.TrimEnd('/') + path);
                 req.Method = "POST";
                 req.ContentType = "application/json";

@@ -37,7 +37,7 @@ namespace GarreRo
             // is always centred in the same place.
             group.Children.Add(new GeometryDrawing(Brushes.Transparent, null, new RectangleGeometry(new Rect(0, 0, 100, 100))));
             if (plate)
-                group.Children.Add(new GeometryDrawing(Theme.Keycap, new Pen(Theme.B("#24262C"), 2),
+                group.Children.Add(new GeometryDrawing(Theme.Keycap, new Pen(Theme.StrokeStrong, 2),
                     new RectangleGeometry(new Rect(1, 1, 98, 98), 22, 22)));
             var fill = new LinearGradientBrush(Theme.C("#FF8A00"), Theme.C("#FF3D2E"), 45);
             fill.Freeze();

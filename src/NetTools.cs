@@ -431,7 +431,6 @@ namespace GarreRo
 
         static object GetJson(string url)
         {
-            ServicePointManager.SecurityProtocol |= SecurityProtocolType.Tls12;
             var req = (HttpWebRequest)WebRequest.Create(url);
             req.UserAgent = "GarreRo";
             req.Timeout = 10000;

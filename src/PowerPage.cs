@@ -18,9 +18,8 @@ namespace GarreRo
             var plans = PowerPlans.List(out error);
             var extra = PowerPlans.Duplicates(plans);
 
-            var remove = U.Ghost("Remove " + extra.Count + " duplicate" + (extra.Count == 1 ? "" : "s"), () => RemoveDuplicates(extra), "\uE74D");
             page.Children.Add(U.Section("Power plans", "Switching plans is backed up, so Backups can put the old one back",
-                extra.Count > 0 ? remove : null));
+                extra.Count > 0 ? U.Ghost("Remove " + extra.Count + " duplicate" + (extra.Count == 1 ? "" : "s"), () => RemoveDuplicates(extra), "\uE74D") : null));
             if (error != null)
                 U.Add(page, U.Card(U.Sub("Power plans can't be read on this PC: " + error, 12.5), 18), 14);
             else

@@ -34,7 +34,7 @@ namespace GarreRo
                     ? (UIElement)U.Sub("Ask the AI assistant about FPS, stutter or ping.", 12)
                     : U.T(string.Join("\n", Ai.Plain(answer.Text).Where(l => l.Length > 0).Take(6)), 12, Theme.Sub, true));
 
-            return Theme.AsKeycap(U.Card(U.V(14, head, U.Divider(), stats, U.Divider(), ai), 16));
+            return U.Card(U.V(14, head, U.Divider(), stats, U.Divider(), ai), 16);
         }
 
         /// <summary>Renders the panel off-screen to a PNG, in the given layout.</summary>

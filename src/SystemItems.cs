@@ -90,12 +90,8 @@ namespace GarreRo
             bool on = true;
             // Explorer stores a 12-byte value per entry; an odd first byte means switched off. No
             // value means Explorer never switched it, so it is on.
-            using (var root = RegistryKey.OpenBaseKey(hive, RegistryView.Default))
-            using (var k = root.OpenSubKey(approvedKey))
-            {
-                var data = k == null ? null : k.GetValue(name) as byte[];
-                if (data != null && data.Length > 0) on = (data[0] & 1) == 0;
-            }
+            var data = RegOp.Read(hive, approvedKey, name) as byte[];
+            if (data != null && data.Length > 0) on = (data[0] & 1) == 0;
             return new StartupItem { Name = name, Command = command, Source = source,
                 Enabled = on, ApprovedHive = hive, ApprovedKey = approvedKey };
         }

@@ -72,8 +72,7 @@ namespace GarreRo
             try
             {
                 // The clock is the base clock scaled by the "% Processor Performance" counter, as in Task Manager.
-                using (var k = Registry.LocalMachine.OpenSubKey(@"HARDWARE\DESCRIPTION\System\CentralProcessor\0"))
-                    baseMHz = k != null ? Convert.ToDouble(k.GetValue("~MHz") ?? 0) : 0;
+                baseMHz = Convert.ToDouble(RegOp.Read(RegistryHive.LocalMachine, @"HARDWARE\DESCRIPTION\System\CentralProcessor\0", "~MHz") ?? 0);
                 perf = new PerformanceCounter("Processor Information", "% Processor Performance", "_Total", true);
             }
             catch (Exception) { perf = null; }
@@ -144,15 +143,11 @@ namespace GarreRo
         public static void NetStats(IList<double> samples, Snapshot s)
         {
             var got = samples.Where(v => v >= 0).ToList();
+            var st = new PingStats { Sent = samples.Count, Received = got.Count, Samples = got };
+            NetTools.Compute(st);
             s.Ping = got.Count > 0 ? got[got.Count - 1] : -1;
-            s.Jitter = -1;
-            if (got.Count > 1)
-            {
-                double sum = 0;
-                for (int i = 1; i < got.Count; i++) sum += Math.Abs(got[i] - got[i - 1]);
-                s.Jitter = sum / (got.Count - 1);
-            }
-            s.Loss = samples.Count > 0 ? (samples.Count - got.Count) * 100.0 / samples.Count : 0;
+            s.Jitter = st.Jitter;
+            s.Loss = Math.Max(0, st.Loss);    // no samples yet reads as no loss
         }
 
         // CPU use since the last sample, from the system's idle and busy times.

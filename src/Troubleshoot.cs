@@ -30,22 +30,14 @@ namespace GarreRo
                 Id = "uac", Name = "User Account Control (UAC)",
                 Desc = "Windows asks before a program makes changes that need administrator rights. Microsoft Store apps, including the NVIDIA Control Panel, only open while it's on.",
                 OffWarning = "With UAC off, every program gets administrator rights without asking, and Microsoft Store apps such as the NVIDIA Control Panel won't open.",
-                State = () =>
-                {
-                    using (var k = Registry.LocalMachine.OpenSubKey(UacKey))
-                        return k == null || Convert.ToInt32(k.GetValue("EnableLUA") ?? 1) != 0;
-                },
+                State = () => !Health.UacOff(),
                 Ops = on => new TweakOp[] { new RegOp(RegistryHive.LocalMachine, UacKey, "EnableLUA", RegistryValueKind.DWord, on ? 1 : 0) }
             },
             new Item
             {
                 Id = "procexp", Name = "Process Explorer instead of Task Manager",
                 Desc = "Ctrl+Shift+Esc opens Process Explorer, which shows each program's CPU, GPU and disk use and what started it. It replaces Task Manager the same way its own Options menu does.",
-                State = () =>
-                {
-                    using (var k = Registry.LocalMachine.OpenSubKey(TaskMgrKey))
-                        return ((k == null ? null : k.GetValue("Debugger") as string) ?? "").IndexOf("procexp", StringComparison.OrdinalIgnoreCase) >= 0;
-                },
+                State = () => ((RegOp.Read(RegistryHive.LocalMachine, TaskMgrKey, "Debugger") as string) ?? "").IndexOf("procexp", StringComparison.OrdinalIgnoreCase) >= 0,
                 Ops = on => new TweakOp[] { on
                     ? new RegOp(RegistryHive.LocalMachine, TaskMgrKey, "Debugger", RegistryValueKind.String,
                         "\"" + (ExtTools.Installed(ExtTools.ProcExp) ?? throw new Exception("Process Explorer isn't downloaded yet.")) + "\"")

@@ -25,6 +25,15 @@ namespace GarreRo
         public abstract ChangeRecord Capture();
         public abstract void Apply();
         public virtual bool Verify() { return IsAtTarget(); }
+
+        // A Windows tool whose failure is the op's failure, with what the tool said.
+        internal static string Run(string file, string args, int timeoutMs)
+        {
+            int code;
+            string o = Shell.Run(file, args, timeoutMs, out code);
+            if (code != 0) throw new Exception(file + ": " + o.Trim());
+            return o;
+        }
     }
 
     /// <summary>One registry value set to a value, or deleted.</summary>
@@ -331,13 +340,7 @@ namespace GarreRo
             this.sub = sub; this.setting = setting; this.value = value; this.label = label; this.text = text;
         }
 
-        internal static string Powercfg(string args)
-        {
-            int code;
-            string o = Shell.Run("powercfg", args, 15000, out code);
-            if (code != 0) throw new Exception("powercfg: " + o.Trim());
-            return o;
-        }
+        internal static string Powercfg(string args) { return Run("powercfg", args, 15000); }
 
         // /qh also lists hidden settings such as core parking. Its labels are translated, but the
         // AC and DC indexes are always the last two hex numbers it prints.
@@ -392,13 +395,7 @@ namespace GarreRo
 
         public TaskOp(string task) { this.task = task; }
 
-        static string Schtasks(string args)
-        {
-            int code;
-            string o = Shell.Run("schtasks", args, 20000, out code);
-            if (code != 0) throw new Exception("schtasks: " + o.Trim());
-            return o;
-        }
+        static string Schtasks(string args) { return Run("schtasks", args, 20000); }
 
         // The task's XML says <Enabled>false</Enabled> in its Settings when it's disabled; the
         // status column of the list is translated, the XML isn't.
@@ -516,11 +513,6 @@ namespace GarreRo
                 Netsh("interface ipv4 add dnsservers name=\"" + iface + "\" address=" + servers[i] + " index=" + (i + 1) + " validate=no");
         }
 
-        static void Netsh(string args)
-        {
-            int code;
-            string o = Shell.Run("netsh", args, 20000, out code);
-            if (code != 0) throw new Exception("netsh: " + o.Trim());
-        }
+        static void Netsh(string args) { Run("netsh", args, 20000); }
     }
 }

@@ -128,7 +128,7 @@ namespace GarreRo
 
         public static AutoGrid Flow(double minItemWidth, params UIElement[] items)
         {
-            return Flow(minItemWidth, (IEnumerable<UIElement>)items, 6, 14);
+            return Flow(minItemWidth, (IEnumerable<UIElement>)items);
         }
 
         public static AutoGrid Flow(double minItemWidth, IEnumerable<UIElement> items, int maxColumns = 6, double gap = 14)

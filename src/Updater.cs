@@ -149,7 +149,6 @@ namespace GarreRo
 
         static byte[] Get(string url, int timeoutMs)
         {
-            ServicePointManager.SecurityProtocol |= SecurityProtocolType.Tls12;
             var req = (HttpWebRequest)WebRequest.Create(url);
             req.UserAgent = "GarreRo/" + CurrentText;
             req.Timeout = timeoutMs;

@@ -76,7 +76,6 @@ namespace GarreRo
             switch (gameId)
             {
                 case "fivem": return new[] { "FiveM", @"FiveM_…GTAProcess.exe (FiveM.app\data\cache\subprocess)" };
-                case "gtav": return new[] { "GTA V", "GTA5.exe" };
                 case "fortnite": return new[] { "Fortnite", "FortniteClient-Win64-Shipping.exe" };
                 case "minecraft": return new[] { "Minecraft Java", "javaw.exe" };
                 default: return new[] { gameId, gameId + ".exe" };
