@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
@@ -30,10 +29,7 @@ namespace GarreRo.Tests
 
             public Endpoint()
             {
-                var probe = new TcpListener(IPAddress.Loopback, 0);
-                probe.Start();
-                int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-                probe.Stop();
+                int port = Sandbox.FreePort();
                 Url = "http://127.0.0.1:" + port + "/v1";
                 http.Prefixes.Add("http://127.0.0.1:" + port + "/");
                 http.Start();
@@ -160,10 +156,7 @@ namespace GarreRo.Tests
                 Assert.Contains("API key", ex.Message);
                 Assert.Null(server.LastBody);
             }
-            var closed = new TcpListener(IPAddress.Loopback, 0);
-            closed.Start();
-            var url = "http://127.0.0.1:" + ((IPEndPoint)closed.LocalEndpoint).Port + "/v1";
-            closed.Stop();
+            var url = "http://127.0.0.1:" + Sandbox.FreePort() + "/v1";
             Assert.Contains("Couldn't reach", Assert.ThrowsAny<Exception>(() => Ai.Test(P("ollama"), url, "m", null)).Message);
             Assert.Contains("server address", Assert.ThrowsAny<Exception>(() => Ai.Test(P("custom"), "", "m", null)).Message);
         }

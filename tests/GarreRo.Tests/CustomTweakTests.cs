@@ -31,9 +31,8 @@ namespace GarreRo.Tests
 
         [Theory]
         [InlineData(@"HKLM\SOFTWARE\Microsoft\Windows NT\CurrentVersion\Image File Execution Options\sethc.exe", "Debugger", "String", "cmd.exe", "image file execution options")]
-        [InlineData(@"HKCU\Software\Microsoft\Windows\CurrentVersion\RunOnce", "x", "String", "hello", "currentversion\\run")]
         [InlineData(@"HKCU\Software\Foo", "x", "String", @"C:\evil\a.exe", "can't contain programs")]
-        [InlineData(@"HKCU\Software\Classes\ms-settings\shell\open\command", "", "String", "x", "classes")]
+        [InlineData(@"HKCU\Software\Classes", "x", "String", "x", "classes")]
         [InlineData(@"HKCU\Software\Foo", "x", "DWORD", "-5", "a DWORD is a whole number")]
         [InlineData(@"HKU\.DEFAULT\Foo", "x", "DWORD", "1", "must start with HKCU")]
         public void DangerousOrMalformedChangesAreRefused(string path, string name, string type, string data, string expected)

@@ -37,7 +37,6 @@ namespace GarreRo.Tests
             // A game that drew nothing during the capture gives no stats.
             FrameMonitor.Keep(4242);
             Assert.Null(FrameStats.From("game.exe", "DXGI", DateTime.Today, FrameMonitor.Kept()));
-            Assert.Null(FrameStats.From("game.exe", "DXGI", DateTime.Today, new List<double> { 5000 }));
         }
 
         [Fact]

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Net;
-using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text;
 using System.Threading.Tasks;
@@ -77,10 +76,7 @@ namespace GarreRo.Tests
         [Fact]
         public void ServerAnswersComeBackInTheUsersWords()
         {
-            var l = new TcpListener(IPAddress.Loopback, 0);
-            l.Start();
-            int port = ((IPEndPoint)l.LocalEndpoint).Port;
-            l.Stop();
+            int port = Sandbox.FreePort();
             var http = new HttpListener();
             http.Prefixes.Add("http://127.0.0.1:" + port + "/");
             http.Start();

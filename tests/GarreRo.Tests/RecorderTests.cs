@@ -3,7 +3,6 @@ using System.IO;
 using System.IO.Compression;
 using System.Linq;
 using System.Net;
-using System.Net.Sockets;
 using System.Threading.Tasks;
 using Xunit;
 
@@ -87,7 +86,7 @@ namespace GarreRo.Tests
             var zip = Path.Combine(Sandbox.Dir("zip"), "ff.zip");
             ZipFile.CreateFromDirectory(src, zip);
 
-            int port = FreePort();
+            int port = Sandbox.FreePort();
             var http = new HttpListener();
             http.Prefixes.Add("http://127.0.0.1:" + port + "/");
             http.Start();
@@ -129,13 +128,5 @@ namespace GarreRo.Tests
             Assert.False(Recorder.Recording);
         }
 
-        static int FreePort()
-        {
-            var l = new TcpListener(IPAddress.Loopback, 0);
-            l.Start();
-            int port = ((IPEndPoint)l.LocalEndpoint).Port;
-            l.Stop();
-            return port;
-        }
     }
 }

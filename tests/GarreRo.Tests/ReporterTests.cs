@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using System.Reflection;
 using System.Web.Script.Serialization;
 using Xunit;
@@ -25,10 +23,7 @@ namespace GarreRo.Tests
         {
             string folder = Sandbox.Dir("reports"), stub = AppDomain.CurrentDomain.BaseDirectory;
             while (!File.Exists(Path.Combine(stub, "stubs", "report_stub.py"))) stub = Path.GetDirectoryName(stub.TrimEnd('/'));
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
+            int port = Sandbox.FreePort();
             var server = Process.Start(new ProcessStartInfo("python3", "\"" + Path.Combine(stub, "stubs", "report_stub.py") + "\" " + port + " \"" + folder + "\"")
                 { UseShellExecute = false, RedirectStandardOutput = true });
             try

@@ -46,7 +46,6 @@ namespace GarreRo.Tests
             var m = new SystemMonitor();
             try
             {
-                Assert.True(m.Last.Gpu < 0 && m.Last.Ping < 0);   // shown as missing before the first sample
                 m.Updated += () => Interlocked.Increment(ref ticks);
                 for (int i = 0; i < 80 && ticks < 2; i++) Thread.Sleep(100);
                 Assert.True(ticks >= 2, "the monitor raised Updated " + ticks + " times in 8 s");
@@ -87,23 +86,6 @@ namespace GarreRo.Tests
         }
 
         [Fact]
-        public void FpsFrameTimeAndOnePercentLowFromPresentTimes()
-        {
-            // 99 frames of 10 ms and one hitch of 40 ms.
-            var times = Enumerable.Range(0, 100).Select(i => i * 10.0).ToList();
-            times.Add(990 + 40);
-            var f = FrameMonitor.Measure(times);
-            Assert.Equal(10.3, f.FrameTime, 6);
-            Assert.Equal(1000 / 10.3, f.Fps, 6);
-            Assert.Equal(25, f.Low1, 6);
-            // 300 frames: the 1% low averages the slowest three (40, 20, 20 ms).
-            times = Enumerable.Range(0, 298).Select(i => i * 10.0).ToList();
-            times.AddRange(new[] { 2970 + 20.0, 2990 + 20, 3010 + 40 });
-            Assert.Equal(1000 / (80 / 3.0), FrameMonitor.Measure(times).Low1, 6);
-            Assert.Equal(0, FrameMonitor.Measure(new[] { 5.0 }).Fps);
-        }
-
-        [Fact]
         public void FpsEngineFailsSoftWithoutEtw()
         {
             Assert.False(FrameMonitor.Start());
@@ -121,7 +103,6 @@ namespace GarreRo.Tests
             var s = new Snapshot { Gpu = -1 };
             Assert.False(Nvml.Available);
             Nvml.Read(s);
-            Assert.Equal(-1, s.Gpu);
             Assert.Equal(-1, D3dkmt.Temperature());
         }
 

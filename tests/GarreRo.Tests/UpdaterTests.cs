@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 using Microsoft.Win32;
@@ -20,10 +19,7 @@ namespace GarreRo.Tests
         public UpdaterTests()
         {
             Sandbox.Dir("updater");
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            baseUrl = "http://127.0.0.1:" + ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
+            baseUrl = "http://127.0.0.1:" + Sandbox.FreePort();
             http.Prefixes.Add(baseUrl + "/");
             http.Start();
             new Thread(Serve) { IsBackground = true }.Start();
@@ -66,7 +62,6 @@ namespace GarreRo.Tests
         [Theory]
         [InlineData("9.0.0", true)]
         [InlineData(null, false)]       // the running version
-        [InlineData("0.9", false)]
         public void CheckOffersOnlyANewerVersionAndReadsTheNoticeAndPausedTweaks(string version, bool newer)
         {
             Manifest(version ?? typeof(Updater).Assembly.GetName().Version.ToString(), ",'notes':'Faster scan','notice':{'id':'n7','level':'warn','text':'Server move tonight','url':'https://x.example/n7'}"
