@@ -18,7 +18,9 @@ namespace GarreRo
             // bar of the "G".
             var ring = Geometry.Parse("M 72,24 A 34,34 0 1 0 84,52 L 84,48 L 54,48 L 54,60 L 70,60 A 22,22 0 1 1 64,34 Z");
             // The notch: a needle from the centre towards the top right, where the gauge peaks.
-            var needle = Geometry.Parse("M 47,55 L 77,17 L 83,23 L 53,61 Z");
+            // It turns the same way as the ring, so where the two overlap (the bar of the "G") the
+            // non-zero rule fills it instead of cutting a hole.
+            var needle = Geometry.Parse("M 47,55 L 53,61 L 83,23 L 77,17 Z");
             var g = new GeometryGroup { FillRule = FillRule.Nonzero };
             g.Children.Add(ring);
             g.Children.Add(needle);
