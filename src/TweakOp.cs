@@ -53,7 +53,7 @@ namespace GarreRo
         /// <summary>The value Windows itself uses; null when Windows doesn't set it at all.</summary>
         public object Default { get; set; }
 
-        public RegOp ToDefault()
+        public virtual RegOp ToDefault()
         {
             return new RegOp(hive, key, name, kind, Default) { Delete = Default == null, Category = Category };
         }
@@ -160,7 +160,8 @@ namespace GarreRo
     /// <summary>
     /// One `Name=value;` entry of a registry string that holds several (DirectXUserGlobalSettings
     /// holds every switch of Settings → Display → Graphics): only that entry is set, the others
-    /// stay. The backup is the whole string, so a restore puts every entry back.
+    /// stay. The backup is the whole string, so a restore puts every entry back; the Windows
+    /// default takes out only this entry.
     /// </summary>
     public class RegEntryOp : RegOp
     {
@@ -169,17 +170,26 @@ namespace GarreRo
         public RegEntryOp(RegistryHive hive, string key, string name, string entry)
             : base(hive, key, name, RegistryValueKind.String, entry + ";") { this.entry = entry; }
 
+        public override RegOp ToDefault() { return new RegEntryOp(hive, key, name, entry) { Delete = true, Category = Category }; }
+
         List<string> Entries() { return ((Read(hive, key, name) as string) ?? "").Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries).ToList(); }
 
-        public override bool IsAtTarget() { return Entries().Contains(entry, StringComparer.OrdinalIgnoreCase); }
+        // Where the entry of the same name stands, or -1.
+        int Find(List<string> list)
+        {
+            string prefix = entry.Substring(0, entry.IndexOf('=') + 1);
+            return list.FindIndex(e => e.StartsWith(prefix, StringComparison.OrdinalIgnoreCase));
+        }
 
-        // An entry of the same name changes in place; without one, the entry goes at the end.
+        public override bool IsAtTarget() { var list = Entries(); return Delete ? Find(list) < 0 : list.Contains(entry, StringComparer.OrdinalIgnoreCase); }
+
+        // An entry of the same name changes in place (or goes); without one, the entry goes at the end.
         public override void Apply()
         {
             var list = Entries();
-            string prefix = entry.Substring(0, entry.IndexOf('=') + 1);
-            int i = list.FindIndex(e => e.StartsWith(prefix, StringComparison.OrdinalIgnoreCase));
-            if (i >= 0) list[i] = entry; else list.Add(entry);
+            int i = Find(list);
+            if (Delete) { if (i >= 0) list.RemoveAt(i); }
+            else if (i >= 0) list[i] = entry; else list.Add(entry);
             Write(hive, key, name, RegistryValueKind.String, string.Join(";", list) + ";");
         }
     }

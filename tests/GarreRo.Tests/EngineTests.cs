@@ -201,6 +201,9 @@ namespace GarreRo.Tests
 
                 Assert.Equal(1, SafetyEngine.Restore(Core.Backups.Active().Where(r => r.TweakId == t.Id).ToList(), null).Applied);
                 Assert.Equal(old, value());
+                // Turn off with no backup: the Windows default takes out only this entry.
+                Assert.Equal(1, SafetyEngine.Apply(new[] { new Tweak { Id = t.Id + ".default", Build = t.DefaultOps } }, t.Name, null).Applied);
+                Assert.Equal("AutoHDREnable=1;VRROptimizeEnable=0;", value());
             }
             finally
             {
