@@ -245,7 +245,6 @@ namespace GarreRo {
                 RaiseChanged();
             });
             System.Threading.Tasks.Task.Run(() => FrameMonitor.Start());
-            Overlay.Update();
         }
 
         public static void RaiseChanged() { var h = Changed; if (h != null) Post(h); }

@@ -15,7 +15,7 @@ namespace GarreRo.Tests
         public GamesTests()
         {
             Sandbox.Dir("games");
-            // Core.Init can't run under Mono (it opens the overlay); this is its Profiles = ProfileStore.Load().
+            // Core.Init would start the live services; this is its Profiles = ProfileStore.Load().
             if (Core.Profiles == null) typeof(Core).GetProperty("Profiles").SetValue(null, ProfileStore.Load());
         }
 
