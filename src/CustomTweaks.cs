@@ -80,7 +80,7 @@ namespace GarreRo
         static readonly HashSet<string> BlockedValues = new HashSet<string>(StringComparer.OrdinalIgnoreCase) {
             "Debugger", "AppInit_DLLs", "LoadAppInit_DLLs", "BootExecute", "Userinit", "Shell",
             "ServiceDll", "ImagePath", "EnableLUA", "ConsentPromptBehaviorAdmin", "DisableAntiSpyware",
-            "DisableRealtimeMonitoring", "VerifiedAndReputablePolicyState"
+            "DisableRealtimeMonitoring", "VerifiedAndReputablePolicyState", "AutoRun"
         };
         static readonly HashSet<string> BlockedServices = new HashSet<string>(StringComparer.OrdinalIgnoreCase) {
             "WinDefend", "WdNisSvc", "WdNisDrv", "WdFilter", "WdBoot", "Sense", "SecurityHealthService",
@@ -108,7 +108,7 @@ namespace GarreRo
             else if (h != "HKCU" && h != "HKEY_CURRENT_USER") return false;
             // Repeated backslashes collapse to one, so "HKCU\\Control Panel" names the same key as
             // with a single separator.
-            key = System.Text.RegularExpressions.Regex.Replace(p.Substring(cut + 1), @"\\+", @"\");
+            key = System.Text.RegularExpressions.Regex.Replace(p.Substring(cut + 1).TrimStart('\\'), @"\\+", @"\");
             // An empty key would point at the hive root and is refused, as are keys of 250
             // characters or more.
             return key.Length > 0 && key.Length < 250;
@@ -230,7 +230,7 @@ namespace GarreRo
                         ParsePath(s.Path, out hive, out key);
                         string value = s.Name ?? "";
                         if (s.Kind == "delete") { ops.Add(new RegOp(hive, key, value, RegistryValueKind.DWord, null) { Delete = true, Category = "Custom" }); continue; }
-                        string data = s.Data.Trim();
+                        string data = (s.Data ?? "").Trim();
                         RegOp op;
                         // The cast keeps the same 32 bits, because RegOp takes the signed form.
                         // For example, 4294967295 becomes -1, which is stored as 0xFFFFFFFF. The

@@ -35,10 +35,19 @@ namespace GarreRo.Tests
         [InlineData(@"HKCU\Software\Classes", "x", "String", "x", "classes")]
         [InlineData(@"HKCU\Software\Foo", "x", "DWORD", "-5", "a DWORD is a whole number")]
         [InlineData(@"HKU\.DEFAULT\Foo", "x", "DWORD", "1", "must start with HKCU")]
+        [InlineData(@"HKCU\Software\Microsoft\Command Processor", "AutoRun", "String", "cls", "AutoRun")]
         public void DangerousOrMalformedChangesAreRefused(string path, string name, string type, string data, string expected)
         {
             var probs = CustomTweaks.Problems(Def(Set(path, name, type, data)));
             Assert.Contains(probs, p => p.IndexOf(expected, StringComparison.OrdinalIgnoreCase) >= 0);
+        }
+
+        [Fact]
+        public void StringChangeWithoutDataBuildsAnEmptyValue()
+        {
+            // A share code may leave out Data; Problems reads it as empty, so Build must too.
+            var t = CustomTweaks.ToTweak(Def(new CustomStep { Kind = "set", Path = @"HKCU\Software\GarreRoTest", Name = "x", Type = "String" }));
+            Assert.Single(t.Ops);
         }
 
         [Fact]
