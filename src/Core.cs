@@ -25,9 +25,9 @@ namespace GarreRo {
             // Counting at least one child keeps the column count at 1 or more when the panel is
             // empty. A count of 0 would divide by zero in the layout passes.
             int n = Math.Max(1, InternalChildren.Count);
-            // If the width is unbounded or not positive, the panel uses as many columns as there
-            // are children, up to MaxColumns, since no width limits it.
-            if (double.IsInfinity(width) || width <= 0) return Math.Min(MaxColumns, n);
+            // If the width is unbounded, the panel uses as many columns as there are children, up
+            // to MaxColumns, since no width limits it. A zero width falls through to one column.
+            if (double.IsInfinity(width)) return Math.Min(MaxColumns, n);
             // Each column needs MinItemWidth plus one Gap, except the last, so the Gap is added
             // back to the width first. With width 700, Gap 14 and MinItemWidth 220: (700+14)/(234)
             // = 3.05, which gives 3 columns.
@@ -57,14 +57,17 @@ namespace GarreRo {
             // Arrange always divides the final width. It does not use the fallback to MinItemWidth
             // that measure uses.
             double w = (final.Width - Gap * (cols - 1)) / cols;
-            double y = 0;
+            double y = 0, rowMax = 0;
             for (int i = 0; i < InternalChildren.Count; i++) {
                 int row = i / cols, col = i % cols;
-                if (col == 0 && row > 0) y += rowHeights[row - 1] + Gap;
+                // The next row starts below the tallest cell of the one before, which also covers
+                // rows past the end of rowHeights.
+                if (col == 0 && row > 0) { y += rowMax + Gap; rowMax = 0; }
                 // The row may be past the end of rowHeights if arrange runs with a column count
                 // different from the one measure used, for example when the final width differs.
                 // In that case the child's own desired height is used.
                 double rh = row < rowHeights.Length ? rowHeights[row] : InternalChildren[i].DesiredSize.Height;
+                rowMax = Math.Max(rowMax, rh);
                 InternalChildren[i].Arrange(new Rect(col * (w + Gap), y, w, rh));
             }
             return final;
