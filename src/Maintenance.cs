@@ -39,7 +39,10 @@ namespace GarreRo
                 }
                 catch { /* locked or in use — skip */ }
             }
-            foreach (string d in Directory.GetDirectories(dir))
+            // A folder whose listing is denied has no subfolders to remove, as in SafeFiles.
+            string[] subs = new string[0];
+            try { subs = Directory.GetDirectories(dir); } catch { }
+            foreach (string d in subs)
             {
                 try
                 {
