@@ -12,6 +12,7 @@ namespace GarreRo {
         private List<DnsResult> dns;
         private int profile;
         private volatile bool monitoring;
+        private volatile int monitorRun;
         private readonly Dictionary<string, PingStats> routeStats = new Dictionary<string, PingStats>();
         private readonly Dictionary<string, TextBlock[]> routeCells = new Dictionary<string, TextBlock[]>();
         private static readonly Dictionary<string, List<RouteResult>> labResults = new Dictionary<string, List<RouteResult>>();
@@ -55,7 +56,7 @@ namespace GarreRo {
                 double worst = Math.Max(1, (double)dns.Where(d => d.Median > 0).Select(d => d.Median).DefaultIfEmpty(1).Max());
                 var best = dns.Where(d => d.Median > 0).OrderBy(d => d.Median).FirstOrDefault();
                 // Timeouts sort after everything, using 9999 as their key.
-                foreach (var d in dns.OrderBy(d => d.Median < 0 ? 9999 : d.Median)) {
+                foreach (var d in dns.OrderBy(d => d.Median <= 0 ? 9999 : d.Median)) {
                     var bar = new Border { Height = 6, CornerRadius = new CornerRadius(3), Background = d == best ? Theme.Accent : Theme.StrokeStrong,
                         HorizontalAlignment = HorizontalAlignment.Left, Width = d.Median > 0 ? Math.Max(6, 260 * d.Median / worst) : 0 };
                     U.Add(dnsCard, U.Cols(12, new[] { "200", "*", "90" }, U.Hs(6, U.T(d.Name, 12.5, null, true), d.Current ? U.Badge("CURRENT", Theme.Blue) : null, d == best ? U.Badge("FASTEST", Theme.Safe) : null),
@@ -203,10 +204,12 @@ namespace GarreRo {
             // means the reply came from a nearby protection node, not the server.
             string basis = "Where this IP is registered and hosted." + (km > 0 ? " Over fibre, the fastest possible round trip from you is about " + Fmt.Num(NetTools.MinRttMs(km), 0) + " ms." : "");
             PingStats s;
+            // The monitor thread adds to routeStats, so it is read under its lock.
+            lock (routeStats) routeStats.TryGetValue(t.Host, out s);
             // A minimum ping under 1.25 × the fibre round trip for the distance is treated as
             // physically too fast for the located server. For example, if MinRttMs gives 40 ms,
             // any minimum below 50 ms shows the badge.
-            if (km > 0 && routeStats.TryGetValue(t.Host, out s) && s.Min > 0 && s.Min < NetTools.MinRttMs(km) * 1.25) {
+            if (km > 0 && s != null && s.Min > 0 && s.Min < NetTools.MinRttMs(km) * 1.25) {
                 U.Add(line, U.Tip(U.Badge("EDGE NODE", Theme.Blue), "Your ping (" + Fmt.Num(s.Min, 0) + " ms) is faster than the distance to " + t.Location + " allows. You're most likely connecting to a DDoS-protection or proxy node near you, which forwards to the real server."), 4);
                 basis += " Your ping is lower than that, so you're reaching a closer protection/edge node.";
             }
@@ -385,7 +388,8 @@ namespace GarreRo {
                 var side = U.Hs(8,
                     U.Ghost(up ? "Disconnect" : "Connect",
                         async () => {
-                            await Dlg.Progress(up ? "Disconnecting" : "Connecting", p => { if (up) WireGuard.Stop(tun, p); else WireGuard.Start(tun, p); return 0; });
+                            try { await Dlg.Progress(up ? "Disconnecting" : "Connecting", p => { if (up) WireGuard.Stop(tun, p); else WireGuard.Start(tun, p); return 0; }); }
+                            catch (Exception ex) { Dlg.Info(up ? "Couldn't disconnect" : "Couldn't connect", ex.Message); }
                             Refresh();
                         }),
                     tun.FromApp ? null : U.Tip(U.Ghost("", () => {
@@ -500,7 +504,8 @@ namespace GarreRo {
             var cells = new[] { c(), c(), c(), c() };
             routeCells[t.Host] = cells;
             PingStats s;
-            if (routeStats.TryGetValue(t.Host, out s)) Fill(cells, s);
+            lock (routeStats) routeStats.TryGetValue(t.Host, out s);
+            if (s != null) Fill(cells, s);
 
             bool fivem = t.Info != null && t.Info.StartsWith("FiveM");
             UIElement icon = fivem ? U.AppIcon(AppIcons.FromFile(AppIcons.GameExe("fivem"), 32), "5M", 32)
@@ -528,7 +533,9 @@ namespace GarreRo {
         /// </summary>
         static System.Windows.Media.SolidColorBrush PingBrush(double ms) { return ms < 0 ? Theme.Muted : ms < 60 ? Theme.Safe : ms < 120 ? Theme.Text : Theme.Caution; }
         static void Fill(TextBlock[] c, PingStats s) {
-            double now = s.Samples.Count > 0 ? s.Samples.Last() : -1;
+            // Locked as the monitor thread's changes to the list are, so a list it just cleared
+            // is never read.
+            double now; lock (s) now = s.Samples.Count > 0 ? s.Samples.Last() : -1;
             c[0].Text = now >= 0 ? Fmt.Num(now, 0) + " ms" : "—"; c[0].Foreground = PingBrush(now);
             c[1].Text = s.Avg >= 0 ? Fmt.Num(s.Avg, 0) + " ms" : "—"; c[1].Foreground = PingBrush(s.Avg);
             c[2].Text = s.Jitter >= 0 ? Fmt.Num(s.Jitter, 1) + " ms" : "—"; c[2].Foreground = s.Jitter < 0 ? Theme.Muted : s.Jitter > 15 ? Theme.Caution : Theme.Text;
@@ -566,6 +573,7 @@ namespace GarreRo {
         void StartMonitor() {
             if (monitoring) return;
             monitoring = true;
+            int run = ++monitorRun;
             Refresh();
             // The target list is copied once at start. Servers added while monitoring is running
             // are not pinged until the monitor is stopped and started again.
@@ -575,25 +583,26 @@ namespace GarreRo {
                 var failStreak = new Dictionary<string, int>();
                 // monitoring is volatile so the stop set on the UI thread, by the Stop button or
                 // OnLeave, is seen here. A stop takes effect after the current ping or the 1.5 s
-                // sleep.
-                while (monitoring) {
+                // sleep. A Start after a Stop moves monitorRun on, so a thread still sleeping ends
+                // instead of running beside the new one.
+                while (monitoring && run == monitorRun) {
                     foreach (var t in targets) {
-                        if (!monitoring) break;
+                        if (!monitoring || run != monitorRun) break;
                         PingStats s;
                         // routeStats is locked only around lookup and insert. Each PingStats is
-                        // then changed on this thread while the UI thread reads it in Fill and
-                        // LocationLine.
+                        // then changed on this thread, its sample list under its own lock, while
+                        // the UI thread reads it in Fill and LocationLine.
                         lock (routeStats) { if (!routeStats.TryGetValue(t.Host, out s)) routeStats[t.Host] = s = new PingStats { Host = t.Host }; }
                         s.Sent++;
                         int streak; failStreak.TryGetValue(t.Host, out streak);
                         double ms = -1;
                         if (t.Port > 0) ms = NetTools.TcpPing(t.Host, t.Port, 1500);
                         else if (streak >= 3) ms = NetTools.TcpPing(t.Host, 443, 1500);
-                        else { try { var rep = ping.Send(t.Host, 1500); if (rep.Status == System.Net.NetworkInformation.IPStatus.Success) ms = rep.RoundtripTime; } catch { } failStreak[t.Host] = ms < 0 ? streak + 1 : 0; if (ms < 0 && streak + 1 >= 3) { s.Sent = 0; s.Received = 0; s.Samples.Clear(); } }
-                        if (ms >= 0) { s.Received++; s.Samples.Add(Math.Round(ms, 1)); }
+                        else { try { var rep = ping.Send(t.Host, 1500); if (rep.Status == System.Net.NetworkInformation.IPStatus.Success) ms = rep.RoundtripTime; } catch { } failStreak[t.Host] = ms < 0 ? streak + 1 : 0; if (ms < 0 && streak + 1 >= 3) lock (s) { s.Sent = 0; s.Received = 0; s.Samples.Clear(); } }
+                        if (ms >= 0) lock (s) { s.Received++; s.Samples.Add(Math.Round(ms, 1)); }
                         // Only the last 40 samples are kept, so Avg and Jitter reflect about the
                         // last minute at one round every 1.5 s per target.
-                        if (s.Samples.Count > 40) s.Samples.RemoveAt(0);
+                        if (s.Samples.Count > 40) lock (s) s.Samples.RemoveAt(0);
                         // Sent is capped at 40 so the counts follow the 40-sample window. Received
                         // is scaled down in proportion, so loss stays about the same: for example
                         // 41 sent and 39 received become 40 sent and round(39 × 40 / 41) = 38
@@ -653,9 +662,9 @@ namespace GarreRo {
                 Dlg.Result("Network restored", r); Refresh();
                 return;
             }
-            // A profile needs a DNS result. If none exists, the benchmark runs first, outside any
-            // try.
-            if (dns == null) dns = await Dlg.Progress("Benchmarking DNS first", p => NetTools.DnsBenchmark(p));
+            // A profile needs a DNS result. If none exists, the benchmark runs first.
+            try { if (dns == null) dns = await Dlg.Progress("Benchmarking DNS first", p => NetTools.DnsBenchmark(p)); }
+            catch (Exception ex) { Dlg.Info("DNS benchmark", ex.Message); return; }
             var changes = new List<Tweak>();
             var bestDns = dns.Where(d => d.Median > 0).OrderBy(d => d.Median).FirstOrDefault();
             if (bestDns != null && !bestDns.Current) { var dt = DnsTweak(bestDns); if (dt != null) changes.Add(dt); }
