@@ -118,8 +118,9 @@ namespace GarreRo
         public static List<RouteResult> RunAuto(RouteTarget t, bool switching, Action<string> progress)
         {
             var results = new List<RouteResult>();
-            // Without switching, no tunnels are touched and only the current route is measured.
-            var own = switching ? WireGuard.Tunnels() : new List<OwnTunnel>();
+            // Without switching, no tunnels are touched and only the current route is measured,
+            // but an up tunnel still names it, so switching to this result keeps that tunnel.
+            var own = WireGuard.Tunnels();
             var running = own.FirstOrDefault(WireGuard.IsUp);
             var current = running != null ? running.Label : ActiveRoute();
 
