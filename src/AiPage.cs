@@ -318,7 +318,7 @@ namespace GarreRo
 
             // The stored key is replaced only when a new one was typed, so an empty field leaves
             // the saved key untouched.
-            if (formKey.Trim().Length > 0) Ai.SetKey(p, formKey);
+            if (formKey.Trim().Length > 0) Ai.SetKey(p, key);
             var settings = Core.Settings;
             settings.AiProvider = p.Id;
             if (settings.AiModels == null) settings.AiModels = new Dictionary<string, string>();
