@@ -314,7 +314,7 @@ namespace GarreRo
         /// </summary>
         public static string ExportBackup()
         {
-            string npi = Path.GetDirectoryName(ExtTools.Installed(ExtTools.ProfileInspector) ?? "");
+            string npi = Path.GetDirectoryName(ExtTools.Installed(ExtTools.ProfileInspector));
             // Files written in the two seconds before the export are still accepted, so a small
             // clock or timestamp mismatch doesn't hide the new file; an older export from an
             // earlier run falls outside the window.

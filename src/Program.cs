@@ -73,12 +73,14 @@ namespace GarreRo
         }
 
         // Recorder self-test: records into a temp folder, probes every
-        // file it produced, then restores the user's recording folder.
+        // file it produced, then restores the user's recording settings.
         static void RecTest(string outFile)
         {
             var log = new List<string>();
             Core.Settings = Json.Load<Settings>(Core.P("settings.json")) ?? new Settings();
-            string oldFolder = Core.Settings.RecFolder;
+            string oldFolder = Core.Settings.RecFolder, oldEncoder = Core.Settings.RecEncoder;
+            bool oldAudio = Core.Settings.RecAudio;
+            int oldFps = Core.Settings.RecFps;
             string tempDir = Path.Combine(Path.GetTempPath(), "garrero-rectest");
             Directory.CreateDirectory(tempDir);
             // start from an empty folder so leftovers from earlier runs
@@ -142,6 +144,9 @@ namespace GarreRo
             finally
             {
                 Core.Settings.RecFolder = oldFolder;
+                Core.Settings.RecAudio = oldAudio;
+                Core.Settings.RecFps = oldFps;
+                Core.Settings.RecEncoder = oldEncoder;
                 Core.SaveSettings();
             }
             File.WriteAllLines(outFile, log);

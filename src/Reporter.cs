@@ -154,11 +154,14 @@ namespace GarreRo
                 {
                     // A WebException without a response means no HTTP reply arrived, such as a
                     // DNS, connect or timeout failure. Only then is the connection message shown.
-                    var resp = we.Response as HttpWebResponse;
-                    if (resp == null) return "Couldn't reach the server. Check your internet connection.";
-                    if (resp.StatusCode == (HttpStatusCode)429) return "You've sent several reports today. Please try again tomorrow.";
-                    if (resp.StatusCode == HttpStatusCode.NotFound) return "Reports aren't switched on on the server yet.";
-                    return "The server said: " + (int)resp.StatusCode + ".";
+                    // The error reply is disposed so its connection goes back to the pool.
+                    using (var resp = we.Response as HttpWebResponse)
+                    {
+                        if (resp == null) return "Couldn't reach the server. Check your internet connection.";
+                        if (resp.StatusCode == (HttpStatusCode)429) return "You've sent several reports today. Please try again tomorrow.";
+                        if (resp.StatusCode == HttpStatusCode.NotFound) return "Reports aren't switched on on the server yet.";
+                        return "The server said: " + (int)resp.StatusCode + ".";
+                    }
                 }
                 Log.Write("report sent (" + kind + ")");
                 return null;

@@ -126,6 +126,8 @@ namespace GarreRo
         /// </summary>
         void Finish(bool completed)
         {
+            // A second click on the fading card's button finds the tour already over.
+            if (!Running) return;
             CompositionTarget.Rendering -= OnFrame;
             frame.SizeChanged -= OnResize;
             host.PreviewKeyDown -= OnKey;
