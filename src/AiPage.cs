@@ -43,7 +43,7 @@ namespace GarreRo
             bool busy = Ai.Busy;
 
             root.Children.Add(U.Card(U.Cols(16, new[] { "Auto", "*", "Auto" },
-                U.Icon("\uE99A", 26, Theme.Teal),
+                U.Icon("\uE99A", 26, Theme.Orange),
                 U.V(2, U.H("AI Assistant · " + p.Name, 16),
                     U.Sub("Model " + Ai.Model(p) + (p.Id == "ollama" ? " · runs on this PC" : " · your key, sent straight from this PC"), 12)),
                 U.Hs(8,
@@ -60,7 +60,7 @@ namespace GarreRo
                 U.Add(root, m.User ? UserBubble(m) : AiCard(m), 14);
 
             if (busy)
-                U.Add(root, U.Card(U.Hs(10, U.Icon("\uE9F5", 14, Theme.Teal), U.Sub("Thinking… checking your PC and the tweak catalog", 12.5)), 16), 14);
+                U.Add(root, U.Card(U.Hs(10, U.Icon("\uE9F5", 14, Theme.Orange), U.Sub("Thinking… checking your PC and the tweak catalog", 12.5)), 16), 14);
 
             var box = new TextBox { Text = draft, Height = 44, Padding = new Thickness(14, 0, 14, 0),
                 VerticalContentAlignment = VerticalAlignment.Center, IsEnabled = !busy };
@@ -146,7 +146,7 @@ namespace GarreRo
         {
             return new Border
             {
-                Background = Theme.Tint(Theme.Blue, 40), CornerRadius = new CornerRadius(10),
+                Background = Theme.Tint(Theme.DeepOrange, 40), CornerRadius = new CornerRadius(10),
                 Padding = new Thickness(14, 10, 14, 10), HorizontalAlignment = HorizontalAlignment.Right, MaxWidth = 640,
                 Child = U.T(m.Text, 13)
             };
@@ -193,7 +193,7 @@ namespace GarreRo
             copy.HorizontalAlignment = HorizontalAlignment.Left;
             U.Add(body, copy, 10);
 
-            return U.Card(U.Cols(14, new[] { "Auto", "*" }, U.Icon("\uE99A", 18, Theme.Teal), body), 18);
+            return U.Card(U.Cols(14, new[] { "Auto", "*" }, U.Icon("\uE99A", 18, Theme.Orange), body), 18);
         }
 
         void ShowContext()
@@ -234,7 +234,7 @@ namespace GarreRo
             var saved = Ai.GetKey(choice);
 
             var head = U.Cols(16, new[] { "Auto", "*" },
-                U.Icon("\uE99A", 30, Theme.Teal),
+                U.Icon("\uE99A", 30, Theme.Orange),
                 U.V(6, U.H("Connect your AI", 20),
                     U.Sub("Use your own AI key to get advice for your exact PC and games. Google Gemini has a free key that takes a minute to make. Your key is encrypted for your Windows account and stays on this PC. Questions go straight to the AI provider, not through GarreRo, and usage counts against your own key.", 12.5)));
             root.Children.Add(U.Card(head, 22));

@@ -55,7 +55,7 @@ namespace GarreRo
             var name = U.T(r.TweakName, 13);
             name.FontWeight = FontWeights.SemiBold;
             var what = U.V(3, name, U.Mono(r.Target, 11),
-                U.Hs(14, U.Mono("Before → " + r.PrevDisplay, 11, Theme.Muted), U.Mono("GarreRo → " + r.NewDisplay, 11, Theme.Teal)));
+                U.Hs(14, U.Mono("Before → " + r.PrevDisplay, 11, Theme.Muted), U.Mono("GarreRo → " + r.NewDisplay, 11, Theme.Orange)));
             UIElement right = r.Restored ? (UIElement)U.T("Restored " + Fmt.When(r.RestoredAt), 12, Theme.Safe)
                 : U.Ghost("Restore", () => Restore("Restore " + r.TweakName + "?",
                     r.Target + " goes back to " + r.PrevDisplay + ".", p => SafetyEngine.Restore(new[] { r }, p)));

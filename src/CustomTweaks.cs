@@ -451,7 +451,7 @@ namespace GarreRo
                 var start = U.Dropdown(new List<KeyValuePair<string, string>> {
                     Kv("2", "Automatic"), Kv("3", "Manual"), Kv("4", "Disabled") }, s.Start.ToString(), v => s.Start = int.Parse(v), 150);
                 return U.Card(U.Cols(10, new[] { "Auto", "*", "Auto", "Auto" },
-                    U.Badge("SERVICE", Theme.Blue), U.WithPlaceholder(svc, "Service name, e.g. SysMain").With(g => g.HorizontalAlignment = System.Windows.HorizontalAlignment.Stretch), start, remove), 12);
+                    U.Badge("SERVICE", Theme.DeepOrange), U.WithPlaceholder(svc, "Service name, e.g. SysMain").With(g => g.HorizontalAlignment = System.Windows.HorizontalAlignment.Stretch), start, remove), 12);
             }
             var path = U.Input(s.Path);
             path.TextChanged += delegate { s.Path = path.Text; };
@@ -472,7 +472,7 @@ namespace GarreRo
                 }, 190);
             Func<UIElement, UIElement> stretch = e => { ((FrameworkElement)e).HorizontalAlignment = System.Windows.HorizontalAlignment.Stretch; return e; };
             return U.Card(U.V(8,
-                U.Cols(10, new[] { "Auto", "*", "Auto" }, U.Badge("REGISTRY", Theme.Teal), stretch(U.WithPlaceholder(path, "Key, e.g. HKCU\\Control Panel\\Mouse")), remove),
+                U.Cols(10, new[] { "Auto", "*", "Auto" }, U.Badge("REGISTRY", Theme.Orange), stretch(U.WithPlaceholder(path, "Key, e.g. HKCU\\Control Panel\\Mouse")), remove),
                 U.Cols(10, new[] { "*", "Auto", "*" },
                     stretch(U.WithPlaceholder(value, "Value name, e.g. MouseSpeed")), kind, stretch(U.WithPlaceholder(data, "Data, e.g. 0")))), 12);
         }

@@ -32,8 +32,8 @@ namespace GarreRo
             // so a notice with a new id shows again.
             if (notice != null && Storage.Read("NoticeDismissed") != notice.Id)
             {
-                var nc = notice.Level == "warn" ? Theme.Caution : notice.Level == "good" ? Theme.Safe : Theme.Blue;
-                var nacts = U.Hs(8, notice.Url != null ? (UIElement)U.Ghost("Read more", () => Shell.Open(notice.Url)) : null,
+                var nc = notice.Level == "warn" ? Theme.Caution : notice.Level == "good" ? Theme.Safe : Theme.DeepOrange;
+                var nacts = U.Hs(8, notice.Url != null ? U.Ghost("Read more", () => Shell.Open(notice.Url)) : null,
                     U.Tip(U.Ghost("", () => { Storage.Write("NoticeDismissed", notice.Id); Refresh(); }, "\uE711"), "Dismiss"));
                 var msg = U.Card(U.Cols(14, new[] { "Auto", "*", "Auto" },
                     new[] { U.Icon(notice.Level == "warn" ? "\uE7BA" : "\uE946", 18, nc), (UIElement)U.V(2, U.Label("Message from GarreRo"), U.T(notice.Text, 13.5, null, true)), nacts }), 16);
@@ -88,7 +88,7 @@ namespace GarreRo
                 U.H(scan != null ? "Score " + scan.Score + "/100" : "Ready to scan", 20),
                 U.Sub(hint, 12.5),
                 U.Hs(6, U.Badge(appliedCount + " / " + recCount + " tweaks active", Theme.Safe),
-                        U.Badge(active != null ? active.Name.Split('·')[0].Trim() : "No profile", Theme.Blue))).With(v => v.VerticalAlignment = VerticalAlignment.Center);
+                        U.Badge(active != null ? active.Name.Split('·')[0].Trim() : "No profile", Theme.DeepOrange))).With(v => v.VerticalAlignment = VerticalAlignment.Center);
             var optimization = U.Card(U.V(16, U.Cols(20, new[] { "Auto", "*" }, Shared.ScoreRing(scan != null ? scan.Score : (int?)null, 104), left),
                 U.Hs(10, U.Tip(U.Btn("Optimize Now", Flows.OptimizeNow, "PrimaryButton", "\uE945"), "Scans, then shows every change for you to review before applying."), U.Ghost("Scan PC", async () => await Flows.Scan(), "\uE721"))), 22);
             var flow = U.Flow(420,
@@ -114,7 +114,7 @@ namespace GarreRo
                 Row("Power plan", plan),
                 Row("Windows", new TextBlock { Text = hw != null ? hw.OsName.Replace("Windows ", "Win ") + " · " + hw.OsBuild : "Detecting…", FontSize = 12.5, Foreground = Theme.Text, TextAlignment = TextAlignment.Right, TextTrimming = TextTrimming.CharacterEllipsis }),
                 Row("Active game", game),
-                Row("Benchmark", new TextBlock { Text = "Before / after in FPS Lab →", FontSize = 12.5, Foreground = Theme.Teal, TextAlignment = TextAlignment.Right }),
+                Row("Benchmark", new TextBlock { Text = "Before / after in FPS Lab →", FontSize = 12.5, Foreground = Theme.Orange, TextAlignment = TextAlignment.Right }),
                 Row("Profile", new TextBlock { Text = active != null ? active.Name.Split('·')[0].Trim() : "—", FontSize = 12.5, Foreground = Theme.Text, TextAlignment = TextAlignment.Right })), 18);
             var hardware = U.Card(hw == null
                 ? U.V(8, U.Label("Hardware"), U.Sub("Detecting hardware…", 12.5))
@@ -251,7 +251,7 @@ namespace GarreRo
             var list = U.V(8, U.Label("How to boot faster"));
             if (b.Advice.Count == 0) U.Add(list, U.Sub("Your boot looks healthy. Nothing to fix.", 12.5), 0);
             foreach (var a in b.Advice)
-                U.Add(list, U.Cols(10, new[] { "Auto", "*" }, U.Icon("\uE946", 13, Theme.Blue), U.T(a, 12.5, null, true)), 0);
+                U.Add(list, U.Cols(10, new[] { "Auto", "*" }, U.Icon("\uE946", 13, Theme.DeepOrange), U.T(a, 12.5, null, true)), 0);
             var actions = new List<UIElement>();
             if (b.StartupApps > 8) actions.Add(U.Ghost("Manage startup apps", () => Host.Go("Services")));
             var fast = Catalog.Get("sys.faststartup");

@@ -34,7 +34,7 @@ namespace GarreRo
             var graph = new FrameGraph { A = before != null ? before.Graph : null, B = after != null ? after.Graph : null, Height = 240 };
             U.Add(page, U.Card(U.V(12,
                 U.Cols(14, new[] { "*", "Auto" }, U.V(2, U.H("Frame times", 15), U.Sub("Each frame in milliseconds. Lower is faster, and a flat line is smooth.", 12)),
-                    U.Hs(14, U.Hs(6, U.Dot(Theme.B("#FF8A00"), 8), U.Sub("Before", 12)), U.Hs(6, U.Dot(Theme.B("#FF3D2E"), 8), U.Sub("After", 12)))),
+                    U.Hs(14, U.Hs(6, U.Dot(Theme.Orange, 8), U.Sub("Before", 12)), U.Hs(6, U.Dot(Theme.Crimson, 8), U.Sub("After", 12)))),
                 graph), 20), 16);
 
             if (before != null && after != null) U.Add(page, Comparison(), 16);

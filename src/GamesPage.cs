@@ -100,8 +100,8 @@ namespace GarreRo
             bool kernel = GameCatalog.IsKernel(game.AntiCheat);
             var badges = U.Hs(6,
                 installed ? U.Badge("INSTALLED", Theme.Safe) : U.Badge("NOT DETECTED", Theme.Muted),
-                w.ActiveGame == game ? U.Badge("RUNNING", Theme.Teal) : null,
-                !string.IsNullOrEmpty(game.Genre) ? U.Badge(game.Genre.ToUpperInvariant(), Theme.Blue) : null,
+                w.ActiveGame == game ? U.Badge("RUNNING", Theme.Orange) : null,
+                !string.IsNullOrEmpty(game.Genre) ? U.Badge(game.Genre.ToUpperInvariant(), Theme.DeepOrange) : null,
                 !string.IsNullOrEmpty(game.AntiCheat) ? U.Tip(U.Badge((kernel ? "KERNEL AC · " : "") + game.AntiCheat.ToUpperInvariant(), kernel ? Theme.Caution : Theme.Muted),
                     kernel ? "Kernel-level anti-cheat. GarreRo never touches the game; it defaults to the Anti-Cheat Safe profile." : "Anti-cheat used by this game. GarreRo never touches game files, memory or anti-cheat.") : null);
             string detectList = game.Processes != null ? string.Join(", ", game.Processes.Select(x => x + ".exe")) : game.Exe + ".exe";
@@ -133,7 +133,7 @@ namespace GarreRo
             {
                 // Generic recommendations from the catalog.
                 if (!string.IsNullOrEmpty(game.AntiCheat))
-                    U.Add(root, U.Card(U.V(8, U.Hs(10, U.Icon("\uE83D", 18, kernel ? Theme.Caution : Theme.Teal),
+                    U.Add(root, U.Card(U.V(8, U.Hs(10, U.Icon("\uE83D", 18, kernel ? Theme.Caution : Theme.Orange),
                         U.H("Anti-cheat: " + game.AntiCheat, 15)),
                         U.Sub(kernel ? "This game runs kernel-level anti-cheat. GarreRo only changes standard Windows, power and input settings, never game files, memory or the anti-cheat, and uses the conservative Anti-Cheat Safe profile by default."
                                     : "GarreRo only changes standard Windows, power and input settings. It never modifies game files, injects anything, or interacts with the anti-cheat.", 12.5)), 18), 14);
@@ -364,7 +364,7 @@ namespace GarreRo
                     U.Ghost(Vendor.OpenLabel, () => Vendor.Open(), "\uE8A7"),
                     U.Ghost("Benchmark in FPS Lab", () => Host.Go("FPS Lab"), "\uE9D9")));
             if (Gtx1650(hw))
-                U.Add(tools, U.T("For your GTX 1650: VRAM is the usual limit on heavy RP servers. Watch the VRAM tile on the Dashboard while playing. If it stays above 3.7 GB, lower Texture quality one step before touching anything else.", 12, Theme.Teal, true), 4);
+                U.Add(tools, U.T("For your GTX 1650: VRAM is the usual limit on heavy RP servers. Watch the VRAM tile on the Dashboard while playing. If it stays above 3.7 GB, lower Texture quality one step before touching anything else.", 12, Theme.Orange, true), 4);
             U.Add(root, U.Card(tools, 18), 14);
         }
 
@@ -413,7 +413,7 @@ namespace GarreRo
                 : "Large modpacks need more heap. Don't exceed about half your system RAM, or Windows starts paging.";
             var allocation = U.Card(U.V(10,
                 U.Hs(12, U.H("RAM allocation", 15), U.Seg(new[] { "Vanilla", "Sodium", "OptiFine", "Modpack" }, vi, i => { mcVariant = variants[i]; Refresh(); })),
-                U.Hs(10, U.Num(gb + " GB", 34, Theme.Teal), U.Sub("recommended for " + Fmt.Num(ram, 0) + " GB system RAM", 12.5)),
+                U.Hs(10, U.Num(gb + " GB", 34, Theme.Orange), U.Sub("recommended for " + Fmt.Num(ram, 0) + " GB system RAM", 12.5)),
                 U.Sub(note, 12.5),
                 U.Label("Java arguments (Aikar's G1GC flags)"),
                 argsBorder,

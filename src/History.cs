@@ -53,7 +53,7 @@ namespace GarreRo
                 + (measured.Count > 0 ? " · average " + Fmt.Num(measured.Average(s => s.AvgFps), 0) + " FPS, 1% low "
                     + Fmt.Num(measured.Where(s => s.Low1 > 0).Select(s => s.Low1).DefaultIfEmpty(0).Average(), 0) : " · no FPS measured yet");
             double max = Math.Max(1, recent.Max(s => s.AvgFps));
-            Brush avg = Theme.B("#FF8A00"), low = Theme.B("#FF3D2E");
+            Brush avg = Theme.Orange, low = Theme.Crimson;
 
             var chart = new Grid { Height = 170 };
             for (int i = 0; i < recent.Count; i++)

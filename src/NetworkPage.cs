@@ -39,8 +39,8 @@ namespace GarreRo {
             // The values from the last 30-ping test are shown in place of the live monitor
             // figures. Negative ping or jitter means no value.
             double ping = test != null ? test.Avg : live.Ping, jit = test != null ? test.Jitter : live.Jitter, loss = test != null ? test.Loss : live.Loss;
-            var metrics = U.Even(12, Metric("Ping", ping >= 0 ? Fmt.Num(ping, 0) + " ms" : "—", Theme.Teal),
-                Metric("Jitter", jit >= 0 ? Fmt.Num(jit, 1) + " ms" : "—", Theme.Blue),
+            var metrics = U.Even(12, Metric("Ping", ping >= 0 ? Fmt.Num(ping, 0) + " ms" : "—", Theme.Orange),
+                Metric("Jitter", jit >= 0 ? Fmt.Num(jit, 1) + " ms" : "—", Theme.DeepOrange),
                 Metric("Packet loss", Fmt.Num(loss, 0) + "%", loss > 1 ? Theme.Caution : Theme.Safe));
             var m = U.Card(U.V(10, U.Label(test != null ? "Test result · 30 pings to " + test.Host : "Live · " + Core.Settings.PingHost), metrics,
                 U.Sub(test != null ? "min " + Fmt.Num(test.Min, 0) + " ms · max " + Fmt.Num(test.Max, 0) + " ms · " + test.Received + "/" + test.Sent + " replies" : "Run a test for a 30-sample measurement.", 12)));
@@ -59,7 +59,7 @@ namespace GarreRo {
                 foreach (var d in dns.OrderBy(d => d.Median <= 0 ? 9999 : d.Median)) {
                     var bar = new Border { Height = 6, CornerRadius = new CornerRadius(3), Background = d == best ? Theme.Accent : Theme.StrokeStrong,
                         HorizontalAlignment = HorizontalAlignment.Left, Width = d.Median > 0 ? Math.Max(6, 260 * d.Median / worst) : 0 };
-                    U.Add(dnsCard, U.Cols(12, new[] { "200", "*", "90" }, U.Hs(6, U.T(d.Name, 12.5, null, true), d.Current ? U.Badge("CURRENT", Theme.Blue) : null, d == best ? U.Badge("FASTEST", Theme.Safe) : null),
+                    U.Add(dnsCard, U.Cols(12, new[] { "200", "*", "90" }, U.Hs(6, U.T(d.Name, 12.5, null, true), d.Current ? U.Badge("CURRENT", Theme.DeepOrange) : null, d == best ? U.Badge("FASTEST", Theme.Safe) : null),
                         bar, U.T(d.Median > 0 ? Fmt.Num(d.Median, 1) + " ms" : "timeout", 12.5, d.Median > 0 ? Theme.Text : Theme.Danger, true)), 6);
                 }
                 // The switch button only appears when the fastest resolver is not the one already
@@ -147,7 +147,7 @@ namespace GarreRo {
                 U.V(4, U.Label("Game server"), U.Dropdown(bopts, boostHost, v => { boostHost = v; Refresh(); }, 380)), new Border(),
                 U.Hs(10, U.Btn(res == null ? "Check my route" : "Check again", RunBoostCheck, "PrimaryButton", "\uE768")));
             row.VerticalAlignment = VerticalAlignment.Bottom;
-            var col = U.V(14, U.Section("Could Ping Boost help you?", "Compares your normal route with going through a fast data centre first, like ExitLag does. Nothing is changed, it's only a test", U.Badge("COMING TO PRO", Theme.B("#FF8A00"))), row);
+            var col = U.V(14, U.Section("Could Ping Boost help you?", "Compares your normal route with going through a fast data centre first, like ExitLag does. Nothing is changed, it's only a test", U.Badge("COMING TO PRO", Theme.Orange)), row);
 
             if (res == null) {
                 U.Add(col, U.Sub("Pick the server you play on and press Check my route. It takes about 15 seconds. To add your FiveM server, paste its cfx.re join link in the Game Route Monitor below.", 12.5).With(t => t.TextWrapping = TextWrapping.Wrap), 0);
@@ -169,10 +169,10 @@ namespace GarreRo {
                 bool toServer = b.RelayToServer >= 0; double total = b.Total;
                 table.Children.Add(row2("Relay in " + b.Relay.City, b.ToRelay >= 0 ? Fmt.Num(b.ToRelay, 0) + " ms" : "no reply", toServer ? "~" + Fmt.Num(b.RelayToServer, 0) + " ms" : "—", total > 0 ? "~" + Fmt.Num(total, 0) + " ms" : "—", !noGain && b == best, false));
             }
-            U.Add(col, new Border { Background = Theme.B("#111216"), CornerRadius = new CornerRadius(8), Padding = new Thickness(14, 10, 14, 12), Child = table }, 0);
+            U.Add(col, new Border { Background = Theme.CardStrong, CornerRadius = new CornerRadius(8), Padding = new Thickness(14, 10, 14, 12), Child = table }, 0);
 
-            U.Add(col, new Border { Background = Theme.B("#111216"), BorderBrush = Theme.B("#24262C"), BorderThickness = new Thickness(1), CornerRadius = new CornerRadius(8), Padding = new Thickness(14, 10, 14, 10),
-                Child = U.Hs(10, U.Icon("\uE946", 15, Theme.Teal), U.T(PingBoost.Verdict(res), 13, Theme.Text, true).With(t => t.TextWrapping = TextWrapping.Wrap)) }, 0);
+            U.Add(col, new Border { Background = Theme.CardStrong, BorderBrush = Theme.StrokeStrong, BorderThickness = new Thickness(1), CornerRadius = new CornerRadius(8), Padding = new Thickness(14, 10, 14, 10),
+                Child = U.Hs(10, U.Icon("\uE946", 15, Theme.Orange), U.T(PingBoost.Verdict(res), 13, Theme.Text, true).With(t => t.TextWrapping = TextWrapping.Wrap)) }, 0);
             U.Add(col, U.T("Server in " + (res.ServerPlace ?? "unknown location") + " · tested " + Fmt.Ago(res.Time) + ". Your pings are measured; the data-centre-to-server part is estimated from the distance (those networks take near-direct paths).", 11.5, Theme.Muted, true).With(t => t.TextWrapping = TextWrapping.Wrap), 0);
             return U.Card(col, 20);
         }
@@ -210,7 +210,7 @@ namespace GarreRo {
             // physically too fast for the located server. For example, if MinRttMs gives 40 ms,
             // any minimum below 50 ms shows the badge.
             if (km > 0 && s != null && s.Min > 0 && s.Min < NetTools.MinRttMs(km) * 1.25) {
-                U.Add(line, U.Tip(U.Badge("EDGE NODE", Theme.Blue), "Your ping (" + Fmt.Num(s.Min, 0) + " ms) is faster than the distance to " + t.Location + " allows. You're most likely connecting to a DDoS-protection or proxy node near you, which forwards to the real server."), 4);
+                U.Add(line, U.Tip(U.Badge("EDGE NODE", Theme.DeepOrange), "Your ping (" + Fmt.Num(s.Min, 0) + " ms) is faster than the distance to " + t.Location + " allows. You're most likely connecting to a DDoS-protection or proxy node near you, which forwards to the real server."), 4);
                 basis += " Your ping is lower than that, so you're reaching a closer protection/edge node.";
             }
             line.ToolTip = basis;
@@ -302,7 +302,7 @@ namespace GarreRo {
             row.VerticalAlignment = VerticalAlignment.Bottom;
 
             var col = U.V(14, U.Section("Route Lab", "Is a VPN or tunnel faster than your normal route for this server? Measured, not guessed",
-                U.Tip(U.Badge("NOW: " + active.ToUpperInvariant(), active == "Direct" ? Theme.Safe : Theme.Blue), "The route your traffic is taking right now")), row, OwnServers());
+                U.Tip(U.Badge("NOW: " + active.ToUpperInvariant(), active == "Direct" ? Theme.Safe : Theme.DeepOrange), "The route your traffic is taking right now")), row, OwnServers());
 
             if (res == null || res.Count == 0) {
                 U.Add(col, U.Sub("No results for this server yet. Press Run route test.", 12.5), 0);
@@ -314,7 +314,7 @@ namespace GarreRo {
                 table.Children.Add(U.Cols(10, labCols, U.Label("Route"), U.Label("Average"), U.Label("Best"), U.Label("Jitter"), U.Label("Loss"), new Border { Width = 200 }));
                 foreach (var rr in res.OrderBy(x => x.Score)) {
                     var s = rr.Stats;
-                    var verdict = U.Hs(6, rr == best ? U.Badge("FASTEST", Theme.Safe) : null, rr == quiet && res.Count > 1 ? U.Badge("MOST STABLE", Theme.Blue) : null);
+                    var verdict = U.Hs(6, rr == best ? U.Badge("FASTEST", Theme.Safe) : null, rr == quiet && res.Count > 1 ? U.Badge("MOST STABLE", Theme.DeepOrange) : null);
                     verdict.Width = 200;
                     var rowp = U.Cols(10, labCols, U.V(0, U.T(rr.Route, 13, Theme.Text), U.Sub("tested " + Fmt.Ago(rr.Time), 11)),
                         U.T(s.Avg >= 0 ? Fmt.Num(s.Avg, 0) + " ms" : "no reply", 13, rr == best ? Theme.Safe : Theme.Text),
@@ -325,10 +325,10 @@ namespace GarreRo {
                     rowp.Margin = new Thickness(0, 8, 0, 0);
                     table.Children.Add(rowp);
                 }
-                U.Add(col, new Border { Background = Theme.B("#111216"), CornerRadius = new CornerRadius(8), Padding = new Thickness(14, 10, 14, 12), Child = table }, 0);
+                U.Add(col, new Border { Background = Theme.CardStrong, CornerRadius = new CornerRadius(8), Padding = new Thickness(14, 10, 14, 12), Child = table }, 0);
 
-                var bar = new Border { Background = Theme.B("#111216"), BorderBrush = Theme.B("#24262C"), BorderThickness = new Thickness(1), CornerRadius = new CornerRadius(8), Padding = new Thickness(14, 10, 14, 10),
-                    Child = U.Cols(10, new[] { "Auto", "*", "Auto" }, U.Icon("\uE946", 15, Theme.Teal), U.T(RouteLab.Verdict(res), 13, Theme.Text, true), SwitchButton(res, active)) };
+                var bar = new Border { Background = Theme.CardStrong, BorderBrush = Theme.StrokeStrong, BorderThickness = new Thickness(1), CornerRadius = new CornerRadius(8), Padding = new Thickness(14, 10, 14, 10),
+                    Child = U.Cols(10, new[] { "Auto", "*", "Auto" }, U.Icon("\uE946", 15, Theme.Orange), U.T(RouteLab.Verdict(res), 13, Theme.Text, true), SwitchButton(res, active)) };
                 U.Add(col, bar, 0);
             }
             U.Add(col, U.T((RouteLab.WarpInstalled ? "Cloudflare WARP and your WireGuard servers are tested automatically (each switched on for about 20 seconds, then back off). " : "Your WireGuard servers are tested automatically (each switched on for about 20 seconds, then back off). ") +
@@ -404,7 +404,7 @@ namespace GarreRo {
                     U.V(0, U.T(tun.Name, 13, Theme.Text), U.Sub((up ? "Connected" : "Off") + " · " + (tun.FromApp ? "from the WireGuard app" : tun.Path), 11)),
                     side), 0);
             }
-            return new Border { Background = Theme.B("#111216"), CornerRadius = new CornerRadius(8), Padding = new Thickness(14, 10, 14, 12), Child = col };
+            return new Border { Background = Theme.CardStrong, CornerRadius = new CornerRadius(8), Padding = new Thickness(14, 10, 14, 12), Child = col };
         }
 
         void AddTunnel() {
@@ -423,7 +423,7 @@ namespace GarreRo {
 
         // The free route server walkthrough.
         static UIElement FreeServerGuide() {
-            Func<string, string, UIElement> step = (n, text) => U.Cols(10, new[] { "Auto", "*" }, U.Badge(n, Theme.Teal), U.T(text, 12.5, null, true));
+            Func<string, string, UIElement> step = (n, text) => U.Cols(10, new[] { "Auto", "*" }, U.Badge(n, Theme.Orange), U.T(text, 12.5, null, true));
             return U.V(10,
                 U.Sub("A route server only helps when your ISP's path to the game server is bad. It can't beat distance, so test before relying on it. Takes about 20 minutes, once.", 12),
                 step("1", "Make a free Oracle Cloud account (Always Free tier). Choose the home region closest to the game server, e.g. Frankfurt or London for EU servers. It can't be changed later. A card is needed for verification; Always Free resources aren't charged."),
@@ -509,11 +509,11 @@ namespace GarreRo {
 
             bool fivem = t.Info != null && t.Info.StartsWith("FiveM");
             UIElement icon = fivem ? U.AppIcon(AppIcons.FromFile(AppIcons.GameExe("fivem"), 32), "5M", 32)
-                : new Border { Width = 32, Height = 32, CornerRadius = new CornerRadius(7), Background = Theme.B("#111216"), BorderBrush = Theme.B("#24262C"), BorderThickness = new Thickness(1),
-                    Child = (UIElement)U.Icon(custom ? "\uE968" : "\uE774", 14, Theme.Sub).With((System.Action<FrameworkElement>)(i => i.HorizontalAlignment = HorizontalAlignment.Center)) };
+                : new Border { Width = 32, Height = 32, CornerRadius = new CornerRadius(7), Background = Theme.CardStrong, BorderBrush = Theme.StrokeStrong, BorderThickness = new Thickness(1),
+                    Child = U.Icon(custom ? "\uE968" : "\uE774", 14, Theme.Sub).With(i => i.HorizontalAlignment = HorizontalAlignment.Center) };
 
             var name = U.V(2, new TextBlock { Text = t.Name, FontSize = 13.5, FontWeight = FontWeights.SemiBold, Foreground = Theme.Text, TextTrimming = TextTrimming.CharacterEllipsis }, LocationLine(t));
-            if (fivem) U.Add(name, new TextBlock { Text = t.Info.Replace("FiveM · ", ""), FontSize = 11.5, Foreground = Theme.Teal, TextTrimming = TextTrimming.CharacterEllipsis }, 0);
+            if (fivem) U.Add(name, new TextBlock { Text = t.Info.Replace("FiveM · ", ""), FontSize = 11.5, Foreground = Theme.Orange, TextTrimming = TextTrimming.CharacterEllipsis }, 0);
             name.VerticalAlignment = VerticalAlignment.Center;
             var actions = U.Hs(6,
                 U.Tip(U.Ghost("", () => Trace(target.Host), "\uE9D9").With(b => b.Padding = new Thickness(9, 7, 1, 7)), "Trace the route hop by hop"),
@@ -521,9 +521,9 @@ namespace GarreRo {
             actions.HorizontalAlignment = HorizontalAlignment.Right;
             var grid = U.Cols(12, RouteCols, icon, name, cells[0], cells[1], cells[2], cells[3], actions);
 
-            var row = new Border { Background = Theme.B("#111216"), BorderBrush = Theme.B("#1A1B20"), BorderThickness = new Thickness(1), CornerRadius = new CornerRadius(8), Padding = new Thickness(14, 10, 14, 10), Child = grid };
+            var row = new Border { Background = Theme.CardStrong, BorderBrush = Theme.Stroke, BorderThickness = new Thickness(1), CornerRadius = new CornerRadius(8), Padding = new Thickness(14, 10, 14, 10), Child = grid };
             row.MouseEnter += (sender, e) => row.BorderBrush = Theme.CardHover;
-            row.MouseLeave += (sender, e) => row.BorderBrush = Theme.B("#1A1B20");
+            row.MouseLeave += (sender, e) => row.BorderBrush = Theme.Stroke;
             return row;
         }
 

@@ -28,7 +28,7 @@ namespace GarreRo
             var build = U.Btn("Build a plan", () => BuildPlan(plans), "PrimaryButton", "\uE710");
             build.IsEnabled = plans.Count > 0;
             U.Add(page, U.Card(U.Cols(16, new[] { "*", "Auto" },
-                U.V(4, U.Hs(8, U.H("Build your own plan", 15), Pro.HasPro ? null : U.Badge("PRO", Theme.B("#FF8A00"))),
+                U.V(4, U.Hs(8, U.H("Build your own plan", 15), Pro.HasPro ? null : U.Badge("PRO", Theme.Orange)),
                     U.Sub("Start from any plan, set how low the CPU may clock, keep USB and PCI Express awake, and choose when the PC sleeps. The new plan becomes your active one.", 12.5)),
                 build), 18), 14);
 

@@ -521,8 +521,8 @@ namespace GarreRo
                             Low1 = 70 + i * 2.6 + rnd.Next(-4, 4), AvgPing = 30 });
                 }
                 var card = History.Card(args.Length > 2 && args[2] == "sample" ? "sample" : "fivem");
-                var holder = new Border { Width = 1000, Background = Theme.B("#000000"),
-                    Padding = new Thickness(16), Child = (UIElement)card };
+                var holder = new Border { Width = 1000, Background = Theme.BgDeep,
+                    Padding = new Thickness(16), Child = card };
                 holder.Measure(new System.Windows.Size(1000, 2000));
                 holder.Arrange(new Rect(holder.DesiredSize));
                 holder.UpdateLayout();

@@ -52,7 +52,7 @@ namespace GarreRo
             var name = U.T(plan, 15);
             name.FontWeight = FontWeights.SemiBold;
             return U.Card(U.Cols(16, new[] { "*", "Auto" },
-                U.V(4, U.Hs(8, name, Pro.HasPro ? U.Badge(Pro.IsTrial ? "TRIAL" : "PRO", Theme.B("#FF8A00")) : null), U.Sub(detail, 12.5)),
+                U.V(4, U.Hs(8, name, Pro.HasPro ? U.Badge(Pro.IsTrial ? "TRIAL" : "PRO", Theme.Orange) : null), U.Sub(detail, 12.5)),
                 U.Btn("Enter a key", () => { if (Activation.Show(null)) Core.RaiseChanged(); }, "PrimaryButton", "\uE8D7")), 20);
         }
 

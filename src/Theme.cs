@@ -23,12 +23,9 @@ namespace GarreRo {
     public static readonly SolidColorBrush CardStrong = B("#111216");
     public static readonly SolidColorBrush Stroke = B("#1A1B20");
     public static readonly SolidColorBrush StrokeStrong = B("#24262C");
-    /// <summary>
-    /// The names Teal, Blue and Violet hold orange-red values; go by the hex, not the name.
-    /// </summary>
-    public static readonly SolidColorBrush Teal = B("#FF8A00");
-    public static readonly SolidColorBrush Blue = B("#FF6A00");
-    public static readonly SolidColorBrush Violet = B("#FF3D2E");
+    public static readonly SolidColorBrush Orange = B("#FF8A00");
+    public static readonly SolidColorBrush DeepOrange = B("#FF6A00");
+    public static readonly SolidColorBrush Crimson = B("#FF3D2E");
     public static readonly SolidColorBrush Safe = B("#34D399");
     public static readonly SolidColorBrush Caution = B("#FBBF24");
     public static readonly SolidColorBrush Danger = B("#FB7185");

@@ -102,7 +102,7 @@ namespace GarreRo
 
             card = new Border { CornerRadius = new CornerRadius(14),
                                 Background = new LinearGradientBrush(Theme.C("#FF111216"), Theme.C("#FF0F1013"), 90),
-                                BorderBrush = Theme.B("#24262C"), BorderThickness = new Thickness(1), Padding = new Thickness(24),
+                                BorderBrush = Theme.StrokeStrong, BorderThickness = new Thickness(1), Padding = new Thickness(24),
                                 HorizontalAlignment = System.Windows.HorizontalAlignment.Left,
                                 VerticalAlignment = System.Windows.VerticalAlignment.Top,
                                 Effect = new DropShadowEffect { BlurRadius = 36, ShadowDepth = 0, Opacity = 0.7, Color = Colors.Black } };
@@ -366,7 +366,7 @@ namespace GarreRo
             items.Add(new[] { "\uE7FC", "Games", foundG.Count > 0 ? string.Join(", ", foundG) : "None of the supported games found yet" });
 
             var list = new StackPanel { Margin = new Thickness(0, 6, 0, 0) };
-            var verdict = U.T("", 13, Theme.Teal, true);
+            var verdict = U.T("", 13, Theme.Orange, true);
             var shown = 0;
             // One detected row is revealed every 380 ms; with six rows the verdict appears on the
             // seventh tick, about 2.7 s in.
@@ -377,7 +377,7 @@ namespace GarreRo
                 {
                     var it = items[shown++];
                     var row = U.Cols(12, new[] { "Auto", "90", "*", "Auto" },
-                        U.Icon(it[0], 15, Theme.Teal), U.T(it[1], 12.5, Theme.Sub, true), U.T(it[2], 12.5, Theme.Text, false), U.Icon("\uE73E", 12, Theme.Safe));
+                        U.Icon(it[0], 15, Theme.Orange), U.T(it[1], 12.5, Theme.Sub, true), U.T(it[2], 12.5, Theme.Text, false), U.Icon("\uE73E", 12, Theme.Safe));
                     row.Margin = new Thickness(0, 0, 0, 8);
                     row.Opacity = 0;
                     list.Children.Add(row);
@@ -426,7 +426,7 @@ namespace GarreRo
                 var card = new Border { CornerRadius = new CornerRadius(10), BorderThickness = new Thickness(1.5),
                                         Padding = new Thickness(14, 12, 14, 12), Margin = new Thickness(0, 0, 0, 8), Cursor = System.Windows.Input.Cursors.Hand };
                 card.Child = U.Cols(14, new[] { "Auto", "*" },
-                    U.Icon(opt[1], 20, Theme.Teal),
+                    U.Icon(opt[1], 20, Theme.Orange),
                     U.V(2, U.T(opt[2], 14, Theme.Text, true), U.Sub(opt[3], 12)));
                 // Each handler captures its own opt, so clicking sets that option's id and
                 // repaints every card's selected state.

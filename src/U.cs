@@ -14,7 +14,7 @@ namespace GarreRo
     /// <summary>The UI kit: every page, card and dialog is built from these.</summary>
     public static class U
     {
-        public static SolidColorBrush Crimson { get { return Theme.Violet; } }
+        public static SolidColorBrush Crimson { get { return Theme.Crimson; } }
 
         // Open or closed, by state key, for this session: a rebuilt page keeps what the user opened.
         static readonly Dictionary<string, bool> opened = new Dictionary<string, bool>();
@@ -206,7 +206,7 @@ namespace GarreRo
             var b = new Button
             {
                 Style = S("LinkButton"), VerticalAlignment = VerticalAlignment.Center, HorizontalAlignment = HorizontalAlignment.Left,
-                Content = new StackPanel { Orientation = Orientation.Horizontal, Children = { T(text, 12.5, Theme.Teal) } }
+                Content = new StackPanel { Orientation = Orientation.Horizontal, Children = { T(text, 12.5, Theme.Orange) } }
             };
             b.Click += delegate { onClick(); };
             return b;
@@ -265,7 +265,7 @@ namespace GarreRo
             {
                 for (int i = 0; i < parts.Count; i++)
                 {
-                    parts[i].Background = i == selected ? Theme.Tint(Theme.Blue, 0x33) : Brushes.Transparent;
+                    parts[i].Background = i == selected ? Theme.Tint(Theme.DeepOrange, 0x33) : Brushes.Transparent;
                     parts[i].Foreground = i == selected ? Theme.Text : Theme.Sub;
                 }
             };
@@ -445,7 +445,7 @@ namespace GarreRo
                     // A value that can't be read shows "?" and the list still builds.
                     try { cur = op.Current(); } catch { cur = "?"; }
                     Add(list, Mono(op.Target, 11), 4);
-                    Add(list, Hs(14, Mono("Now → " + cur, 11, Theme.Muted), Mono("After → " + op.Desired, 11, Theme.Teal)), 1);
+                    Add(list, Hs(14, Mono("Now → " + cur, 11, Theme.Muted), Mono("After → " + op.Desired, 11, Theme.Orange)), 1);
                 }
             }
             // A long batch scrolls inside the dialog instead of pushing its buttons off screen.
@@ -478,12 +478,12 @@ namespace GarreRo
                 tile.Background = new ImageBrush(icon) { Stretch = Stretch.UniformToFill };
                 return tile;
             }
-            tile.Background = Theme.Tint(Theme.Blue, 0x26);
-            tile.BorderBrush = Theme.Tint(Theme.Blue, 0x55);
+            tile.Background = Theme.Tint(Theme.DeepOrange, 0x26);
+            tile.BorderBrush = Theme.Tint(Theme.DeepOrange, 0x55);
             tile.BorderThickness = new Thickness(1);
             tile.Child = new TextBlock
             {
-                Text = initials, FontFamily = Theme.Display, FontSize = size * 0.36, Foreground = Theme.Teal,
+                Text = initials, FontFamily = Theme.Display, FontSize = size * 0.36, Foreground = Theme.Orange,
                 HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center
             };
             return tile;

@@ -79,8 +79,8 @@ namespace GarreRo
             ChangeRecord last = Core.Backups.LastFor(t.Id);
 
             var tags = U.Hs(6, U.RiskBadge(t.Risk),
-                t.Reboot ? U.Tip(U.Badge("RESTART", Theme.Blue), "Takes effect after you restart Windows.") as UIElement : null,
-                (!t.FiveMSafe) ? U.Tip(U.Badge("NOT FIVEM SAFE", Theme.Caution), "Excluded from the FiveM Safe profile.") as UIElement : null);
+                t.Reboot ? U.Tip(U.Badge("RESTART", Theme.DeepOrange), "Takes effect after you restart Windows.") : null,
+                (!t.FiveMSafe) ? U.Tip(U.Badge("NOT FIVEM SAFE", Theme.Caution), "Excluded from the FiveM Safe profile.") : null);
             var state = new TextBlock
             {
                 Text = applied ? "Active" : (issue != null ? "Not supported" : "Not applied"),
@@ -107,7 +107,7 @@ namespace GarreRo
                 sw.ToolTip = applied
                     ? (last != null ? "Turn off: puts back the value from before GarreRo changed it" : "Turn off: back to the Windows default")
                     : (locked ? "Pro tweak · included with a license key" : "Turn on: shows the exact change, then applies it with a backup");
-                trailing = locked ? (FrameworkElement)U.Hs(8, U.Badge("PRO", Theme.B("#FF8A00")), sw) : sw;
+                trailing = locked ? U.Hs(8, U.Badge("PRO", Theme.Orange), sw) : sw;
                 trailing.VerticalAlignment = VerticalAlignment.Center;
             }
             // An empty 44-wide border holds the switch's slot on normal cards, so the state labels
@@ -123,7 +123,7 @@ namespace GarreRo
             U.Add(body, facts, 4);
             // The personal note appears only once hardware is known and matches the target rig.
             if (t.Why != null && Core.Hw != null && Core.Hw.IsTargetRig)
-                U.Add(body, U.T("For your PC: " + t.Why, 12, Theme.Teal, true), 2);
+                U.Add(body, U.T("For your PC: " + t.Why, 12, Theme.Orange, true), 2);
             if (issue == null)
             {
                 // The precise setting the switch controls, and what it will be set to.
@@ -136,7 +136,7 @@ namespace GarreRo
                     try { cur = op.Current(); } catch { cur = "?"; }
                     ops.Children.Add(U.Mono(op.Target, 11));
                     var pair = U.Hs(14, U.Mono("Now → " + cur, 11, Theme.Muted),
-                                        U.Mono("After → " + op.Desired, 11, Theme.Teal));
+                                        U.Mono("After → " + op.Desired, 11, Theme.Orange));
                     pair.Margin = new Thickness(0, 1, 0, 6);
                     ops.Children.Add(pair);
                 }
