@@ -142,10 +142,10 @@ namespace GarreRo
             var running = w.ActiveGame == g;
             // Installed games show their profile name, or a generic label when no profile is
             // mapped.
-            bool exe = false; exe = g.IsInstalled();
+            bool installed = g.IsInstalled();
             var prof = Core.Profiles.Get(Games.ProfileFor(g));
             string sub = running ? "Running" + LiveFps(g)
-                : exe ? (prof != null ? prof.Name.Split('·')[0].Trim() : "Gaming profile")
+                : installed ? (prof != null ? prof.Name.Split('·')[0].Trim() : "Gaming profile")
                 : "Not detected on this PC";
             var icon = U.GameIcon(g, 44);
             var name = new TextBlock { Text = g.Name, FontSize = 14.5, FontWeight = FontWeights.SemiBold, Foreground = Theme.Text };

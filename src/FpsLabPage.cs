@@ -15,7 +15,7 @@ namespace GarreRo
         static readonly int[] Lengths = { 30, 60, 120 };
         // Kept for the whole run, so a "before" survives going off to apply tweaks.
         static FrameStats before, after;
-        static int length = 1;
+        static int lengthIndex = 1;
 
         public override UIElement Build()
         {
@@ -24,7 +24,7 @@ namespace GarreRo
                 U.H("Capture", 17),
                 U.Sub("Start your game, then capture while you play. Do the same thing both times (same map, same spot, same settings), so the numbers compare. GarreRo reads the frames Windows presents; nothing is injected into the game.", 12.5),
                 U.Cols(14, new[] { "Auto", "*", "Auto" },
-                    U.Seg(Lengths.Select(s => s + " s").ToArray(), length, i => length = i),
+                    U.Seg(Lengths.Select(s => s + " s").ToArray(), lengthIndex, i => lengthIndex = i),
                     new Border(),
                     U.Hs(10, U.Btn("Capture before", () => Capture(false), "PrimaryButton", "\uE7C8"),
                         U.Btn("Capture after", () => Capture(true), "GhostButton", "\uE7C8")))), 20));
@@ -87,7 +87,7 @@ namespace GarreRo
                 Dlg.Info("No game is drawing frames", "Start your game and get into a match or world, then capture again.");
                 return;
             }
-            int secs = Lengths[length];
+            int secs = Lengths[lengthIndex];
             FrameStats s;
             try
             {

@@ -353,8 +353,8 @@ namespace GarreRo
                 new[] {"Extended distance scaling", "Off"},
                 new[] {"VSync", "Off. Cap FPS instead"}
             });
-            var cfg = Settings(Vendor.Title("fivem"), Vendor.Note("fivem"), Vendor.Rows("fivem", hz, hw));
-            U.Add(root, U.Flow(380, livePanel, cfg), 14);
+            var driver = Settings(Vendor.Title("fivem"), Vendor.Note("fivem"), Vendor.Rows("fivem", hz, hw));
+            U.Add(root, U.Flow(380, livePanel, driver), 14);
 
             var tools = U.V(10,
                 U.H("FiveM tools", 15),
@@ -383,8 +383,8 @@ namespace GarreRo
                 new[] {"VSync / Motion blur", "Off / Off"},
                 new[] {"Show grass", "Off"}
             });
-            var ini = Settings(Vendor.Title("fortnite"), Vendor.Note("fortnite"), Vendor.Rows("fortnite", hz, hw));
-            U.Add(root, U.Flow(380, live, ini), 14);
+            var driver = Settings(Vendor.Title("fortnite"), Vendor.Note("fortnite"), Vendor.Rows("fortnite", hz, hw));
+            U.Add(root, U.Flow(380, live, driver), 14);
             U.Add(root, U.Card(U.V(8, U.H("Shader cache", 15), U.Sub("Fortnite compiles shaders during your first matches after each update or driver change. Play one or two matches before benchmarking. Only reset the shader cache if you see constant stutter.", 12.5),
                 U.Hs(10, U.Ghost("Reset shader cache", () => Flows.Maintenance("Reset shader cache", "Deletes " + Vendor.ShaderCacheText + ". They're rebuilt automatically.", Maintenance.ClearShaderCache, true), "\uE74D"),
                     U.Ghost("Benchmark in FPS Lab", () => Host.Go("FPS Lab"), "\uE9D9"))), 18), 14);
@@ -429,9 +429,9 @@ namespace GarreRo
                 new[] {"Java runtime", "Java 21 (1.20.5+), Java 17 (1.18–1.20.4)"}
             });
             // Zero is passed as the refresh rate for the Minecraft rows.
-            var launcherTips = Settings(Vendor.Title("minecraft"), null, Vendor.Rows("minecraft", 0, hw));
+            var driver = Settings(Vendor.Title("minecraft"), null, Vendor.Rows("minecraft", 0, hw));
             U.Add(root, allocation, 14);
-            U.Add(root, U.Flow(380, cfg, launcherTips), 14);
+            U.Add(root, U.Flow(380, cfg, driver), 14);
         }
     }
 }

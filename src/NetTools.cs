@@ -179,9 +179,9 @@ namespace GarreRo
             var results = new List<DnsResult>();
             foreach (var r in list)
             {
-                var at = r[1].Split(':');
-                string ip = at[0];
-                int port = at.Length > 1 ? int.Parse(at[1]) : 53;
+                var parts = r[1].Split(':');
+                string ip = parts[0];
+                int port = parts.Length > 1 ? int.Parse(parts[1]) : 53;
                 progress("Asking " + r[0] + " (" + ip + ")…");
                 var times = GameDomains.Select(d => DnsQuery(ip, port, d, 1000)).Where(ms => ms >= 0).OrderBy(ms => ms).ToList();
                 int n = times.Count;

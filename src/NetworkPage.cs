@@ -157,17 +157,17 @@ namespace GarreRo {
             var cols = new[] { "2*", "*", "*", "*" };
             var table = new StackPanel();
             table.Children.Add(U.Cols(10, cols, U.Label("Route"), U.Label("Your ping to it"), U.Label("On to the server"), U.Label("Total")));
-            Func<string, string, string, string, bool, bool, UIElement> row2 = (name, a, b, total, top, direct) => {
+            Func<string, string, string, string, bool, bool, UIElement> tableRow = (name, a, b, total, top, direct) => {
                 var r2 = U.Cols(10, cols, U.Hs(8, U.T(name, 13, Theme.Text), top ? U.Badge("BEST", Theme.Safe) : null), U.T(a, 13, Theme.Sub), U.T(b, 13, Theme.Sub), U.T(total, 13, top ? Theme.Safe : (direct ? Theme.Text : Theme.Sub)));
                 r2.Margin = new Thickness(0, 8, 0, 0);
                 return r2;
             };
             // When no relay beats direct, the Direct row carries the BEST highlight.
             var best = res.Best; bool noGain = best == null || res.Gain <= 0;
-            table.Children.Add(row2("Direct (your internet provider)", "—", "—", res.Direct.Avg >= 0 ? Fmt.Num(res.Direct.Avg, 0) + " ms" : "no reply", noGain, true));
+            table.Children.Add(tableRow("Direct (your internet provider)", "—", "—", res.Direct.Avg >= 0 ? Fmt.Num(res.Direct.Avg, 0) + " ms" : "no reply", noGain, true));
             foreach (var b in res.Rows.Take(6)) {
                 bool toServer = b.RelayToServer >= 0; double total = b.Total;
-                table.Children.Add(row2("Relay in " + b.Relay.City, b.ToRelay >= 0 ? Fmt.Num(b.ToRelay, 0) + " ms" : "no reply", toServer ? "~" + Fmt.Num(b.RelayToServer, 0) + " ms" : "—", total > 0 ? "~" + Fmt.Num(total, 0) + " ms" : "—", !noGain && b == best, false));
+                table.Children.Add(tableRow("Relay in " + b.Relay.City, b.ToRelay >= 0 ? Fmt.Num(b.ToRelay, 0) + " ms" : "no reply", toServer ? "~" + Fmt.Num(b.RelayToServer, 0) + " ms" : "—", total > 0 ? "~" + Fmt.Num(total, 0) + " ms" : "—", !noGain && b == best, false));
             }
             U.Add(col, new Border { Background = Theme.CardStrong, CornerRadius = new CornerRadius(8), Padding = new Thickness(14, 10, 14, 12), Child = table }, 0);
 
@@ -294,11 +294,11 @@ namespace GarreRo {
             var res = labResults.TryGetValue(labHost, out var r) ? r : null;
             string active = RouteLab.ActiveRoute();
 
-            var sreBtn = U.Hs(10, U.Tip(U.Ghost("Test current route", TestCurrentRoute, "\uE9D9"), "Measures whatever route is active right now, e.g. after you connect Proton VPN in its app"),
+            var testButtons = U.Hs(10, U.Tip(U.Ghost("Test current route", TestCurrentRoute, "\uE9D9"), "Measures whatever route is active right now, e.g. after you connect Proton VPN in its app"),
                 U.Tip(U.Btn("Run route test", RunRouteLab, "PrimaryButton", "\uE768"),
                 (RouteLab.WarpInstalled || WireGuard.Tunnels().Count > 0) ? "Measures your current route, then direct, Cloudflare WARP and your own WireGuard servers (each switched on and back off automatically)" : "Measures your current route"));
             var row = U.Cols(14, new[] { "Auto", "*", "Auto" },
-                U.V(4, U.Label("Game server"), U.Dropdown(opts, labHost, v => { labHost = v; Refresh(); }, 380)), new Border(), sreBtn);
+                U.V(4, U.Label("Game server"), U.Dropdown(opts, labHost, v => { labHost = v; Refresh(); }, 380)), new Border(), testButtons);
             row.VerticalAlignment = VerticalAlignment.Bottom;
 
             var col = U.V(14, U.Section("Route Lab", "Is a VPN or tunnel faster than your normal route for this server? Measured, not guessed",

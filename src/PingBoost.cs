@@ -145,9 +145,9 @@ namespace GarreRo
             // Results are stored under the server host, case-insensitively. A newer check replaces
             // the older one.
             lock (last) last[t.Host] = r;
-            var best0 = r.Best;
+            var bestRow = r.Best;
             Log.Write("ping boost check " + t.Host + " (" + r.ServerPlace + "): direct " + Fmt.Num(r.Direct.Avg, 0)
-                + " ms, best " + (best0 != null ? best0.Relay.City + " " + Fmt.Num(best0.Total, 0) + " ms" : "none")
+                + " ms, best " + (bestRow != null ? bestRow.Relay.City + " " + Fmt.Num(bestRow.Total, 0) + " ms" : "none")
                 + " · " + string.Join(", ", r.Rows.Where(x => x.ToRelay >= 0).Select(x => x.Relay.Id + "=" + Fmt.Num(x.ToRelay, 0))));
             return r;
         }

@@ -88,7 +88,7 @@ namespace GarreRo
                 paint();
             }, U.T(it.Value, 12.5)));
 
-            var rows2 = U.V(0,
+            var optionRows = U.V(0,
                 U.OptionRow("Show the overlay", "Stats in the corner you pick below, on top of your game.", U.Switch(null, s.OverlayEnabled, on => Overlay.Toggle())),
                 U.OptionRow("Only while a game runs", "Shows up when Gaming Mode sees your game, or while recording.", U.Switch(null, s.OverlayOnlyInGame, on =>
                 {
@@ -99,7 +99,7 @@ namespace GarreRo
                 U.OptionRow("Corner", null, U.Dropdown(corners, s.OverlayCorner ?? "tr", v => { s.OverlayCorner = v; OverlayChanged(paint); }, 200)),
                 U.OptionRow("Style", null, U.Dropdown(OverlayWindow.Styles, OverlayWindow.Look, v => { s.OverlayStyle = v; OverlayChanged(paint); }, 260)),
                 U.V(8, U.T("What it shows", 13.5), U.Flow(130, checks, 5, 8)).With(v => v.Margin = new Thickness(0, 8, 0, 8)));
-            return U.Card(U.Cols(24, new[] { "*", "320" }, rows2, U.V(8, U.Label("Preview"), preview)), 20);
+            return U.Card(U.Cols(24, new[] { "*", "320" }, optionRows, U.V(8, U.Label("Preview"), preview)), 20);
         }
 
         // The overlay window takes its corner and look when it is made, so a showing one is made again.

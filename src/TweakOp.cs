@@ -310,7 +310,7 @@ namespace GarreRo
         // powercfg /getactivescheme: "Power Scheme GUID: 381b4222-…  (Balanced)".
         internal static Match Active()
         {
-            var m = Regex.Match(PowerOp.Powercfg("/getactivescheme"), PowerOp.Guid + @"\s*(?:\((.*)\))?");
+            var m = Regex.Match(PowerOp.Powercfg("/getactivescheme"), PowerOp.GuidPattern + @"\s*(?:\((.*)\))?");
             if (!m.Success) throw new Exception("powercfg didn't name the active power plan.");
             return m;
         }
@@ -340,7 +340,7 @@ namespace GarreRo
     /// <summary>One setting of the active power plan, set the same plugged in (AC) and on battery (DC).</summary>
     public class PowerOp : TweakOp
     {
-        internal const string Guid = @"([0-9a-fA-F]{8}-[0-9a-fA-F]{4}-[0-9a-fA-F]{4}-[0-9a-fA-F]{4}-[0-9a-fA-F]{12})";
+        internal const string GuidPattern = @"([0-9a-fA-F]{8}-[0-9a-fA-F]{4}-[0-9a-fA-F]{4}-[0-9a-fA-F]{4}-[0-9a-fA-F]{12})";
         readonly string sub, setting, label;
         readonly uint value;
         readonly Func<uint, string> text;

@@ -226,8 +226,8 @@ namespace GarreRo.Tests
 
             Assert.Equal(1, SafetyEngine.Restore(new[] { rec }, null).Applied);
             Assert.Equal("1", GtaSettings.Read(file, "VSync"));
-            var none = Assert.ThrowsAny<Exception>(() => new XmlValueOp(file, "FrameLimit", "0", "Frame limit", "fivem", v => v).Capture());
-            Assert.Contains("Start the game once", none.Message);
+            var ex = Assert.ThrowsAny<Exception>(() => new XmlValueOp(file, "FrameLimit", "0", "Frame limit", "fivem", v => v).Capture());
+            Assert.Contains("Start the game once", ex.Message);
         }
     }
 }

@@ -21,10 +21,10 @@ namespace GarreRo.Tests
         [Fact]
         public void ReportLandsRedactedUntilTheDailyLimitAndAClosedPortGivesTheConnectionMessage()
         {
-            string folder = Sandbox.Dir("reports"), stub = AppDomain.CurrentDomain.BaseDirectory;
-            while (!File.Exists(Path.Combine(stub, "stubs", "report_stub.py"))) stub = Path.GetDirectoryName(stub.TrimEnd('/'));
+            string folder = Sandbox.Dir("reports"), root = AppDomain.CurrentDomain.BaseDirectory;
+            while (!File.Exists(Path.Combine(root, "stubs", "report_stub.py"))) root = Path.GetDirectoryName(root.TrimEnd('/'));
             int port = Sandbox.FreePort();
-            var server = Process.Start(new ProcessStartInfo("python3", "\"" + Path.Combine(stub, "stubs", "report_stub.py") + "\" " + port + " \"" + folder + "\"")
+            var server = Process.Start(new ProcessStartInfo("python3", "\"" + Path.Combine(root, "stubs", "report_stub.py") + "\" " + port + " \"" + folder + "\"")
                 { UseShellExecute = false, RedirectStandardOutput = true });
             try
             {

@@ -133,9 +133,9 @@ namespace GarreRo.Tests
         [Fact]
         public void RegisterWritesAndRemovesTheStartupValueAsTheSettingSays()
         {
-            const string run = @"Software\Microsoft\Windows\CurrentVersion\Run", app = @"Software\Microsoft\Windows\CurrentVersion\Uninstall\GarreRo";
+            const string run = @"Software\Microsoft\Windows\CurrentVersion\Run", uninstall = @"Software\Microsoft\Windows\CurrentVersion\Uninstall\GarreRo";
             var made = Missing(run);
-            made.AddRange(Missing(app).FindAll(p => !made.Contains(p)));
+            made.AddRange(Missing(uninstall).FindAll(p => !made.Contains(p)));
             made.Sort((a, b) => b.Length - a.Length);
             string exe = "\"" + typeof(Installer).Assembly.Location + "\"";
             try
@@ -143,7 +143,7 @@ namespace GarreRo.Tests
                 Core.Settings.StartWithWindows = true;
                 Installer.Register();
                 using (var k = Registry.CurrentUser.OpenSubKey(run)) Assert.Equal(exe + " --tray", k.GetValue("GarreRo"));
-                using (var k = Registry.CurrentUser.OpenSubKey(app)) Assert.Equal(exe + " --uninstall", k.GetValue("UninstallString"));
+                using (var k = Registry.CurrentUser.OpenSubKey(uninstall)) Assert.Equal(exe + " --uninstall", k.GetValue("UninstallString"));
                 Core.Settings.StartWithWindows = false;
                 Installer.Register();
                 using (var k = Registry.CurrentUser.OpenSubKey(run)) Assert.Null(k.GetValue("GarreRo"));
@@ -152,7 +152,7 @@ namespace GarreRo.Tests
             {
                 Core.Settings.StartWithWindows = false;
                 using (var k = Registry.CurrentUser.OpenSubKey(run, true)) if (k != null) k.DeleteValue("GarreRo", false);
-                Registry.CurrentUser.DeleteSubKeyTree(app, false);
+                Registry.CurrentUser.DeleteSubKeyTree(uninstall, false);
                 foreach (var p in made)
                     using (var k = Registry.CurrentUser.OpenSubKey(p))
                         if (k != null && k.SubKeyCount + k.ValueCount == 0) Registry.CurrentUser.DeleteSubKey(p);
