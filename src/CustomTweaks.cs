@@ -284,7 +284,7 @@ namespace GarreRo
                 var buf = new byte[8192]; int n;
                 // Decompression stops once the output passes 200000 bytes, the same limit as
                 // MaxJsonLength. A small code cannot expand into an unbounded buffer.
-                while ((n = gz.Read(buf, 0, buf.Length)) > 0) { ms.Write(buf, 0, n); if (ms.Length > 200000) throw new Exception("The code is too large."); }
+                while ((n = gz.Read(buf, 0, buf.Length)) > 0) { ms.Write(buf, 0, n); if (ms.Length > Ser.MaxJsonLength) throw new Exception("The code is too large."); }
                 var d = Ser.Deserialize<CustomTweakDef>(System.Text.Encoding.UTF8.GetString(ms.ToArray()));
                 // JSON "null" deserializes to null instead of throwing, so it is reported as an
                 // empty code.

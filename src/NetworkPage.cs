@@ -374,7 +374,7 @@ namespace GarreRo {
                 return U.Cols(10, new[] { "Auto", "*", "Auto" },
                     U.Icon("\uE774", 14, Theme.Sub),
                     U.Sub("Have your own route server (see the free guide below)? Install WireGuard for Windows and GarreRo tests and switches it for you.", 12),
-                    U.Ghost("Get WireGuard", () => Shell.Open("https://www.wireguard.com/install/"), "\uE896"));
+                    U.Ghost("Get WireGuard", () => Shell.Open(WireGuard.DownloadUrl), "\uE896"));
 
             var col = U.V(6, U.Cols(10, new[] { "*", "Auto" }, U.Label("Your route servers"), U.Ghost("Add .conf file", AddTunnel, "\uE710")));
             var tuns = WireGuard.Tunnels();
@@ -434,7 +434,7 @@ namespace GarreRo {
                 step("6", "Install WireGuard for Windows, press Add .conf file above, then Run route test. If your server wins, press Use."),
                 U.Hs(8, U.Ghost("Oracle Cloud Free Tier", () => Shell.Open("https://www.oracle.com/cloud/free/"), "\uE774"),
                     U.Ghost("WireGuard script", () => Shell.Open("https://github.com/angristan/wireguard-install"), "\uE943"),
-                    U.Ghost("WireGuard for Windows", () => Shell.Open("https://www.wireguard.com/install/"), "\uE896")),
+                    U.Ghost("WireGuard for Windows", () => Shell.Open(WireGuard.DownloadUrl), "\uE896")),
                 U.T("Tips: Oracle may reclaim Always Free servers that sit idle for long periods. Some FiveM servers block VPN and data-center IPs. Free alternative: Cloudflare WARP (the 1.1.1.1 app) is tested automatically when installed.", 11.5, Theme.Muted, true));
         }
 

@@ -21,7 +21,7 @@ namespace GarreRo
         // power management, texture filtering, shader cache, threading and vsync.
         private const uint LowLatency    = 0x007BA09E;
         private const uint LowLatencyUi  = 0x0005F543;
-        private const uint Power         = 0x1057EB71;
+        internal const uint Power        = 0x1057EB71;
         private const uint TexQuality    = 0x00CE2691;
         private const uint AnisoOpt      = 0x00E73211;
         private const uint AnisoFilterOpt = 0x0084CD70;
