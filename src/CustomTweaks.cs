@@ -310,8 +310,7 @@ namespace GarreRo
                 U.Add(root, U.Card(U.V(6, U.H("No custom tweaks yet", 15, null), U.Sub("Click New tweak to build one, or Import code to add one someone shared.", 12.5)), 20), 16);
                 return;
             }
-            var rows = All.Select(d => Row(d, refresh)).ToArray();
-            U.Add(root, U.RowPanel(rows), 16);
+            U.Add(root, U.RowPanel(All.Select(d => Row(d, refresh)).ToArray()), 16);
         }
 
         static UIElement Row(CustomTweakDef d, Action refresh)

@@ -309,12 +309,12 @@ namespace GarreRo
                     Marshal.Copy(chars, 0, name, Math.Min(chars.Length, 2047));
                     for (int i = 0; i < AppSize; i += 4) Marshal.WriteInt32(app, i, 0);
                     // Same size-and-version packing as SettingVer: 12296 | 0x10000.
-                    Marshal.WriteInt32(app, 0, (int)(AppSize | (1 << 16)));
+                    Marshal.WriteInt32(app, 0, AppSize | (1 << 16));
                     IntPtr prof = IntPtr.Zero;
                     if (findApp(s, name, ref prof, app) != OK || prof == IntPtr.Zero)
                         return null;
                     for (int i = 0; i < ProfileSize; i += 4) Marshal.WriteInt32(info, i, 0);
-                    Marshal.WriteInt32(info, 0, (int)(ProfileSize | (1 << 16)));
+                    Marshal.WriteInt32(info, 0, ProfileSize | (1 << 16));
                     if (profileInfo(s, prof, info) != OK) return null;
                     // The profile name follows the 4-byte version word, as in the setting struct.
                     var n = Marshal.PtrToStringUni(IntPtr.Add(info, 4));

@@ -45,8 +45,7 @@ namespace GarreRo
                 w.SessionBatch != null ? U.Ghost("Restore now", () => Core.Watcher.RestoreNow(), "\uE7A7") : null);
             var sessPanel = U.V(12, U.Cols(20, new[] { "*", "Auto" }, status, toggles));
             if (w.SessionLines.Count > 0) U.Add(sessPanel, U.Lines(w.SessionLines), 4);
-            var sess = U.Card(sessPanel, 22);
-            root.Children.Add(sess);
+            root.Children.Add(U.Card(sessPanel, 22));
 
             // Game library: everything Steam/Epic/Riot/Battle.net/EA/Ubisoft told us about, with cover art.
             if (!libHooked)

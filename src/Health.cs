@@ -89,8 +89,7 @@ namespace GarreRo
             var d = new Dictionary<string, string>();
             var xml = new XmlDocument();
             xml.LoadXml(e.ToXml());
-            var nodes = xml.GetElementsByTagName("Data");
-            foreach (XmlNode n in nodes)
+            foreach (XmlNode n in xml.GetElementsByTagName("Data"))
                 if (n.Attributes != null && n.Attributes["Name"] != null)
                     d[n.Attributes["Name"].Value] = n.InnerText;
             return d;

@@ -53,7 +53,7 @@ namespace GarreRo {
                 // worst is at least 1, so the bar widths can't divide by zero. Timeouts (median 0
                 // or below) are left out. A 20 ms resolver against a worst of 40 ms gets a 130 px
                 // bar.
-                double worst = Math.Max(1, (double)dns.Where(d => d.Median > 0).Select(d => d.Median).DefaultIfEmpty(1).Max());
+                double worst = Math.Max(1, dns.Where(d => d.Median > 0).Select(d => d.Median).DefaultIfEmpty(1).Max());
                 var best = dns.Where(d => d.Median > 0).OrderBy(d => d.Median).FirstOrDefault();
                 // Timeouts sort after everything, using 9999 as their key.
                 foreach (var d in dns.OrderBy(d => d.Median <= 0 ? 9999 : d.Median)) {
@@ -105,7 +105,7 @@ namespace GarreRo {
             var add = U.Cols(10, new[] { "*", "Auto", "Auto" },
                 field,
                 U.Ghost("Add server", () => AddTarget(hostBox.Text), "\uE710"),
-                monitoring ? U.Danger("Stop", () => { monitoring = false; Refresh(); }, "\uE71A") : (UIElement)U.Btn("Start monitor", StartMonitor, "PrimaryButton", "\uE768"));
+                monitoring ? U.Danger("Stop", () => { monitoring = false; Refresh(); }, "\uE71A") : U.Btn("Start monitor", StartMonitor, "PrimaryButton", "\uE768"));
             var rm = U.V(16, U.Section("Game Route Monitor", "Live ping, jitter and packet loss to your game servers, updated every 1.5 s", monitoring ? U.Badge("LIVE", Theme.Safe) : null), add);
             var custom = Core.Settings.RouteTargets.ToList();
             if (custom.Count > 0) {
@@ -380,8 +380,8 @@ namespace GarreRo {
             var tuns = WireGuard.Tunnels();
             if (tuns.Count == 0)
                 U.Add(col, U.Sub("None yet. Add the WireGuard .conf file of your server, or import it in the WireGuard app.", 12), 0);
-            foreach (var t in tuns) {
-                var tun = t; bool up = WireGuard.IsUp(tun);
+            foreach (var tun in tuns) {
+                bool up = WireGuard.IsUp(tun);
                 // Ones imported through the WireGuard app register as tunnel
                 // services elsewhere; forgetting only applies to the files
                 // GarreRo added.
@@ -499,7 +499,6 @@ namespace GarreRo {
         }
 
         UIElement RouteRow(RouteTarget t, bool custom) {
-            var target = t;
             Func<TextBlock> c = () => new TextBlock { Text = "—", FontSize = 14, FontWeight = FontWeights.SemiBold, Foreground = Theme.Muted, TextAlignment = TextAlignment.Right, VerticalAlignment = VerticalAlignment.Center };
             var cells = new[] { c(), c(), c(), c() };
             routeCells[t.Host] = cells;
@@ -516,8 +515,8 @@ namespace GarreRo {
             if (fivem) U.Add(name, new TextBlock { Text = t.Info.Replace("FiveM · ", ""), FontSize = 11.5, Foreground = Theme.Orange, TextTrimming = TextTrimming.CharacterEllipsis }, 0);
             name.VerticalAlignment = VerticalAlignment.Center;
             var actions = U.Hs(6,
-                U.Tip(U.Ghost("", () => Trace(target.Host), "\uE9D9").With(b => b.Padding = new Thickness(9, 7, 1, 7)), "Trace the route hop by hop"),
-                custom ? U.Tip(U.Ghost("", () => { Core.Settings.RouteTargets.Remove(target); Core.SaveSettings(); Refresh(); }, "\uE74D").With(b => b.Padding = new Thickness(9, 7, 1, 7)), "Remove this server") : null);
+                U.Tip(U.Ghost("", () => Trace(t.Host), "\uE9D9").With(b => b.Padding = new Thickness(9, 7, 1, 7)), "Trace the route hop by hop"),
+                custom ? U.Tip(U.Ghost("", () => { Core.Settings.RouteTargets.Remove(t); Core.SaveSettings(); Refresh(); }, "\uE74D").With(b => b.Padding = new Thickness(9, 7, 1, 7)), "Remove this server") : null);
             actions.HorizontalAlignment = HorizontalAlignment.Right;
             var grid = U.Cols(12, RouteCols, icon, name, cells[0], cells[1], cells[2], cells[3], actions);
 

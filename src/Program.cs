@@ -203,8 +203,7 @@ namespace GarreRo
                     var probs = CustomTweaks.Problems(t);
                     log.Add(t.Name + ": " + (probs.Count == 0 ? "OK" : string.Join(" | ", probs)));
                 }
-                var ok = tests[0];
-                var code = CustomTweaks.ShareCode(ok);
+                var code = CustomTweaks.ShareCode(tests[0]);
                 var back = CustomTweaks.FromCode("check this out " + code + " thanks");
                 log.Add("code length " + code.Length + " · round trip: " + back.Name +
                     ", " + back.Steps.Count + " steps, imported=" + back.Imported);
@@ -343,15 +342,14 @@ namespace GarreRo
                 var lines = new List<string>();
                 lines.Add("active=" + RouteLab.ActiveRoute() + " warp=" +
                     RouteLab.WarpInstalled);
-                var outL = lines;
                 var res = RouteLab.RunAuto(target, true, s => { });
                 foreach (var r in res)
-                    outL.Add(r.Route + ": avg=" + Fmt.Num(r.Stats.Avg, 1) +
+                    lines.Add(r.Route + ": avg=" + Fmt.Num(r.Stats.Avg, 1) +
                         " min=" + Fmt.Num(r.Stats.Min, 1) +
                         " jitter=" + Fmt.Num(r.Stats.Jitter, 1) +
                         " loss=" + Fmt.Num(r.Stats.Loss, 0) + "%");
-                outL.Add("verdict: " + RouteLab.Verdict(res));
-                outL.Add("warp after: " + (RouteLab.WarpConnected()
+                lines.Add("verdict: " + RouteLab.Verdict(res));
+                lines.Add("warp after: " + (RouteLab.WarpConnected()
                     ? "connected" : "disconnected"));
                 File.WriteAllLines(args[3], lines);
                 return;

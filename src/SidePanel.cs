@@ -31,7 +31,7 @@ namespace GarreRo
             var answer = Ai.Chat.LastOrDefault(m => !m.User && !m.Error);
             var ai = U.V(4, U.Label("AI assistant"),
                 answer == null
-                    ? (UIElement)U.Sub("Ask the AI assistant about FPS, stutter or ping.", 12)
+                    ? U.Sub("Ask the AI assistant about FPS, stutter or ping.", 12)
                     : U.T(string.Join("\n", Ai.Plain(answer.Text).Where(l => l.Length > 0).Take(6)), 12, Theme.Sub, true));
 
             return U.Card(U.V(14, head, U.Divider(), stats, U.Divider(), ai), 16);

@@ -43,11 +43,10 @@ namespace GarreRo
 
         List<TourStep> BuildSteps()
         {
-            var h = Core.Hw;
-            var s = new List<TourStep>
+            return new List<TourStep>
             {
                 new TourStep { Title = "Welcome to GarreRo", Text = "Let's get to know your PC.",
-                               Extra = () => (UIElement)WelcomeScan() },
+                               Extra = () => WelcomeScan() },
                 new TourStep { Title = "Gaming Mode",
                                Text = "The master switch. When FiveM, GTA V, Fortnite or Minecraft starts, GarreRo applies that game's temporary optimizations and puts everything back when you quit. You don't have to do anything.",
                                Target = () => host.TourTarget("master") },
@@ -77,9 +76,8 @@ namespace GarreRo
                                Target = () => host.TourTarget("nav:Backups"), Page = "Backups" },
                 new TourStep { Title = "Choose your goal",
                                Text = "Pick what matters most. You can change it any time on the Optimize page.",
-                               Extra = () => (UIElement)GoalPicker() }
+                               Extra = () => GoalPicker() }
             };
-            return s;
         }
 
         public void Start()
@@ -416,7 +414,7 @@ namespace GarreRo
             {
                 for (int i = 0; i < cards.Count; i++)
                 {
-                    bool sel = (string)options[i][0] == goal;
+                    bool sel = options[i][0] == goal;
                     cards[i].BorderBrush = sel ? U.Crimson : Theme.Stroke;
                     cards[i].Background = sel ? Theme.Keycap : Theme.Card;
                 }
@@ -436,7 +434,7 @@ namespace GarreRo
             }
             // Ensures the preselected goal is one of the shown options; the default "rig" is not
             // offered on other machines, so it falls back to the first option.
-            if (!options.Any(x => (string)x[0] == goal)) goal = (string)options[0][0];
+            if (!options.Any(x => x[0] == goal)) goal = options[0][0];
             repaint();
             U.Add(box, U.Switch("Run my first scan when the tour ends", scanAfter, v => scanAfter = v), 6);
             return box;

@@ -117,7 +117,7 @@ namespace GarreRo
             var body = U.V(10, U.Sub(t.Description, 12.5));
             var facts = U.Flow(200,
                 U.V(2, U.Label("Expected benefit"), U.T(t.Benefit ?? "", 12, null, true)),
-                U.V(2, U.Label("Compatibility"), U.T(issue ?? (t.Compatibility ?? ""), 12, issue != null ? Theme.Caution : (Brush)null, true)),
+                U.V(2, U.Label("Compatibility"), U.T(issue ?? (t.Compatibility ?? ""), 12, issue != null ? Theme.Caution : null, true)),
                 U.V(2, U.Label("Backup"), U.T(last != null ? "Backed up " + Fmt.When(last.Time)
                     : (applied ? "Already set (by Windows or your OS)" : "Created automatically before applying"), 12, null, true)));
             U.Add(body, facts, 4);
